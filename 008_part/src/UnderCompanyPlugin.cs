@@ -22,7 +22,7 @@ public class UnderCompanyPlugin : BaseUnityPlugin
     private void Awake()
     {
         // 언어 (4개 모드 전체) / Language (applies to all four mods)
-        Config.Bind("1. Language", "Language", "Auto",
+        var language = Config.Bind("1. Language", "Language", "Auto",
             new ConfigDescription(
                 "Language for Flowey, Muffet, Sans and Napstablook (applied the next time the game starts). Auto = Korean when Windows is Korean.\n언어 설정: 플라위·머펫·샌즈·냅스타블룩 전체에 적용 (게임을 다시 켜면 적용). Auto = 윈도우가 한국어면 한국어.",
                 new AcceptableValueList<string>("Auto", "Korean", "English")));
@@ -47,16 +47,33 @@ public class UnderCompanyPlugin : BaseUnityPlugin
         var napP = Config.Bind("5. Napstablook", "SpawnChancePercent", 15,
             new ConfigDescription("Chance per landing that Napstablook appears (%). Default 15. / 착륙할 때마다 냅스타블룩이 나올 확률(%). 기본 15", new AcceptableValueRange<int>(0, 100)));
 
+        // Sans and Napstablook have no Auto of their own, so Auto is resolved here as described.
+        string lang = language.Value;
+        string fixedLang = lang != "Auto" ? lang : Application.systemLanguage == SystemLanguage.Korean ? "Korean" : "English";
+
         // 각 모드가 자기 설정 파일에서 읽는 값을 덮어씁니다. Awake 시점에 가능.
-        Try("Flowey", () => SetScrapWeight("FLOWEY", floweyOn.Value ? floweyW.Value : 0));
-        Try("Sans", () => SetScrapWeight("SansFigurine", sansOn.Value ? sansW.Value : 0));
-        Try("Muffet", () => SetPluginConfig("raldabex.Muffet", "Spawn", "RoundChancePercent", muffetOn.Value ? muffetP.Value : 0));
+        Try("Flowey", () =>
+        {
+            SetScrapWeight("FLOWEY", floweyOn.Value ? floweyW.Value : 0);
+            SetPluginLanguage("calsalia.flowey.language", "General", lang);
+        });
+        Try("Sans", () =>
+        {
+            SetScrapWeight("SansFigurine", sansOn.Value ? sansW.Value : 0);
+            SetPluginLanguage("cyvatix.sans.figurine.scrap", "General", fixedLang);
+        });
+        Try("Muffet", () =>
+        {
+            SetPluginConfig("raldabex.Muffet", "Spawn", "RoundChancePercent", muffetOn.Value ? muffetP.Value : 0);
+            SetPluginLanguage("raldabex.Muffet", "Language", lang);
+        });
         Try("Napstablook", () =>
         {
             // Napstablook has its own on/off entry, so the chance is passed unchanged instead of
             // being forced to 0.
             SetPluginConfig("raldabex.NapstablookMonster", "Spawn", "EnableNaturalSpawn", napOn.Value);
             SetPluginConfig("raldabex.NapstablookMonster", "Spawn", "LandingChancePercent", napP.Value);
+            SetPluginLanguage("raldabex.NapstablookMonster", "General", fixedLang);
         });
     }
 
@@ -116,5 +133,18 @@ public class UnderCompanyPlugin : BaseUnityPlugin
 
         entry.Value = value;
         Logger.LogInfo(guid + " " + section + "." + key + " = " + value);
+    }
+
+    // 언어 설정은 모드마다 문자열이거나 열거형이라, 이름으로 넣습니다.
+    private void SetPluginLanguage(string guid, string section, string value)
+    {
+        if (!Chainloader.PluginInfos.TryGetValue(guid, out var info) || info.Instance == null)
+            throw new Exception(guid + " not loaded");
+
+        if (!info.Instance.Config.TryGetValue(new ConfigDefinition(section, "Language"), out var entry))
+            throw new Exception(section + ".Language not found");
+
+        entry.BoxedValue = entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, value) : value;
+        Logger.LogInfo(guid + " " + section + ".Language = " + value);
     }
 }

@@ -1,0 +1,34 @@
+// Stand-in for Unity.Netcode: one process is one peer, the host (client 0) by default or a guest (client 1).
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    public class NetworkManager : MonoBehaviour
+    {
+        public const ulong ServerClientId = 0;
+        public static NetworkManager Singleton { get; private set; }
+
+        public bool IsServer { get; private set; }
+        public bool IsHost => IsServer;
+        public bool IsClient => IsListening;
+        public bool IsListening { get; private set; }
+        public ulong LocalClientId { get; private set; }
+        public List<ulong> ConnectedClientsIds { get; } = new List<ulong>();
+
+        void Awake() => Singleton = this;
+
+        public bool StartHost() => Begin(true, 0);
+        public bool StartClient() => Begin(false, 1);
+
+        bool Begin(bool server, ulong id)
+        {
+            IsServer = server;
+            LocalClientId = id;
+            IsListening = true;
+            ConnectedClientsIds.Add(0);
+            if (!server) ConnectedClientsIds.Add(id);
+            return true;
+        }
+    }
+}

@@ -1,0 +1,40 @@
+// The host's part and the program's start (a stand-in for the host game): builds the game's scene,
+// starts the network manager, lets the chainloader load every plug-in under BepInEx/plugins, then
+// runs frames and reads typed commands from standard input.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        string exeDir = AppContext.BaseDirectory;
+        string gameRoot = Path.GetFullPath(args.FirstOrDefault(a => !a.StartsWith("--")) ?? exeDir);
+        bool client = args.Contains("--client");
+        Paths.SetPaths(gameRoot, Path.Combine(exeDir, "BepInEx", "plugins"));
+
+        var net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        if (client) net.StartClient(); else net.StartHost();
+        Scene.Build(net);
+        Chainloader.Start(Paths.PluginPath);
+
+        var commands = new Commands();
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#")) continue;
+            Console.WriteLine("> " + line.Trim());
+            if (words[0] == "quit") break;
+            commands.Run(words);
+        }
+        StandInLoop.Quit();
+        return 0;
+    }
+}

@@ -1,0 +1,48 @@
+using System.IO;
+using Xunit;
+
+// 008_part (UnderCompany): each job through the host, as a user would see it.
+public class UnderCompanyJobTests
+{
+    [Fact]
+    public void Settings_file_is_written_and_a_changed_value_is_read_on_the_next_start()
+    {
+        string game = HostRun.NewGameFolder();
+        HostRun.Run("", game);
+        string cfg = File.ReadAllText(HostRun.ConfigFile(game, "UnderCompany"));
+        foreach (string section in new[] { "[1. Language]", "[2. Flowey]", "[3. Sans]", "[4. Muffet]", "[5. Napstablook]" })
+            Assert.Contains(section, cfg);
+        Assert.Contains("# Acceptable values: Auto, Korean, English", cfg);
+        Assert.Contains("# Acceptable value range: From 0 to 100", cfg);
+
+        File.WriteAllText(HostRun.ConfigFile(game, "UnderCompany"), cfg.Replace("SpawnWeight = 5", "SpawnWeight = 7"));
+        Assert.Contains("FLOWEY scrap weight = 7", HostRun.Run("", game));
+    }
+
+    [Fact]
+    public void Scrap_weight_is_zero_for_a_disabled_mod()
+    {
+        string game = HostRun.NewGameFolder();
+        HostRun.WriteConfig(game, "UnderCompany", "[3. Sans]\nEnabled = false\n");
+        string output = HostRun.Run("", game);
+        Assert.Contains("FLOWEY scrap weight = 5 (0 item)", output);
+        Assert.Contains("SansFigurine scrap weight = 0 (0 item)", output);
+    }
+
+    [Fact]
+    public void Spawn_settings_of_a_mod_that_is_not_loaded_give_one_warning()
+    {
+        string output = HostRun.Run("");
+        Assert.Single(output.Split('\n'), l => l.Contains("Muffet setting not applied: raldabex.Muffet not loaded"));
+        Assert.Single(output.Split('\n'), l => l.Contains("Napstablook setting not applied: raldabex.NapstablookMonster not loaded"));
+        Assert.Contains("Chainloader startup complete", output);
+    }
+
+    [Fact]
+    public void Language_is_handed_on_to_each_mod_or_warned_once()
+    {
+        string output = HostRun.Run("");
+        Assert.Single(output.Split('\n'), l => l.Contains("Flowey setting not applied: calsalia.flowey.language not loaded"));
+        Assert.Single(output.Split('\n'), l => l.Contains("Sans setting not applied: cyvatix.sans.figurine.scrap not loaded"));
+    }
+}
