@@ -26,7 +26,7 @@ public class UnderCompanyJobTests
         HostRun.WriteConfig(game, "UnderCompany", "[3. Sans]\nEnabled = false\n");
         string output = HostRun.Run("", game);
         Assert.Contains("FLOWEY scrap weight = 5 (0 item)", output);
-        Assert.Contains("SansFigurine scrap weight = 0 (0 item)", output);
+        Assert.Contains("SansFigurine scrap weight = 0 (1 item)", output);
     }
 
     [Fact]
@@ -43,6 +43,11 @@ public class UnderCompanyJobTests
     {
         string output = HostRun.Run("");
         Assert.Single(output.Split('\n'), l => l.Contains("Flowey setting not applied: calsalia.flowey.language not loaded"));
-        Assert.Single(output.Split('\n'), l => l.Contains("Sans setting not applied: cyvatix.sans.figurine.scrap not loaded"));
+        Assert.Contains("cyvatix.sans.figurine.scrap General.Language = English", output);
+
+        string game = HostRun.NewGameFolder();
+        HostRun.WriteConfig(game, "UnderCompany", "[1. Language]\nLanguage = Korean\n");
+        HostRun.Run("", game);
+        Assert.Contains("Language = Korean", File.ReadAllText(HostRun.ConfigFile(game, "cyvatix.sans.figurine.scrap")));
     }
 }

@@ -6,9 +6,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public class Object
+    public partial class Object
     {
-        internal bool destroyed;
+        [NonSerialized] internal bool destroyed;
         string objectName = "";
         public virtual string name { get => objectName; set => objectName = value; }
 
@@ -32,6 +32,16 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
+        public static void Destroy(Object obj, float t)
+        {
+            if (t <= 0) { Destroy(obj); return; }
+            var timer = new GameObject("destroy timer") { hideFlags = HideFlags.HideAndDontSave }.AddComponent<MonoBehaviour>();
+            timer.StartCoroutine(Later());
+            System.Collections.IEnumerator Later() { yield return new WaitForSeconds(t); Destroy(obj); Destroy(timer.gameObject); }
+        }
+
+        public HideFlags hideFlags { get; set; }
+
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
@@ -39,7 +49,7 @@ namespace UnityEngine
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().ToArray();
     }
 
-    public class GameObject : Object
+    public partial class GameObject : Object
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
@@ -55,6 +65,10 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
+        public int layer { get; set; }
+        public string tag { get => tagName; set => tagName = Tags.Check(value); }
+        string tagName = "Untagged";
+        public bool CompareTag(string t) => tagName == Tags.Check(t);
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -72,6 +86,14 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
+            if (c is Transform t && components.Count > 0)
+            {
+                // A RectTransform takes the place of the plain Transform.
+                if (components[0] is RectTransform) return components[0];
+                transform.MoveTo(t);
+                components[0] = t;
+                return t;
+            }
             components.Add(c);
             if (activeInHierarchy) StandInLoop.Awaken(c);
             return c;
@@ -99,15 +121,39 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => All.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
+
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
+            transform.Walk().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                if (t.gameObject.GetComponent<T>() is T found && found != null) return found;
+            return default;
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit"));
+            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
+            else go.AddComponent<CapsuleCollider>();
+            return go;
+        }
     }
 
     public class Component : Object
     {
-        public GameObject gameObject { get; internal set; }
+        [field: NonSerialized] public GameObject gameObject { get; internal set; }
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Transform transform => gameObject.transform;
-        public string tag { get; set; } = "Untagged";
+        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
     }
 
@@ -127,19 +173,61 @@ namespace UnityEngine
         public bool isActiveAndEnabled => isEnabled && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
-        internal bool started;
+        [NonSerialized] internal bool started;
     }
 
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public class UnityException : Exception
+    {
+        public UnityException(string message) : base(message) { }
+    }
+
+    // The fixed table of tag and layer names the code uses.
+    static class Tags
+    {
+        static readonly string[] known = { "Untagged", "Player", "PhysicsProp", "MainCamera", "Enemy" };
+        internal static string Check(string tag) =>
+            Array.IndexOf(known, tag) >= 0 ? tag : throw new UnityException("Tag: " + tag + " is not defined.");
+    }
+
+    public struct LayerMask
+    {
+        static readonly string[] names = new string[32];
+        static LayerMask()
+        {
+            names[0] = "Default"; names[3] = "Player"; names[5] = "UI"; names[6] = "Props"; names[8] = "Room";
+            names[19] = "Enemies"; names[22] = "ScanNode";
+        }
+        public int value;
+        public static implicit operator int(LayerMask m) => m.value;
+        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
+        public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
+    }
 }
 
 namespace UnityEngine
 {
     public class ScriptableObject : Object
     {
+        internal static readonly List<ScriptableObject> Live = new List<ScriptableObject>();
+        protected ScriptableObject() { Live.Add(this); }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+    }
+}
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        // Every live object of the type, inactive ones and prefabs included.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
+            GameObject.All.SelectMany(g => g.components).OfType<T>().Concat(GameObject.All.OfType<T>())
+                .Concat(ScriptableObject.Live.OfType<T>()).Distinct().ToArray();
     }
 }

@@ -52,6 +52,7 @@ namespace UnityEngine
         internal static void Destroying(Component c)
         {
             if (!(c is MonoBehaviour mb) || !behaviours.Remove(mb)) return;
+            mb.StopAllCoroutines();
             if (mb.isActiveAndEnabled) Send(mb, "OnDisable");
             Send(mb, "OnDestroy");
         }
@@ -63,6 +64,7 @@ namespace UnityEngine
             Time.Advance(Step);
             foreach (var b in Live()) if (!b.started) { b.started = true; Send(b, "Start"); }
             foreach (var b in Live()) if (b.started) Send(b, "Update");
+            foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.gameObject.activeInHierarchy) b.StepCoroutines();
             foreach (var b in Live()) if (b.started) Send(b, "LateUpdate");
             foreach (var b in Live()) if (b.started) Send(b, "OnGUI");
         }

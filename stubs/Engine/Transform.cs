@@ -5,8 +5,8 @@ namespace UnityEngine
 {
     public class Transform : Component
     {
-        internal readonly List<Transform> children = new List<Transform>();
-        Transform parentTransform;
+        [System.NonSerialized] internal readonly List<Transform> children = new List<Transform>();
+        [System.NonSerialized] Transform parentTransform;
         public Vector3 localPosition = Vector3.zero;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
@@ -14,6 +14,14 @@ namespace UnityEngine
         public Transform parent { get => parentTransform; set => SetParent(value); }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+
+        internal void MoveTo(Transform other)
+        {
+            other.localPosition = localPosition; other.localRotation = localRotation; other.localScale = localScale;
+            other.SetParent(parentTransform, false);
+            SetParent(null, false);
+            foreach (var c in children.ToArray()) c.SetParent(other, false);
+        }
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -39,6 +47,30 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
+
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+
+        public Transform Find(string n)
+        {
+            string[] path = n.Split('/');
+            Transform t = this;
+            foreach (string part in path) { t = t.children.Find(c => c.name == part); if (t == null) return null; }
+            return t;
+        }
+
+        public bool IsChildOf(Transform p)
+        {
+            for (Transform t = this; t != null; t = t.parent) if (t == p) return true;
+            return false;
+        }
+
+        internal IEnumerable<Transform> Walk()
+        {
+            yield return this;
+            foreach (var c in children.ToArray()) foreach (var d in c.Walk()) yield return d;
+        }
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(localScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)

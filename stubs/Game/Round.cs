@@ -1,13 +1,43 @@
-// Plain stand-in for the host game's round managers: the ship, the round, the HUD and the network manager.
+// Plain stand-in for the host game's round: the ship lands on one level with a floor, AI nodes and a
+// ship area; the round spawns scrap chosen by rarity; the HUD and the network manager.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+
+public class SpawnableItemWithRarity
+{
+    public Item spawnableItem;
+    public int rarity;
+}
+
+public class SelectableLevel : ScriptableObject
+{
+    public string PlanetName = "Experimentation";
+    public int levelID;
+    public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
+    public int minScrap = 6, maxScrap = 10;
+}
+
+public class AllItemsList : ScriptableObject
+{
+    public List<Item> itemsList = new List<Item>();
+}
 
 public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance { get; private set; }
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
     public PlayerControllerB localPlayerController;
+    public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
+    public bool shipHasLanded, shipIsLeaving, inShipPhase = true;
+    public List<GameObject> playerRagdolls = new List<GameObject>();
+    public Camera spectateCamera;
+    public SelectableLevel currentLevel;
+    public AllItemsList allItemsList;
+    public Transform elevatorTransform;
 
     void Awake() => Instance = this;
 }
@@ -15,7 +45,44 @@ public class StartOfRound : NetworkBehaviour
 public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; private set; }
+    public SelectableLevel currentLevel;
+    public List<GameObject> insideAINodes = new List<GameObject>();
+    public List<GameObject> outsideAINodes = new List<GameObject>();
+
     void Awake() => Instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
+    {
+        currentLevel = newLevel;
+        if (IsServer) SpawnScrapInLevel();
+    }
+
+    // Spawns scrap picked by rarity on the level's floor (host only).
+    public void SpawnScrapInLevel()
+    {
+        var pool = currentLevel.spawnableScrap.Where(s => s.rarity > 0 && s.spawnableItem?.spawnPrefab != null).ToList();
+        int count = Random.Range(currentLevel.minScrap, currentLevel.maxScrap + 1);
+        int total = pool.Sum(s => s.rarity);
+        for (int n = 0; n < count && total > 0; n++)
+        {
+            int roll = Random.Range(0, total);
+            var pick = pool.First(s => (roll -= s.rarity) < 0);
+            var node = insideAINodes[Random.Range(0, insideAINodes.Count)].transform.position;
+            SpawnItem(pick.spawnableItem, node + new Vector3(Random.Range(-2f, 2f), 0f, Random.Range(-2f, 2f)), true);
+        }
+    }
+
+    public static GrabbableObject SpawnItem(Item item, Vector3 position, bool inFactory)
+    {
+        var go = Instantiate(item.spawnPrefab, position, Quaternion.identity);
+        var grabbable = go.GetComponent<GrabbableObject>();
+        grabbable.itemProperties = item;
+        grabbable.isInFactory = inFactory;
+        go.GetComponent<NetworkObject>()?.Spawn();
+        grabbable.SetScrapValue(Random.Range(item.minValue, item.maxValue + 1));
+        return grabbable;
+    }
 }
 
 public class HUDManager : NetworkBehaviour

@@ -2,12 +2,18 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using GameNetcodeStuff;
+using Unity.Netcode;
 using UnityEngine;
 
 class Commands
 {
     readonly Dictionary<string, Action<string[]>> table;
+    static PlayerControllerB acting;
+    static PlayerControllerB Me => acting ?? Scene.LocalPlayer;
+    static GrabbableObject Held => Me.currentlyHeldObjectServer;
 
     public Commands()
     {
@@ -16,6 +22,26 @@ class Commands
             ["wait"] = a => Frames((int)Math.Round(F(a, 1) / StandInLoop.Step)),
             ["frames"] = a => Frames(int.Parse(a[1])),
             ["status"] = a => Status(),
+            ["seed"] = a => UnityEngine.Random.InitState(int.Parse(a[1])),
+            ["land"] = a => Land(),
+            ["leave"] = a => Leave(),
+            ["move"] = a => Me.transform.position = V(a, 1),
+            ["look"] = a => Look(F(a, 1), F(a, 2)),
+            ["spawn-item"] = a => SpawnItem(a),
+            ["grab"] = a => Grab(),
+            ["use"] = a => { Held?.UseItemOnClient(true); Frames(1); },
+            ["click"] = a => { Input.PressMouse(0); Frames(1); },
+            ["slot"] = a => { Me.SwitchToSlot(int.Parse(a[1])); Frames(1); },
+            ["pocket"] = a => { Me.Pocket(); Frames(1); },
+            ["drop"] = a => { Me.Discard(); Frames(1); },
+            ["damage"] = a => Me.DamagePlayer(int.Parse(a[1])),
+            ["die"] = a => Me.KillPlayer(Vector3.zero),
+            ["revive"] = a => Me.Revive(),
+            ["scan"] = a => Scan(),
+            ["clients"] = a => Clients(int.Parse(a[1])),
+            ["recv"] = a => Recv(a),
+            ["new-session"] = a => NewSession(),
+            ["as"] = a => As(a),
         };
     }
 
@@ -26,16 +52,136 @@ class Commands
         catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException) { Console.WriteLine("usage error: " + e.Message); }
     }
 
+    // as ID COMMAND...: a player command done by another peer's player, as the host sees it.
+    void As(string[] a)
+    {
+        acting = StartOfRound.Instance.allPlayerScripts.First(p => p.actualClientId == ulong.Parse(a[1]));
+        try { Run(a.Skip(2).ToArray()); }
+        finally { acting = null; }
+    }
+
     static float F(string[] a, int i) => float.Parse(a[i], CultureInfo.InvariantCulture);
+    static Vector3 V(string[] a, int i) => new Vector3(F(a, i), F(a, i + 1), F(a, i + 2));
 
     static void Frames(int n)
     {
         for (int i = 0; i < n; i++) StandInLoop.Frame();
     }
 
+    static void Land()
+    {
+        var round = StartOfRound.Instance;
+        round.inShipPhase = false;
+        RoundManager.Instance.LoadNewLevel(UnityEngine.Random.Range(0, 100000), Scene.Level);
+        round.shipHasLanded = true;
+        Console.WriteLine($"[game] ship landed on {Scene.Level.PlanetName}");
+        Frames(1);
+    }
+
+    static void Leave()
+    {
+        var round = StartOfRound.Instance;
+        round.shipIsLeaving = true;
+        Frames(60);
+        round.shipHasLanded = false;
+        round.shipIsLeaving = false;
+        round.inShipPhase = true;
+        Console.WriteLine("[game] ship left orbit");
+    }
+
+    static void Look(float yaw, float pitch)
+    {
+        Me.transform.rotation = Quaternion.Euler(0, yaw, 0);
+        Me.gameplayCamera.transform.localRotation = Quaternion.Euler(pitch, 0, 0);
+    }
+
+    static void SpawnItem(string[] a)
+    {
+        string name = a[1].Replace('_', ' ');
+        var item = Resources.FindObjectsOfTypeAll<Item>().FirstOrDefault(i => string.Equals(i.itemName, name, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(i.name, name, StringComparison.OrdinalIgnoreCase));
+        if (item?.spawnPrefab == null) { Console.WriteLine("no item named " + name); return; }
+        Vector3 at = a.Length >= 5 ? V(a, 2) : Me.transform.position + Me.transform.forward;
+        var spawned = RoundManager.SpawnItem(item, at, false);
+        Console.WriteLine($"[game] spawned {item.itemName} (value {spawned.scrapValue}) at {at}");
+        Frames(1);
+    }
+
+    static void Grab()
+    {
+        var item = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
+            .Where(g => !g.isHeld && g.grabbable && Vector3.Distance(g.transform.position, Me.transform.position) <= Me.grabDistance)
+            .OrderBy(g => Vector3.Distance(g.transform.position, Me.transform.position)).FirstOrDefault();
+        if (item == null) { Console.WriteLine("nothing in reach"); return; }
+        Me.Grab(item);
+        Console.WriteLine("[game] grabbed " + item.itemProperties.itemName);
+        Frames(1);
+    }
+
+    static void Scan()
+    {
+        Vector3 eye = Me.gameplayCamera.transform.position;
+        var nodes = UnityEngine.Object.FindObjectsOfType<ScanNodeProperties>()
+            .Select(n => (n, d: Vector3.Distance(n.transform.position, eye)))
+            .Where(x => x.d >= x.n.minRange && x.d <= x.n.maxRange).OrderBy(x => x.d).ToArray();
+        if (nodes.Length == 0) Console.WriteLine("[scan] nothing");
+        foreach (var (n, d) in nodes)
+            Console.WriteLine($"[scan] {n.headerText} | {n.subText} (type {n.nodeType}, {d:F1} m)");
+    }
+
+    static void Clients(int count)
+    {
+        var net = NetworkManager.Singleton;
+        for (ulong id = 1; id <= (ulong)count; id++)
+        {
+            if (net.ConnectedClientsIds.Contains(id)) continue;
+            net.ConnectedClientsIds.Add(id);
+            var p = Scene.AddPlayer(StartOfRound.Instance, id, new Vector3(0, 0, 3f * id));
+            Console.WriteLine($"[net] client {id} connected ({p.playerUsername} at {p.transform.position})");
+        }
+    }
+
+    // recv FROM NAME u64:5 f32:1.5 b:1 ... : a message as if sent by peer FROM.
+    static void Recv(string[] a)
+    {
+        var bytes = new MemoryStream();
+        var w = new BinaryWriter(bytes);
+        foreach (string v in a.Skip(3))
+        {
+            string[] kv = v.Split(':');
+            switch (kv[0])
+            {
+                case "u64": w.Write(ulong.Parse(kv[1])); break;
+                case "i64": w.Write(long.Parse(kv[1])); break;
+                case "u32": w.Write(uint.Parse(kv[1])); break;
+                case "i32": w.Write(int.Parse(kv[1])); break;
+                case "u16": w.Write(ushort.Parse(kv[1])); break;
+                case "u8": w.Write(byte.Parse(kv[1])); break;
+                case "b": w.Write(kv[1] == "1" || kv[1] == "true"); break;
+                case "f32": w.Write(float.Parse(kv[1], CultureInfo.InvariantCulture)); break;
+                case "f64": w.Write(double.Parse(kv[1], CultureInfo.InvariantCulture)); break;
+                default: throw new FormatException("unknown value type " + kv[0]);
+            }
+        }
+        if (!NetworkManager.Singleton.CustomMessagingManager.Deliver(ulong.Parse(a[1]), a[2], bytes.ToArray()))
+            Console.WriteLine("[net] no handler for " + a[2]);
+        Frames(1);
+    }
+
+    static void NewSession()
+    {
+        var net = NetworkManager.Singleton;
+        bool server = net.IsServer;
+        net.Shutdown();
+        Frames(1);
+        if (server) net.StartHost(); else net.StartClient();
+        Console.WriteLine("[net] new session started");
+        Frames(1);
+    }
+
     static void Status()
     {
-        var p = Scene.LocalPlayer;
+        var p = Me;
         Console.WriteLine($"player {p.playerUsername} at {p.transform.position} health {p.health} {(p.isPlayerDead ? "dead" : "alive")}");
         Console.WriteLine("held: " + Describe(p.currentlyHeldObjectServer));
         Console.WriteLine("slots: " + string.Join(" ", p.ItemSlots.Select((g, i) => $"[{i}{(i == p.currentItemSlot ? "*" : "")} {Describe(g)}]")));

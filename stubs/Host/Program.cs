@@ -22,6 +22,9 @@ static class Program
         var net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         if (client) net.StartClient(); else net.StartHost();
         Scene.Build(net);
+        AudioSource.Started += (source, clip) => Console.WriteLine($"[sound] {clip.name} on {source.gameObject.name}"
+            + (source.mute ? " (muted)" : "") + (source.volume != 1f ? $" volume {source.volume:F2}" : ""));
+        Canvas.Opened += canvas => Console.WriteLine($"[screen] overlay {canvas.gameObject.name}");
         Chainloader.Start(Paths.PluginPath);
 
         var commands = new Commands();

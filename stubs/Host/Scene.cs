@@ -1,4 +1,6 @@
-// The host's part: the game's scene, as the host game would build it before plug-ins load.
+// The host's part: the game's scene, as the host game would build it before plug-ins load: the ship,
+// one level with a floor and AI nodes, and the players (the local one and, on a guest, the host's).
+using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -6,19 +8,76 @@ using UnityEngine;
 static class Scene
 {
     public static PlayerControllerB LocalPlayer;
+    public static SelectableLevel Level;
 
     public static void Build(NetworkManager net)
     {
-        new GameObject("Floor");
+        var floor = new GameObject("Floor") { layer = LayerMask.NameToLayer("Room") };
+        var box = floor.AddComponent<BoxCollider>();
+        box.center = new Vector3(0, -0.5f, 0);
+        box.size = new Vector3(400, 1, 400);
+
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
-        new GameObject("RoundManager").AddComponent<RoundManager>();
+        var manager = new GameObject("RoundManager").AddComponent<RoundManager>();
         new GameObject("HUDManager").AddComponent<HUDManager>();
         var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
 
-        LocalPlayer = new GameObject("Player").AddComponent<PlayerControllerB>();
-        LocalPlayer.playerClientId = LocalPlayer.actualClientId = net.LocalClientId;
-        LocalPlayer.playerUsername = "Player #" + net.LocalClientId;
-        round.allPlayerScripts = new[] { LocalPlayer };
+        var ship = new GameObject("HangarShip");
+        round.elevatorTransform = ship.transform;
+        round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        round.currentLevel = Level = ScriptableObject.CreateInstance<SelectableLevel>();
+        Level.name = "ExperimentationLevel";
+        foreach (var p in new[] { new Vector3(30, 0, 30), new Vector3(40, 0, 25), new Vector3(35, 0, 45) })
+            manager.insideAINodes.Add(new GameObject("AINode") { transform = { position = p } }.gameObject);
+        foreach (var p in new[] { new Vector3(-20, 0, 10), new Vector3(-25, 0, -15) })
+            manager.outsideAINodes.Add(new GameObject("OutsideAINode") { transform = { position = p } }.gameObject);
+        round.playerRagdolls.Add(new GameObject("PlayerRagdoll"));
+        round.playerRagdolls[0].SetActive(false);
+
+        var players = new List<PlayerControllerB>();
+        for (ulong id = 0; id <= net.LocalClientId; id++) players.Add(AddPlayer(round, id, new Vector3(0, 0, 3f * id)));
+        LocalPlayer = players[(int)net.LocalClientId];
         round.localPlayerController = gnm.localPlayerController = LocalPlayer;
+    }
+
+    // A player body with its camera, models and item holders.
+    public static PlayerControllerB AddPlayer(StartOfRound round, ulong id, Vector3 position)
+    {
+        var body = new GameObject("Player #" + id) { layer = LayerMask.NameToLayer("Player"), tag = "Player" };
+        body.AddComponent<NetworkObject>();
+        var player = body.AddComponent<PlayerControllerB>();
+        player.transform.position = position;
+        player.playerClientId = player.actualClientId = id;
+        player.playerUsername = "Player #" + id;
+
+        var camera = new GameObject("PlayerCamera") { tag = "MainCamera" };
+        camera.transform.SetParent(body.transform, false);
+        camera.transform.localPosition = new Vector3(0, 1.6f, 0);
+        player.gameplayCamera = camera.AddComponent<Camera>();
+        player.gameplayCamera.enabled = id == NetworkManager.Singleton.LocalClientId;
+        player.localItemHolder = Child(camera, "LocalItemHolder", new Vector3(0.3f, -0.3f, 0.5f)).transform;
+        var model = Child(body, "ScavengerModel", Vector3.zero);
+        player.thisPlayerModel = Child(model, "LOD0", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+        player.thisPlayerModelLOD1 = Child(model, "LOD1", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+        player.thisPlayerModelLOD2 = Child(model, "LOD2", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+        player.thisPlayerModelArms = Child(camera, "ScavengerModelArms", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+        player.serverItemHolder = Child(model, "ServerItemHolder", new Vector3(0.3f, 1.1f, 0.4f)).transform;
+        player.headCostumeContainer = Child(model, "HeadCostumeContainer", new Vector3(0, 1.7f, 0)).transform;
+        player.headCostumeContainerLocal = Child(camera, "HeadCostumeContainerLocal", Vector3.zero).transform;
+        player.lowerTorsoCostumeContainer = Child(model, "LowerTorsoCostumeContainer", new Vector3(0, 0.9f, 0)).transform;
+
+        body.GetComponent<NetworkObject>().SpawnWithOwnership(id);
+        round.ClientPlayerList[id] = round.allPlayerScripts.Length;
+        var all = new List<PlayerControllerB>(round.allPlayerScripts) { player };
+        round.allPlayerScripts = all.ToArray();
+        return player;
+    }
+
+    static GameObject Child(GameObject parent, string name, Vector3 local)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        go.transform.localPosition = local;
+        return go;
     }
 }

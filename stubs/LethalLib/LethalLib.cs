@@ -1,16 +1,27 @@
-// Small working replacement of LethalLib: the "evaisa.lethallib" plug-in and the scrap registry, which
-// records each registration with the calling assembly's name as its mod name.
+// Small working replacement of LethalLib: the "evaisa.lethallib" plug-in, network prefabs and the scrap
+// registry, which records each registration with the calling assembly's name as its mod name. When the
+// round's level is set up, registered scrap joins its spawn list with its current rarity, and the items
+// join the game's item list.
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using HarmonyLib;
+using Unity.Netcode;
+using UnityEngine;
 
 namespace LethalLib
 {
     [BepInPlugin("evaisa.lethallib", "LethalLib", "0.16.2")]
     public class Plugin : BaseUnityPlugin
     {
-        void Awake() => Logger.LogInfo("LethalLib stand-in ready");
+        void Awake()
+        {
+            new Harmony("evaisa.lethallib").Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.LoadNewLevel)),
+                prefix: new HarmonyMethod(typeof(Modules.Items), nameof(Modules.Items.JoinLevel)));
+            Logger.LogInfo("LethalLib stand-in ready");
+        }
     }
 }
 
@@ -20,6 +31,21 @@ namespace LethalLib.Modules
     {
         [System.Flags]
         public enum LevelTypes { None = 1, All = ~0 }
+    }
+
+    public static class NetworkPrefabs
+    {
+        static GameObject container;
+
+        // A prefab lives under an inactive container, so it never runs until instantiated.
+        public static GameObject CreateNetworkPrefab(string name)
+        {
+            if (container == null) { container = new GameObject("LethalLib network prefabs"); container.SetActive(false); }
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(container.transform, false);
+            prefab.AddComponent<NetworkObject>();
+            return prefab;
+        }
     }
 
     public static class Items
@@ -42,6 +68,18 @@ namespace LethalLib.Modules
             var entry = new ScrapItem { item = spawnableItem, modName = Assembly.GetCallingAssembly().GetName().Name, rarity = rarity, spawnLevels = levelFlags };
             entry.levelRarities[levelFlags] = rarity;
             scrapItems.Add(entry);
+        }
+
+        internal static void JoinLevel(SelectableLevel newLevel)
+        {
+            foreach (var entry in scrapItems)
+            {
+                int rarity = entry.levelRarities.TryGetValue(Levels.LevelTypes.All, out int r) ? r : entry.rarity;
+                newLevel.spawnableScrap.RemoveAll(s => s.spawnableItem == entry.item);
+                newLevel.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = entry.item, rarity = rarity });
+                var all = StartOfRound.Instance.allItemsList.itemsList;
+                if (!all.Contains(entry.item)) all.Add(entry.item);
+            }
         }
     }
 }

@@ -15,17 +15,28 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public List<ulong> ConnectedClientsIds { get; } = new List<ulong>();
+        public CustomMessagingManager CustomMessagingManager { get; private set; }
+        public NetworkSpawnManager SpawnManager { get; private set; }
 
         void Awake() => Singleton = this;
 
         public bool StartHost() => Begin(true, 0);
         public bool StartClient() => Begin(false, 1);
 
+        public void Shutdown()
+        {
+            IsListening = false;
+            CustomMessagingManager = null;
+            ConnectedClientsIds.Clear();
+        }
+
         bool Begin(bool server, ulong id)
         {
             IsServer = server;
             LocalClientId = id;
             IsListening = true;
+            CustomMessagingManager = new CustomMessagingManager(this);
+            SpawnManager = new NetworkSpawnManager();
             ConnectedClientsIds.Add(0);
             if (!server) ConnectedClientsIds.Add(id);
             return true;

@@ -1,0 +1,231 @@
+// Stand-in for the Unity engine's rendering types: meshes, textures (real pixels, PNG/JPEG decoded by
+// StbImageSharp), shaders, materials, renderers and cameras. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public struct Bounds
+    {
+        public Vector3 center, extents;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
+        public Vector3 size => extents * 2f;
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
+    }
+
+    public class Mesh : Object
+    {
+        public Vector3[] vertices = new Vector3[0];
+        public Vector3[] normals = new Vector3[0];
+        public Vector2[] uv = new Vector2[0];
+        public int[] triangles = new int[0];
+        public Bounds bounds;
+
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            Vector3 lo = vertices[0], hi = vertices[0];
+            foreach (var v in vertices)
+            {
+                lo = new Vector3(Math.Min(lo.x, v.x), Math.Min(lo.y, v.y), Math.Min(lo.z, v.z));
+                hi = new Vector3(Math.Max(hi.x, v.x), Math.Max(hi.y, v.y), Math.Max(hi.z, v.z));
+            }
+            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[vertices.Length];
+            for (int i = 0; i + 2 < triangles.Length; i += 3)
+            {
+                Vector3 a = vertices[triangles[i]], b = vertices[triangles[i + 1]], c = vertices[triangles[i + 2]];
+                Vector3 face = Vector3.Cross(b - a, c - a);
+                for (int k = 0; k < 3; k++) n[triangles[i + k]] += face;
+            }
+            normals = n.Select(v => v.normalized).ToArray();
+        }
+    }
+
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGB24 = 3 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        internal Color[] pixels;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            Resize(width, height);
+            format = textureFormat;
+        }
+
+        public TextureFormat format { get; private set; }
+
+        internal void Resize(int w, int h)
+        {
+            width = w; height = h;
+            pixels = new Color[w * h];
+        }
+
+        public static Texture2D whiteTexture => Filled(Color.white);
+        public static Texture2D blackTexture => Filled(Color.black);
+        static Texture2D Filled(Color c)
+        {
+            var t = new Texture2D(4, 4);
+            for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = c;
+            return t;
+        }
+
+        public void SetPixel(int x, int y, Color c)
+        {
+            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c;
+        }
+        public Color GetPixel(int x, int y) =>
+            pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+    }
+
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+
+        // Decodes PNG or JPEG bytes; rows are stored bottom-up as in the engine.
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            StbImageSharp.ImageResult img;
+            try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            tex.Resize(img.Width, img.Height);
+            for (int y = 0; y < img.Height; y++)
+                for (int x = 0; x < img.Width; x++)
+                {
+                    int i = ((img.Height - 1 - y) * img.Width + x) * 4;
+                    tex.pixels[y * img.Width + x] = new Color(img.Data[i] / 255f, img.Data[i + 1] / 255f, img.Data[i + 2] / 255f, img.Data[i + 3] / 255f);
+                }
+            return true;
+        }
+    }
+
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1 }
+
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
+        public int antiAliasing { get; set; } = 1;
+        public bool Create() => true;
+        public void Release() { }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+    }
+
+    public class Shader : Object
+    {
+        // The host game renders with HDRP: only its shaders are found, each with the properties it declares.
+        static readonly Dictionary<string, string[]> known = new Dictionary<string, string[]>
+        {
+            ["HDRP/Lit"] = new[] { "_BaseColor", "_BaseColorMap", "_EmissiveColor", "_EmissiveColorMap", "_CullMode", "_DoubleSidedEnable", "_Smoothness", "_Metallic", "_SurfaceType", "_AlphaCutoffEnable" },
+            ["HDRP/Unlit"] = new[] { "_UnlitColor", "_UnlitColorMap", "_EmissiveColor", "_CullMode", "_DoubleSidedEnable", "_SurfaceType" },
+        };
+        internal string[] properties;
+
+        public static Shader Find(string name) =>
+            known.TryGetValue(name, out var props) ? new Shader { name = name, properties = props } : null;
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        readonly HashSet<string> keywords = new HashSet<string>();
+
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source) { shader = source.shader; values = new Dictionary<string, object>(source.values); keywords = new HashSet<string>(source.keywords); }
+        public Shader shader { get; set; }
+
+        public bool HasProperty(string name) => shader.properties.Contains(name) || values.ContainsKey(name);
+        public void SetTexture(string name, Texture value) => values[name] = value;
+        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
+        public void SetColor(string name, Color value) => values[name] = value;
+        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
+        public void SetFloat(string name, float value) => values[name] = value;
+        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool forceRenderingOff { get; set; }
+        public Material sharedMaterial { get; set; }
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public class Camera : Behaviour
+    {
+        public int cullingMask = -1;
+        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
+        public Color backgroundColor;
+        public float nearClipPlane = 0.3f, farClipPlane = 1000f, aspect = 16f / 9f;
+        public bool allowHDR, allowMSAA, useOcclusionCulling, orthographic, usePhysicalProperties;
+        public float orthographicSize = 5f;
+        public Vector2 lensShift;
+        public RenderTexture targetTexture;
+
+        public void ResetProjectionMatrix() { }
+        public void CopyFrom(Camera other)
+        {
+            cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
+            nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; aspect = other.aspect;
+            orthographic = other.orthographic; orthographicSize = other.orthographicSize; targetTexture = other.targetTexture;
+            transform.position = other.transform.position; transform.rotation = other.transform.rotation;
+        }
+    }
+
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+}
