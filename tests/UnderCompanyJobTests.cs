@@ -34,7 +34,7 @@ public class UnderCompanyJobTests
     {
         string output = HostRun.Run("");
         Assert.Single(output.Split('\n'), l => l.Contains("Muffet setting not applied: raldabex.Muffet not loaded"));
-        Assert.Single(output.Split('\n'), l => l.Contains("Napstablook setting not applied: raldabex.NapstablookMonster not loaded"));
+        Assert.Contains("raldabex.NapstablookMonster Spawn.EnableNaturalSpawn = True", output);
         Assert.Contains("Chainloader startup complete", output);
     }
 

@@ -41,6 +41,7 @@ namespace UnityEngine
         }
 
         public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -121,6 +122,11 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => All.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
+        public static GameObject[] FindGameObjectsWithTag(string tag)
+        {
+            Tags.Check(tag);
+            return All.Where(g => g.activeInHierarchy && g.tagName == tag).ToArray();
+        }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
@@ -189,7 +195,7 @@ namespace UnityEngine
     // The fixed table of tag and layer names the code uses.
     static class Tags
     {
-        static readonly string[] known = { "Untagged", "Player", "PhysicsProp", "MainCamera", "Enemy" };
+        static readonly string[] known = { "Untagged", "Player", "PhysicsProp", "MainCamera", "Enemy", "AINode", "OutsideAINode" };
         internal static string Check(string tag) =>
             Array.IndexOf(known, tag) >= 0 ? tag : throw new UnityException("Tag: " + tag + " is not defined.");
     }

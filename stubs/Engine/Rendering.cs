@@ -21,7 +21,12 @@ namespace UnityEngine
         public Vector3[] normals = new Vector3[0];
         public Vector2[] uv = new Vector2[0];
         public int[] triangles = new int[0];
+        public BoneWeight[] boneWeights = new BoneWeight[0];
+        public Matrix4x4[] bindposes = new Matrix4x4[0];
         public Bounds bounds;
+        public Rendering.IndexFormat indexFormat;
+        public int vertexCount => vertices.Length;
+        public bool isReadable => true;
 
         public void RecalculateBounds()
         {
@@ -100,10 +105,10 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
         // Decodes PNG or JPEG bytes; rows are stored bottom-up as in the engine.
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             StbImageSharp.ImageResult img;
             try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
@@ -156,8 +161,9 @@ namespace UnityEngine
         readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; values = new Dictionary<string, object>(source.values); keywords = new HashSet<string>(source.keywords); }
+        public Material(Material source) { shader = source.shader; renderQueue = source.renderQueue; name = source.name; values = new Dictionary<string, object>(source.values); keywords = new HashSet<string>(source.keywords); }
         public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
 
         public bool HasProperty(string name) => shader.properties.Contains(name) || values.ContainsKey(name);
         public void SetTexture(string name, Texture value) => values[name] = value;
@@ -178,6 +184,7 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
@@ -187,8 +194,34 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool forceRenderingOff { get; set; }
-        public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public bool receiveShadows { get; set; } = true;
+        public Material[] sharedMaterials { get; set; } = new Material[0];
+        public Material sharedMaterial
+        {
+            get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
+            set => sharedMaterials = value == null ? new Material[0] : new[] { value };
+        }
+        [System.NonSerialized] bool instanced;
+        // The first read of material(s) gives this renderer its own copies, as the engine does.
+        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
+        public Material[] materials
+        {
+            get
+            {
+                if (!instanced) { sharedMaterials = sharedMaterials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); instanced = true; }
+                return (Material[])sharedMaterials.Clone();
+            }
+            set => sharedMaterials = value;
+        }
+        public Bounds bounds
+        {
+            get
+            {
+                var mesh = (this as SkinnedMeshRenderer)?.sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh;
+                Vector3 c = mesh != null ? transform.TransformPoint(mesh.bounds.center) : transform.position;
+                return new Bounds(c, mesh != null ? Vector3.Scale(mesh.bounds.size, transform.lossyScale) : Vector3.zero);
+            }
+        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -196,6 +229,37 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform rootBone { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        public Bounds localBounds { get; set; }
+
+        // The mesh as the bones pose it now, in this renderer's local space.
+        public void BakeMesh(Mesh mesh)
+        {
+            var src = sharedMesh;
+            if (src == null) return;
+            Matrix4x4 toLocal = transform.worldToLocalMatrix;
+            var skin = new Matrix4x4[bones.Length];
+            for (int i = 0; i < bones.Length; i++)
+                skin[i] = bones[i] != null && i < src.bindposes.Length ? toLocal * bones[i].localToWorldMatrix * src.bindposes[i] : Matrix4x4.identity;
+            var v = new Vector3[src.vertices.Length];
+            for (int i = 0; i < v.Length; i++)
+            {
+                if (i >= src.boneWeights.Length || skin.Length == 0) { v[i] = src.vertices[i]; continue; }
+                BoneWeight w = src.boneWeights[i];
+                Vector3 p = src.vertices[i];
+                v[i] = Skin(skin, w.boneIndex0, p) * w.weight0 + Skin(skin, w.boneIndex1, p) * w.weight1
+                     + Skin(skin, w.boneIndex2, p) * w.weight2 + Skin(skin, w.boneIndex3, p) * w.weight3;
+            }
+            mesh.vertices = v;
+            mesh.triangles = (int[])src.triangles.Clone();
+            mesh.normals = (Vector3[])src.normals.Clone();
+            mesh.uv = (Vector2[])src.uv.Clone();
+            mesh.RecalculateBounds();
+        }
+
+        static Vector3 Skin(Matrix4x4[] skin, int bone, Vector3 p) => bone >= 0 && bone < skin.Length ? skin[bone].MultiplyPoint3x4(p) : p;
     }
 
     public class MeshFilter : Component
@@ -217,6 +281,7 @@ namespace UnityEngine
         public Vector2 lensShift;
         public RenderTexture targetTexture;
 
+        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
         public void ResetProjectionMatrix() { }
         public void CopyFrom(Camera other)
         {

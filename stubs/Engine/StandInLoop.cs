@@ -64,6 +64,7 @@ namespace UnityEngine
             Time.Advance(Step);
             foreach (var b in Live()) if (!b.started) { b.started = true; Send(b, "Start"); }
             foreach (var b in Live()) if (b.started) Send(b, "Update");
+            foreach (var agent in Object.FindObjectsOfType<AI.NavMeshAgent>()) agent.Step();
             foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.gameObject.activeInHierarchy) b.StepCoroutines();
             foreach (var b in Live()) if (b.started) Send(b, "LateUpdate");
             foreach (var b in Live()) if (b.started) Send(b, "OnGUI");

@@ -47,6 +47,14 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value.x, value.y, value.z); }
+        public Vector3 lossyScale => BoxCollider.LossyScale(this);
+        public Matrix4x4 localToWorldMatrix =>
+            (parentTransform == null ? Matrix4x4.identity : parentTransform.localToWorldMatrix) * Matrix4x4.TRS(localPosition, localRotation, localScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
 
@@ -72,11 +80,7 @@ namespace UnityEngine
             foreach (var c in children.ToArray()) foreach (var d in c.Walk()) yield return d;
         }
 
-        public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(localScale, p);
-        public Vector3 InverseTransformPoint(Vector3 p)
-        {
-            Vector3 q = Quaternion.Inverse(rotation) * (p - position);
-            return new Vector3(q.x / localScale.x, q.y / localScale.y, q.z / localScale.z);
-        }
+        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
     }
 }

@@ -16,7 +16,12 @@ namespace UnityEngine
         internal static readonly HashSet<int> mouseDown = new HashSet<int>();
         internal static int pressedFrame = -1;
         // Presses a mouse button for the next frame (the host's `click`).
-        public static void PressMouse(int button) { mouseDown.Add(button); pressedFrame = Time.frameCount + 1; }
+        public static void PressMouse(int button)
+        {
+            mouseDown.Add(button);
+            pressedFrame = Time.frameCount + 1;
+            if (button == 0) InputSystem.Mouse.current.leftButton.Press();
+        }
         public static bool GetMouseButtonDown(int button) => pressedFrame == Time.frameCount && mouseDown.Contains(button);
     }
 

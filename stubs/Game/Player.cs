@@ -25,6 +25,10 @@ namespace GameNetcodeStuff
         public Transform headCostumeContainer, headCostumeContainerLocal, lowerTorsoCostumeContainer;
         public Transform localItemHolder, serverItemHolder;
         public float grabDistance = 3f;
+        public float movementSpeed = 4.6f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Update() { }
 
         public void Grab(GrabbableObject item)
         {

@@ -18,6 +18,9 @@ public class SelectableLevel : ScriptableObject
     public string PlanetName = "Experimentation";
     public int levelID;
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
+    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
     public int minScrap = 6, maxScrap = 10;
 }
 
@@ -40,6 +43,9 @@ public class StartOfRound : NetworkBehaviour
     public Transform elevatorTransform;
 
     void Awake() => Instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LateUpdate() { }
 }
 
 public class RoundManager : NetworkBehaviour
@@ -55,7 +61,31 @@ public class RoundManager : NetworkBehaviour
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
     {
         currentLevel = newLevel;
-        if (IsServer) SpawnScrapInLevel();
+        if (!IsServer) return;
+        SpawnScrapInLevel();
+        SpawnEnemyInLevel();
+    }
+
+    // One inside enemy picked by rarity, if any has a rarity above 0 (host only).
+    public void SpawnEnemyInLevel()
+    {
+        var pool = currentLevel.Enemies.Where(e => e.rarity > 0 && e.enemyType?.enemyPrefab != null).ToList();
+        int total = pool.Sum(e => e.rarity);
+        if (total == 0) return;
+        int roll = Random.Range(0, total);
+        var pick = pool.First(e => (roll -= e.rarity) < 0);
+        var node = insideAINodes[Random.Range(0, insideAINodes.Count)].transform.position;
+        SpawnEnemyGameObject(node, 0f, -1, pick.enemyType);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
+    {
+        var go = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        var net = go.GetComponentInChildren<NetworkObject>();
+        net.Spawn(true);
+        Debug.Log($"[game] spawned enemy {enemyType.enemyName} at {spawnPosition}");
+        return new NetworkObjectReference(net);
     }
 
     // Spawns scrap picked by rarity on the level's floor (host only).
@@ -96,4 +126,38 @@ public class GameNetworkManager : MonoBehaviour
     public static GameNetworkManager Instance { get; private set; }
     public PlayerControllerB localPlayerController;
     void Awake() => Instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() { }
+}
+
+// The game's pause menu, whose debug panel spawns any enemy of its test level.
+public class QuickMenuManager : MonoBehaviour
+{
+    public SelectableLevel testAllEnemiesLevel;
+    public List<string> enemyDropdownOptions = new List<string>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Debug_SetEnemyDropdownOptions()
+    {
+        enemyDropdownOptions = testAllEnemiesLevel.Enemies.Concat(testAllEnemiesLevel.OutsideEnemies).Concat(testAllEnemiesLevel.DaytimeEnemies)
+            .Select(e => e.enemyType.enemyName).Distinct().ToList();
+    }
+
+    // The debug panel's spawn button: the chosen enemy in front of the local player (host only).
+    public void Debug_SpawnEnemy(string enemyName)
+    {
+        Debug_SetEnemyDropdownOptions();
+        var type = testAllEnemiesLevel.Enemies.Concat(testAllEnemiesLevel.OutsideEnemies).Concat(testAllEnemiesLevel.DaytimeEnemies)
+            .Select(e => e.enemyType).FirstOrDefault(t => string.Equals(t.enemyName, enemyName, System.StringComparison.OrdinalIgnoreCase));
+        if (type == null) { Debug.Log("[game] no enemy named " + enemyName + " in the debug list: " + string.Join(", ", enemyDropdownOptions)); return; }
+        var player = GameNetworkManager.Instance.localPlayerController.transform;
+        RoundManager.Instance.SpawnEnemyGameObject(player.position + player.forward * 5f, player.eulerAngles.y + 180f, -1, type);
+    }
 }

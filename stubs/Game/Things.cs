@@ -69,13 +69,86 @@ public class GrabbableObject : NetworkBehaviour
 public class EnemyType : ScriptableObject
 {
     public string enemyName;
+    public GameObject enemyPrefab;
+    public int MaxCount = 1;
+    public float PowerLevel = 1f;
+    public bool isOutsideEnemy, isDaytimeEnemy;
 }
 
+public class SpawnableEnemyWithRarity
+{
+    public EnemyType enemyType;
+    public int rarity;
+    public SpawnableEnemyWithRarity() { }
+    public SpawnableEnemyWithRarity(EnemyType enemyType, int rarity) { this.enemyType = enemyType; this.rarity = rarity; }
+}
+
+public class TerminalNode : ScriptableObject
+{
+    public string displayText;
+    public int creatureFileID;
+    public string creatureName;
+}
+
+public class TerminalKeyword : ScriptableObject
+{
+    public string word;
+    public TerminalNode specialKeywordResult;
+}
+
+// The game's base of every enemy: the server runs its AI interval every 0.2 s.
 public class EnemyAI : NetworkBehaviour
 {
     public EnemyType enemyType;
     public int currentBehaviourStateIndex;
     public bool isEnemyDead;
+    public int enemyHP = 3;
+    public UnityEngine.AI.NavMeshAgent agent;
+    public Animator creatureAnimator;
+    public AudioSource creatureSFX, creatureVoice;
+    public float AIIntervalTime = 0.2f;
+    float nextInterval;
+
+    public virtual void Start()
+    {
+        if (agent == null) agent = GetComponentInChildren<UnityEngine.AI.NavMeshAgent>();
+    }
+
+    public virtual void Update()
+    {
+        if (isEnemyDead || !IsServer || Time.time < nextInterval) return;
+        nextInterval = Time.time + AIIntervalTime;
+        DoAIInterval();
+    }
+
+    public virtual void DoAIInterval() { }
+
+    public virtual void OnCollideWithPlayer(Collider other) { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        enemyHP -= force;
+    }
+
+    public void SwitchToBehaviourState(int stateIndex) => currentBehaviourStateIndex = stateIndex;
+}
+
+// The game's boombox: use toggles its music.
+public class BoomboxItem : GrabbableObject
+{
+    public AudioSource boomboxAudio;
+    public AudioClip[] musicAudios = new AudioClip[0];
+    public bool isPlayingMusic;
+
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        isPlayingMusic = !isPlayingMusic;
+        if (!isPlayingMusic) { boomboxAudio.Stop(); return; }
+        boomboxAudio.clip = musicAudios[0];
+        boomboxAudio.loop = true;
+        boomboxAudio.Play();
+    }
 }
 
 public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing }

@@ -42,6 +42,9 @@ class Commands
             ["recv"] = a => Recv(a),
             ["new-session"] = a => NewSession(),
             ["as"] = a => As(a),
+            ["key"] = a => { UnityEngine.InputSystem.Keyboard.current[a[1].ToLowerInvariant()].Press(); Frames(1); },
+            ["spawn-enemy"] = a => SpawnEnemy(a),
+            ["tree"] = a => Tree(string.Join(" ", a.Skip(1))),
         };
     }
 
@@ -107,6 +110,18 @@ class Commands
         Frames(1);
     }
 
+    // spawn-enemy NAME [X Y Z]: through the debug menu's enemy list, or at a point.
+    static void SpawnEnemy(string[] a)
+    {
+        var menu = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
+        if (a.Length < 5) { menu.Debug_SpawnEnemy(a[1].Replace('_', ' ')); Frames(1); return; }
+        menu.Debug_SetEnemyDropdownOptions();
+        var type = Resources.FindObjectsOfTypeAll<EnemyType>().FirstOrDefault(t => string.Equals(t.enemyName, a[1].Replace('_', ' '), StringComparison.OrdinalIgnoreCase));
+        if (type == null) { Console.WriteLine("no enemy named " + a[1]); return; }
+        RoundManager.Instance.SpawnEnemyGameObject(V(a, 2), 0f, -1, type);
+        Frames(1);
+    }
+
     static void Grab()
     {
         var item = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
@@ -135,9 +150,9 @@ class Commands
         for (ulong id = 1; id <= (ulong)count; id++)
         {
             if (net.ConnectedClientsIds.Contains(id)) continue;
-            net.ConnectedClientsIds.Add(id);
             var p = Scene.AddPlayer(StartOfRound.Instance, id, new Vector3(0, 0, 3f * id));
             Console.WriteLine($"[net] client {id} connected ({p.playerUsername} at {p.transform.position})");
+            net.ClientConnected(id);
         }
     }
 
@@ -179,10 +194,30 @@ class Commands
         Frames(1);
     }
 
+    // tree NAME: every active object of that name (or name prefix), with its hierarchy, components,
+    // active and renderer/collider flags.
+    static void Tree(string name)
+    {
+        var roots = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name.StartsWith(name, StringComparison.Ordinal)
+            && (t.parent == null || !t.parent.name.StartsWith(name, StringComparison.Ordinal))).ToArray();
+        if (roots.Length == 0) Console.WriteLine("[tree] no object named " + name);
+        foreach (var root in roots) Print(root, 0);
+    }
+
+    static void Print(Transform t, int depth)
+    {
+        var parts = t.gameObject.GetComponents<Component>().Where(c => !(c is Transform)).Select(c =>
+            c is Renderer r ? $"{c.GetType().Name}({(r.enabled ? "on" : "off")}{(r.forceRenderingOff ? ",forced off" : "")}{(r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly ? ",shadow only" : "")})"
+            : c is Collider col ? $"{c.GetType().Name}({(col.enabled ? "on" : "off")})"
+            : c is Behaviour b && !b.enabled ? c.GetType().Name + "(disabled)" : c.GetType().Name);
+        Console.WriteLine($"[tree] {new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " (inactive)")} at {t.position} [{string.Join(", ", parts)}]");
+        for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), depth + 1);
+    }
+
     static void Status()
     {
         var p = Me;
-        Console.WriteLine($"player {p.playerUsername} at {p.transform.position} health {p.health} {(p.isPlayerDead ? "dead" : "alive")}");
+        Console.WriteLine($"player {p.playerUsername} at {p.transform.position} health {p.health} {(p.isPlayerDead ? "dead" : "alive")} speed {p.movementSpeed:F2}");
         Console.WriteLine("held: " + Describe(p.currentlyHeldObjectServer));
         Console.WriteLine("slots: " + string.Join(" ", p.ItemSlots.Select((g, i) => $"[{i}{(i == p.currentItemSlot ? "*" : "")} {Describe(g)}]")));
         var items = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld)

@@ -28,11 +28,13 @@ static class Scene
         round.currentLevel = Level = ScriptableObject.CreateInstance<SelectableLevel>();
         Level.name = "ExperimentationLevel";
         foreach (var p in new[] { new Vector3(30, 0, 30), new Vector3(40, 0, 25), new Vector3(35, 0, 45) })
-            manager.insideAINodes.Add(new GameObject("AINode") { transform = { position = p } }.gameObject);
+            manager.insideAINodes.Add(new GameObject("AINode") { tag = "AINode", transform = { position = p } });
         foreach (var p in new[] { new Vector3(-20, 0, 10), new Vector3(-25, 0, -15) })
-            manager.outsideAINodes.Add(new GameObject("OutsideAINode") { transform = { position = p } }.gameObject);
-        round.playerRagdolls.Add(new GameObject("PlayerRagdoll"));
-        round.playerRagdolls[0].SetActive(false);
+            manager.outsideAINodes.Add(new GameObject("OutsideAINode") { tag = "OutsideAINode", transform = { position = p } });
+        round.playerRagdolls.Add(Prefab("PlayerRagdoll"));
+        var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
+        menu.testAllEnemiesLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+        round.allItemsList.itemsList.Add(Boombox());
 
         var players = new List<PlayerControllerB>();
         for (ulong id = 0; id <= net.LocalClientId; id++) players.Add(AddPlayer(round, id, new Vector3(0, 0, 3f * id)));
@@ -71,6 +73,34 @@ static class Scene
         var all = new List<PlayerControllerB>(round.allPlayerScripts) { player };
         round.allPlayerScripts = all.ToArray();
         return player;
+    }
+
+    static GameObject prefabs;
+
+    // A prefab lives under an inactive container, so it never runs until instantiated.
+    static GameObject Prefab(string name)
+    {
+        if (prefabs == null) { prefabs = new GameObject("Game prefabs"); prefabs.SetActive(false); }
+        var go = new GameObject(name);
+        go.transform.SetParent(prefabs.transform, false);
+        return go;
+    }
+
+    // The game's own boombox item, whose music the program listens for.
+    static Item Boombox()
+    {
+        var item = ScriptableObject.CreateInstance<Item>();
+        item.name = item.itemName = "Boombox";
+        item.minValue = item.maxValue = 0;
+        item.spawnPrefab = Prefab("BoomboxItem");
+        item.spawnPrefab.tag = "PhysicsProp";
+        item.spawnPrefab.AddComponent<NetworkObject>();
+        var box = item.spawnPrefab.AddComponent<BoomboxItem>();
+        box.boomboxAudio = item.spawnPrefab.AddComponent<AudioSource>();
+        box.boomboxAudio.playOnAwake = false;
+        var music = AudioClip.Create("BoomboxMusic", 8000 * 30, 1, 8000, false);
+        box.musicAudios = new[] { music };
+        return item;
     }
 
     static GameObject Child(GameObject parent, string name, Vector3 local)

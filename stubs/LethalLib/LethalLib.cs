@@ -33,6 +33,43 @@ namespace LethalLib.Modules
         public enum LevelTypes { None = 1, All = ~0 }
     }
 
+    public static class Enemies
+    {
+        public enum SpawnType { Default, Daytime, Outside }
+
+        public class SpawnableEnemy
+        {
+            public EnemyType enemy;
+            public int rarity;
+            public SpawnType spawnType;
+            public string modName;
+            public TerminalNode terminalNode;
+            public TerminalKeyword infoKeyword;
+        }
+
+        public static List<SpawnableEnemy> spawnableEnemies = new List<SpawnableEnemy>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void RegisterEnemy(EnemyType enemy, int rarity, Levels.LevelTypes levelFlags, SpawnType spawnType, TerminalNode infoNode = null, TerminalKeyword infoKeyword = null) =>
+            spawnableEnemies.Add(new SpawnableEnemy { enemy = enemy, rarity = rarity, spawnType = spawnType, terminalNode = infoNode, infoKeyword = infoKeyword,
+                modName = Assembly.GetCallingAssembly().GetName().Name });
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void RegisterEnemy(EnemyType enemy, int rarity, Levels.LevelTypes levelFlags, TerminalNode infoNode = null, TerminalKeyword infoKeyword = null) =>
+            spawnableEnemies.Add(new SpawnableEnemy { enemy = enemy, rarity = rarity, spawnType = enemy.isOutsideEnemy ? SpawnType.Outside : SpawnType.Default,
+                terminalNode = infoNode, infoKeyword = infoKeyword, modName = Assembly.GetCallingAssembly().GetName().Name });
+
+        internal static void JoinLevel(SelectableLevel level)
+        {
+            foreach (var e in spawnableEnemies)
+            {
+                var list = e.spawnType == SpawnType.Outside ? level.OutsideEnemies : e.spawnType == SpawnType.Daytime ? level.DaytimeEnemies : level.Enemies;
+                list.RemoveAll(s => s.enemyType == e.enemy);
+                list.Add(new SpawnableEnemyWithRarity(e.enemy, e.rarity));
+            }
+        }
+    }
+
     public static class NetworkPrefabs
     {
         static GameObject container;
@@ -72,6 +109,7 @@ namespace LethalLib.Modules
 
         internal static void JoinLevel(SelectableLevel newLevel)
         {
+            Enemies.JoinLevel(newLevel);
             foreach (var entry in scrapItems)
             {
                 int rarity = entry.levelRarities.TryGetValue(Levels.LevelTypes.All, out int r) ? r : entry.rarity;

@@ -16,6 +16,13 @@ namespace Unity.Netcode
         public ulong LocalClientId { get; private set; }
         public List<ulong> ConnectedClientsIds { get; } = new List<ulong>();
         public CustomMessagingManager CustomMessagingManager { get; private set; }
+        public event System.Action<ulong> OnClientConnectedCallback;
+        // A client joined (the host's `clients`).
+        public void ClientConnected(ulong clientId)
+        {
+            if (!ConnectedClientsIds.Contains(clientId)) ConnectedClientsIds.Add(clientId);
+            OnClientConnectedCallback?.Invoke(clientId);
+        }
         public NetworkSpawnManager SpawnManager { get; private set; }
 
         void Awake() => Singleton = this;

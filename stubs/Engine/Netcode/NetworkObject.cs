@@ -41,3 +41,20 @@ namespace Unity.Netcode
         }
     }
 }
+
+namespace Unity.Netcode
+{
+    public struct NetworkObjectReference
+    {
+        readonly ulong id;
+        public NetworkObjectReference(NetworkObject networkObject) { id = networkObject.NetworkObjectId; }
+        public ulong NetworkObjectId => id;
+
+        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        {
+            var manager = networkManager ?? NetworkManager.Singleton;
+            networkObject = null;
+            return manager != null && manager.SpawnManager.SpawnedObjects.TryGetValue(id, out networkObject);
+        }
+    }
+}

@@ -1,0 +1,41 @@
+// Stand-in for Unity's Input System package: keyboard and mouse controls that the host presses for one
+// frame (`key NAME`, `click`).
+using System.Collections.Generic;
+using UnityEngine.InputSystem.Controls;
+
+namespace UnityEngine.InputSystem.Controls
+{
+    public class ButtonControl
+    {
+        internal int pressedFrame = -1;
+        public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
+        public bool isPressed => pressedFrame == Time.frameCount;
+        public bool wasReleasedThisFrame => pressedFrame == Time.frameCount - 1;
+        // Held down during the next frame.
+        public void Press() => pressedFrame = Time.frameCount + 1;
+    }
+
+    public class KeyControl : ButtonControl { }
+}
+
+namespace UnityEngine.InputSystem
+{
+    public class Keyboard
+    {
+        public static Keyboard current { get; } = new Keyboard();
+        readonly Dictionary<string, KeyControl> keys = new Dictionary<string, KeyControl>();
+
+        // The key by its lower-case name ("f8", "e", "escape"...).
+        public KeyControl this[string name] => keys.TryGetValue(name, out var k) ? k : keys[name] = new KeyControl();
+
+        public KeyControl f6Key => this["f6"];
+        public KeyControl f7Key => this["f7"];
+        public KeyControl f8Key => this["f8"];
+    }
+
+    public class Mouse
+    {
+        public static Mouse current { get; } = new Mouse();
+        public ButtonControl leftButton { get; } = new ButtonControl();
+    }
+}
