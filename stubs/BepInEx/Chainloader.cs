@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         static readonly ManualLogSource Log = Logging.Logger.CreateLogSource("BepInEx");
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();

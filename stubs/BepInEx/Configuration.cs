@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace BepInEx.Configuration
 {
-    public class ConfigDefinition : IEquatable<ConfigDefinition>
+    public partial class ConfigDefinition : IEquatable<ConfigDefinition>
     {
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
         public string Section { get; }
@@ -21,7 +21,7 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    public class ConfigDescription
+    public partial class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         { Description = description; AcceptableValues = acceptableValues; }
@@ -29,13 +29,13 @@ namespace BepInEx.Configuration
         public AcceptableValueBase AcceptableValues { get; }
     }
 
-    public abstract class AcceptableValueBase
+    public abstract partial class AcceptableValueBase
     {
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    public partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
         public T[] AcceptableValues { get; }
@@ -43,7 +43,7 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    public partial class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public T MinValue { get; }
@@ -53,7 +53,7 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
     }
 
-    public abstract class ConfigEntryBase
+    public abstract partial class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
@@ -91,7 +91,7 @@ namespace BepInEx.Configuration
         static string Vector3Text(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "{{\"x\":{0},\"y\":{1},\"z\":{2}}}", v.x, v.y, v.z);
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         T value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
@@ -115,7 +115,7 @@ namespace BepInEx.Configuration
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
-    public class ConfigFile : Dictionary<ConfigDefinition, ConfigEntryBase>
+    public partial class ConfigFile : Dictionary<ConfigDefinition, ConfigEntryBase>
     {
         readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         readonly BepInPlugin owner;

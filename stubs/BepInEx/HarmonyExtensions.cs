@@ -2,7 +2,7 @@
 // Lib.Harmony lacks: UnpatchSelf, which removes only the patches made under this instance's id.
 namespace HarmonyLib
 {
-    public static class HarmonyExtensions
+    public static partial class HarmonyExtensions
     {
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
     }

@@ -3,7 +3,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
-    public class ManualLogSource
+    public partial class ManualLogSource
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
@@ -20,7 +20,7 @@ namespace BepInEx.Logging
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     }
 
-    public static class Logger
+    public static partial class Logger
     {
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class BepInPlugin : Attribute
+    public partial class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
         public string GUID { get; }
@@ -17,7 +17,7 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
+    public partial class BepInDependency : Attribute
     {
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
@@ -27,7 +27,7 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    public class PluginInfo
+    public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public BepInDependency[] Dependencies { get; internal set; }
@@ -36,7 +36,7 @@ namespace BepInEx
         internal Type Type;
     }
 
-    public static class Paths
+    public static partial class Paths
     {
         public static string GameRootPath { get; private set; }
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
@@ -45,7 +45,7 @@ namespace BepInEx
         public static void SetPaths(string gameRoot, string pluginPath) { GameRootPath = gameRoot; PluginPath = pluginPath; }
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {

@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public class AudioClip : Object
+    public partial class AudioClip : Object
     {
         float[] data = new float[0];
         public int samples { get; private set; }
@@ -31,7 +31,7 @@ namespace UnityEngine
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
-    public class AudioSource : Behaviour
+    public partial class AudioSource : Behaviour
     {
         float startedAt;
         public static event Action<AudioSource, AudioClip> Started;

@@ -5,21 +5,21 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class YieldInstruction { }
+    public partial class YieldInstruction { }
 
-    public class WaitForSeconds : YieldInstruction
+    public partial class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public class WaitForSecondsRealtime : YieldInstruction
+    public partial class WaitForSecondsRealtime : YieldInstruction
     {
         internal readonly float seconds;
         public WaitForSecondsRealtime(float time) { seconds = time; }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal MonoBehaviour owner;

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public class ButtonControl
+    public partial class ButtonControl
     {
         internal int pressedFrame = -1;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
@@ -15,12 +15,12 @@ namespace UnityEngine.InputSystem.Controls
         public void Press() => pressedFrame = Time.frameCount + 1;
     }
 
-    public class KeyControl : ButtonControl { }
+    public partial class KeyControl : ButtonControl { }
 }
 
 namespace UnityEngine.InputSystem
 {
-    public class Keyboard
+    public partial class Keyboard
     {
         public static Keyboard current { get; } = new Keyboard();
         readonly Dictionary<string, KeyControl> keys = new Dictionary<string, KeyControl>();
@@ -33,7 +33,7 @@ namespace UnityEngine.InputSystem
         public KeyControl f8Key => this["f8"];
     }
 
-    public class Mouse
+    public partial class Mouse
     {
         public static Mouse current { get; } = new Mouse();
         public ButtonControl leftButton { get; } = new ButtonControl();

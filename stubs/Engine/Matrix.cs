@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4
+    public partial struct Matrix4x4
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
@@ -110,13 +110,13 @@ namespace UnityEngine
         }
     }
 
-    public struct BoneWeight
+    public partial struct BoneWeight
     {
         public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
         public float weight0, weight1, weight2, weight3;
     }
 
-    public class Animator : Behaviour
+    public partial class Animator : Behaviour
     {
         public bool applyRootMotion { get; set; }
     }

@@ -7,20 +7,20 @@ namespace UnityEngine.AI
 {
     public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
 
-    public struct NavMeshHit
+    public partial struct NavMeshHit
     {
         public Vector3 position { get; set; }
         public bool hit { get; set; }
         public float distance { get; set; }
     }
 
-    public struct NavMeshQueryFilter
+    public partial struct NavMeshQueryFilter
     {
         public int agentTypeID { get; set; }
         public int areaMask { get; set; }
     }
 
-    public static class NavMesh
+    public static partial class NavMesh
     {
         public const int AllAreas = -1;
 
@@ -36,7 +36,7 @@ namespace UnityEngine.AI
             SamplePosition(sourcePosition, out hit, maxDistance, filter.areaMask);
     }
 
-    public class NavMeshAgent : Behaviour
+    public partial class NavMeshAgent : Behaviour
     {
         Vector3? destination;
         public float radius { get; set; } = 0.5f;

@@ -150,7 +150,7 @@ namespace UnityEngine
         }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         [field: NonSerialized] public GameObject gameObject { get; internal set; }
         public override string name { get => gameObject.name; set => gameObject.name = value; }
@@ -163,7 +163,7 @@ namespace UnityEngine
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         bool isEnabled = true;
         public bool enabled
@@ -187,20 +187,20 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags { None = 0, HideInHierarchy = 1, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
-    public class UnityException : Exception
+    public partial class UnityException : Exception
     {
         public UnityException(string message) : base(message) { }
     }
 
     // The fixed table of tag and layer names the code uses.
-    static class Tags
+    static partial class Tags
     {
         static readonly string[] known = { "Untagged", "Player", "PhysicsProp", "MainCamera", "Enemy", "AINode", "OutsideAINode" };
         internal static string Check(string tag) =>
             Array.IndexOf(known, tag) >= 0 ? tag : throw new UnityException("Tag: " + tag + " is not defined.");
     }
 
-    public struct LayerMask
+    public partial struct LayerMask
     {
         static readonly string[] names = new string[32];
         static LayerMask()
@@ -218,7 +218,7 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
         internal static readonly List<ScriptableObject> Live = new List<ScriptableObject>();
         protected ScriptableObject() { Live.Add(this); }
@@ -229,7 +229,7 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public static class Resources
+    public static partial class Resources
     {
         // Every live object of the type, inactive ones and prefabs included.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>

@@ -8,13 +8,13 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public class Rigidbody : Component
+    public partial class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
     }
 
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
@@ -23,7 +23,7 @@ namespace UnityEngine
         internal virtual Bounds WorldBox() => new Bounds(transform.position, Vector3.Scale(transform.localScale, Vector3.one));
     }
 
-    public class BoxCollider : Collider
+    public partial class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
@@ -36,14 +36,14 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
+    public partial class SphereCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         internal override Bounds WorldBox() => new Bounds(transform.TransformPoint(center), BoxCollider.LossyScale(transform) * (radius * 2));
     }
 
-    public class CapsuleCollider : Collider
+    public partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
@@ -51,7 +51,7 @@ namespace UnityEngine
         internal override Bounds WorldBox() => new Bounds(transform.TransformPoint(center), Vector3.Scale(BoxCollider.LossyScale(transform), new Vector3(radius * 2, height, radius * 2)));
     }
 
-    public struct RaycastHit
+    public partial struct RaycastHit
     {
         public Collider collider { get; internal set; }
         public float distance { get; internal set; }
@@ -59,13 +59,13 @@ namespace UnityEngine
         public Transform transform => collider?.transform;
     }
 
-    public struct Ray
+    public partial struct Ray
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
     }
 
-    public static class Physics
+    public static partial class Physics
     {
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public struct Bounds
+    public partial struct Bounds
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
@@ -15,7 +15,7 @@ namespace UnityEngine
         public Vector3 max => center + extents;
     }
 
-    public class Mesh : Object
+    public partial class Mesh : Object
     {
         public Vector3[] vertices = new Vector3[0];
         public Vector3[] normals = new Vector3[0];
@@ -57,7 +57,7 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
@@ -65,7 +65,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
     }
 
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         internal Color[] pixels;
 
@@ -103,7 +103,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
 
-    public static class ImageConversion
+    public static partial class ImageConversion
     {
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
@@ -126,7 +126,7 @@ namespace UnityEngine
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1 }
 
-    public class RenderTexture : Texture
+    public partial class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
         public int antiAliasing { get; set; } = 1;
@@ -134,14 +134,14 @@ namespace UnityEngine
         public void Release() { }
     }
 
-    public class Sprite : Object
+    public partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
     }
 
-    public class Shader : Object
+    public partial class Shader : Object
     {
         // The host game renders with HDRP: only its shaders are found, each with the properties it declares.
         static readonly Dictionary<string, string[]> known = new Dictionary<string, string[]>
@@ -155,7 +155,7 @@ namespace UnityEngine
             known.TryGetValue(name, out var props) ? new Shader { name = name, properties = props } : null;
     }
 
-    public class Material : Object
+    public partial class Material : Object
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
         readonly HashSet<string> keywords = new HashSet<string>();
@@ -189,7 +189,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         public bool enabled { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
@@ -224,9 +224,9 @@ namespace UnityEngine
         }
     }
 
-    public class MeshRenderer : Renderer { }
+    public partial class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
+    public partial class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
@@ -262,7 +262,7 @@ namespace UnityEngine
         static Vector3 Skin(Matrix4x4[] skin, int bone, Vector3 p) => bone >= 0 && bone < skin.Length ? skin[bone].MultiplyPoint3x4(p) : p;
     }
 
-    public class MeshFilter : Component
+    public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
@@ -270,7 +270,7 @@ namespace UnityEngine
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         public int cullingMask = -1;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class StandInLoop
+    public static partial class StandInLoop
     {
         public const float Step = 1f / 60f;
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -76,7 +76,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; private set; }
         public static float deltaTime => StandInLoop.Step;
@@ -88,13 +88,13 @@ namespace UnityEngine
 
     public enum SystemLanguage { Korean = 23, English = 10, Unknown = 42 }
 
-    public static class Application
+    public static partial class Application
     {
         public static SystemLanguage systemLanguage =>
             System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ko" ? SystemLanguage.Korean : SystemLanguage.English;
     }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component
+    public partial class Transform : Component
     {
         [System.NonSerialized] internal readonly List<Transform> children = new List<Transform>();
         [System.NonSerialized] Transform parentTransform;

@@ -5,13 +5,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public static class Screen
+    public static partial class Screen
     {
         public static int width => 1920;
         public static int height => 1080;
     }
 
-    public static class Input
+    public static partial class Input
     {
         internal static readonly HashSet<int> mouseDown = new HashSet<int>();
         internal static int pressedFrame = -1;
@@ -27,7 +27,7 @@ namespace UnityEngine
 
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
-    public static class GUI
+    public static partial class GUI
     {
         public static int depth { get; set; }
         public static Color color { get; set; } = Color.white;
@@ -37,7 +37,7 @@ namespace UnityEngine
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    public class Canvas : Behaviour
+    public partial class Canvas : Behaviour
     {
         public static event Action<Canvas> Opened;
         public RenderMode renderMode { get; set; }
@@ -46,9 +46,9 @@ namespace UnityEngine
         public int sortingOrder { get => order; set { order = value; if (renderMode == RenderMode.ScreenSpaceOverlay) Opened?.Invoke(this); } }
     }
 
-    public class CanvasRenderer : Component { }
+    public partial class CanvasRenderer : Component { }
 
-    public class RectTransform : Transform
+    public partial class RectTransform : Transform
     {
         public Vector2 anchorMin { get; set; }
         public Vector2 anchorMax { get; set; }
@@ -59,13 +59,13 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public class Graphic : Behaviour
+    public partial class Graphic : Behaviour
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
     }
 
-    public class RawImage : Graphic
+    public partial class RawImage : Graphic
     {
         public Texture texture { get; set; }
     }
@@ -73,5 +73,5 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.SceneManagement
 {
-    public static class SceneManager { }
+    public static partial class SceneManager { }
 }

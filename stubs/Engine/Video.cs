@@ -10,7 +10,7 @@ namespace UnityEngine.Video
     public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
     public enum VideoAspectRatio { NoScaling, FitVertically, FitHorizontally, FitInside, FitOutside, Stretch }
 
-    public class VideoPlayer : Behaviour
+    public partial class VideoPlayer : Behaviour
     {
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
         public event ErrorEventHandler errorReceived;

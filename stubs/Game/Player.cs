@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace GameNetcodeStuff
 {
-    public class PlayerControllerB : NetworkBehaviour
+    public partial class PlayerControllerB : NetworkBehaviour
     {
         public string playerUsername = "Player";
         public int health = 100;

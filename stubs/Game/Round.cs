@@ -7,13 +7,13 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-public class SpawnableItemWithRarity
+public partial class SpawnableItemWithRarity
 {
     public Item spawnableItem;
     public int rarity;
 }
 
-public class SelectableLevel : ScriptableObject
+public partial class SelectableLevel : ScriptableObject
 {
     public string PlanetName = "Experimentation";
     public int levelID;
@@ -24,12 +24,12 @@ public class SelectableLevel : ScriptableObject
     public int minScrap = 6, maxScrap = 10;
 }
 
-public class AllItemsList : ScriptableObject
+public partial class AllItemsList : ScriptableObject
 {
     public List<Item> itemsList = new List<Item>();
 }
 
-public class StartOfRound : NetworkBehaviour
+public partial class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance { get; private set; }
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
@@ -48,7 +48,7 @@ public class StartOfRound : NetworkBehaviour
     public void LateUpdate() { }
 }
 
-public class RoundManager : NetworkBehaviour
+public partial class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; private set; }
     public SelectableLevel currentLevel;
@@ -115,13 +115,13 @@ public class RoundManager : NetworkBehaviour
     }
 }
 
-public class HUDManager : NetworkBehaviour
+public partial class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance { get; private set; }
     void Awake() => Instance = this;
 }
 
-public class GameNetworkManager : MonoBehaviour
+public partial class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance { get; private set; }
     public PlayerControllerB localPlayerController;
@@ -132,7 +132,7 @@ public class GameNetworkManager : MonoBehaviour
 }
 
 // The game's pause menu, whose debug panel spawns any enemy of its test level.
-public class QuickMenuManager : MonoBehaviour
+public partial class QuickMenuManager : MonoBehaviour
 {
     public SelectableLevel testAllEnemiesLevel;
     public List<string> enemyDropdownOptions = new List<string>();

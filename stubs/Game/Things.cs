@@ -4,7 +4,7 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-public class Item : ScriptableObject
+public partial class Item : ScriptableObject
 {
     public string itemName;
     public bool isScrap, requiresBattery, itemIsTrigger, twoHanded, canBeGrabbedBeforeGameStart, isConductiveMetal;
@@ -16,7 +16,7 @@ public class Item : ScriptableObject
     public GameObject spawnPrefab;
 }
 
-public class ScanNodeProperties : MonoBehaviour
+public partial class ScanNodeProperties : MonoBehaviour
 {
     public string headerText, subText;
     public int nodeType, minRange, maxRange, creatureScanID, scrapValue;
@@ -24,7 +24,7 @@ public class ScanNodeProperties : MonoBehaviour
 }
 
 // The game's base of every grabbable item: the holder's hand carries it while held.
-public class GrabbableObject : NetworkBehaviour
+public partial class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public bool grabbable = true, grabbableToEnemies = true, isInFactory, isHeld, isPocketed, isBeingUsed;
@@ -66,7 +66,7 @@ public class GrabbableObject : NetworkBehaviour
     }
 }
 
-public class EnemyType : ScriptableObject
+public partial class EnemyType : ScriptableObject
 {
     public string enemyName;
     public GameObject enemyPrefab;
@@ -75,7 +75,7 @@ public class EnemyType : ScriptableObject
     public bool isOutsideEnemy, isDaytimeEnemy;
 }
 
-public class SpawnableEnemyWithRarity
+public partial class SpawnableEnemyWithRarity
 {
     public EnemyType enemyType;
     public int rarity;
@@ -83,21 +83,21 @@ public class SpawnableEnemyWithRarity
     public SpawnableEnemyWithRarity(EnemyType enemyType, int rarity) { this.enemyType = enemyType; this.rarity = rarity; }
 }
 
-public class TerminalNode : ScriptableObject
+public partial class TerminalNode : ScriptableObject
 {
     public string displayText;
     public int creatureFileID;
     public string creatureName;
 }
 
-public class TerminalKeyword : ScriptableObject
+public partial class TerminalKeyword : ScriptableObject
 {
     public string word;
     public TerminalNode specialKeywordResult;
 }
 
 // The game's base of every enemy: the server runs its AI interval every 0.2 s.
-public class EnemyAI : NetworkBehaviour
+public partial class EnemyAI : NetworkBehaviour
 {
     public EnemyType enemyType;
     public int currentBehaviourStateIndex;
@@ -135,7 +135,7 @@ public class EnemyAI : NetworkBehaviour
 }
 
 // The game's boombox: use toggles its music.
-public class BoomboxItem : GrabbableObject
+public partial class BoomboxItem : GrabbableObject
 {
     public AudioSource boomboxAudio;
     public AudioClip[] musicAudios = new AudioClip[0];

@@ -8,7 +8,7 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-class Commands
+partial class Commands
 {
     readonly Dictionary<string, Action<string[]>> table;
     static PlayerControllerB acting;

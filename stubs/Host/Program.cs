@@ -10,7 +10,7 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-static class Program
+static partial class Program
 {
     static int Main(string[] args)
     {

@@ -5,7 +5,7 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-static class Scene
+static partial class Scene
 {
     public static PlayerControllerB LocalPlayer;
     public static SelectableLevel Level;

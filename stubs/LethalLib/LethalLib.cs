@@ -14,7 +14,7 @@ using UnityEngine;
 namespace LethalLib
 {
     [BepInPlugin("evaisa.lethallib", "LethalLib", "0.16.2")]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         void Awake()
         {
@@ -27,17 +27,17 @@ namespace LethalLib
 
 namespace LethalLib.Modules
 {
-    public static class Levels
+    public static partial class Levels
     {
         [System.Flags]
         public enum LevelTypes { None = 1, All = ~0 }
     }
 
-    public static class Enemies
+    public static partial class Enemies
     {
         public enum SpawnType { Default, Daytime, Outside }
 
-        public class SpawnableEnemy
+        public partial class SpawnableEnemy
         {
             public EnemyType enemy;
             public int rarity;
@@ -70,7 +70,7 @@ namespace LethalLib.Modules
         }
     }
 
-    public static class NetworkPrefabs
+    public static partial class NetworkPrefabs
     {
         static GameObject container;
 
@@ -85,9 +85,9 @@ namespace LethalLib.Modules
         }
     }
 
-    public static class Items
+    public static partial class Items
     {
-        public class ScrapItem
+        public partial class ScrapItem
         {
             public Item item;
             public string modName;

@@ -13,7 +13,7 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
-    public struct FastBufferWriter : IDisposable
+    public partial struct FastBufferWriter : IDisposable
     {
         List<byte> bytes;
         readonly int max;
@@ -38,7 +38,7 @@ namespace Unity.Netcode
         public void Dispose() { }
     }
 
-    public struct FastBufferReader : IDisposable
+    public partial struct FastBufferReader : IDisposable
     {
         readonly byte[] bytes;
         int position;
@@ -59,7 +59,7 @@ namespace Unity.Netcode
         public void Dispose() { }
     }
 
-    public class CustomMessagingManager
+    public partial class CustomMessagingManager
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
         readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();

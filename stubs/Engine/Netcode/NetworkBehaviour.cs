@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public class NetworkBehaviour : MonoBehaviour
+    public partial class NetworkBehaviour : MonoBehaviour
     {
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public class NetworkObject : MonoBehaviour
+    public partial class NetworkObject : MonoBehaviour
     {
         [field: System.NonSerialized] public ulong NetworkObjectId { get; internal set; }
         [field: System.NonSerialized] public bool IsSpawned { get; internal set; }
@@ -25,7 +25,7 @@ namespace Unity.Netcode
         }
     }
 
-    public class NetworkSpawnManager
+    public partial class NetworkSpawnManager
     {
         ulong nextId = 1;
         public Dictionary<ulong, NetworkObject> SpawnedObjects { get; } = new Dictionary<ulong, NetworkObject>();
@@ -44,7 +44,7 @@ namespace Unity.Netcode
 
 namespace Unity.Netcode
 {
-    public struct NetworkObjectReference
+    public partial struct NetworkObjectReference
     {
         readonly ulong id;
         public NetworkObjectReference(NetworkObject networkObject) { id = networkObject.NetworkObjectId; }
