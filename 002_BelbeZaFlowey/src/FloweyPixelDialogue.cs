@@ -152,7 +152,7 @@ namespace BelbeZa.Flowey
                     break;
                 case 7:
                     AddLine("어서 날 집으로", visible, 0, 0.034f, 0.056f, 0.063f, -1, 0, vertices, blackTriangles, yellowTriangles);
-                    AddLine("데려가줘.", visible, 8, -0.034f, 0.069f, 0.063f, -1, 0, vertices, blackTriangles, yellowTriangles);
+                    AddLine("데려가줘.", visible, 9, -0.034f, 0.069f, 0.063f, -1, 0, vertices, blackTriangles, yellowTriangles);
                     break;
                 case 9:
                     AddLine("e 키로", visible, 0, 0.034f, 0.080f, 0.067f, -1, 0, vertices, blackTriangles, yellowTriangles);

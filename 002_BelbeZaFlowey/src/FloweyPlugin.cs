@@ -66,6 +66,13 @@ namespace BelbeZa.Flowey
         internal static Texture2D PixelGlyphAtlas;
         internal static GameObject FloweyPrefab;
         internal static Item FloweyData;
+        /// <summary>
+        /// Omega timeline: the flower sinks for 2.85 s, then Omega rises for 4 s. A dead Omega's
+        /// corpse falls silent 5 s after its death.
+        /// </summary>
+        internal const float MorphSeconds = 2.85f;
+        internal const float OmegaEmergenceSeconds = 4f;
+        internal const float CorpseSilenceSeconds = 5f;
 
         private InputAction _dialogueClickAction;
         private bool _pendingDialogueClick;

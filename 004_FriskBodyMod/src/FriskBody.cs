@@ -202,7 +202,7 @@ internal static class FriskRadar
             // reports.
             var role = detachedIcon ? FriskRadarSurface.Role.Map : surface.Overall;
             surface.Report(renderer, role);
-            if (role == FriskRadarSurface.Role.Original) FriskItemCameras.Remove(renderer, HelperToken);
+            if (role == FriskRadarSurface.Role.Body) FriskItemCameras.Remove(renderer, HelperToken);
             else FriskItemCameras.Add(renderer, role == FriskRadarSurface.Role.Map ? FriskItemCameras.Audience.Map : FriskItemCameras.Audience.Hidden, null, HelperToken);
             if (surface.Mixed) Mixed.Add(renderer);
         }

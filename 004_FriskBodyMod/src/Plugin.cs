@@ -291,7 +291,7 @@ namespace FriskBodyMod
                 FriskRadarSurface radarSurface = _radar
                     ? FriskRadar.Surface((RadarBoosterItem)Item, source) : null;
                 bool helper = radarSurface != null
-                    ? radarSurface.Overall != FriskRadarUse.None
+                    ? radarSurface.Overall != FriskRadarSurface.Role.Body
                     : (_bag || Item is Shovel) && FriskRadar.IsMarker(Item, source);
                 // Radar sources never go through the scrap helper filter. Their classification
                 // comes from FriskRadarSurface.
