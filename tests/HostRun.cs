@@ -25,10 +25,25 @@ static class HostRun
         File.WriteAllText(ConfigFile(game, guid), text);
     }
 
-    public static string Run(string script, string game = null, string extraArgs = "")
+    public static string HostDir => Path.Combine(Root, "stubs", "Host", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0");
+
+    // A copy of the built host without the given files (paths under its folder), in a temp folder.
+    public static string HostWithout(params string[] files)
     {
-        string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-        string host = Path.Combine(Root, "stubs", "Host", "bin", config, "net10.0", "Host.dll");
+        string copy = NewGameFolder();
+        foreach (string file in Directory.GetFiles(HostDir, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(copy, Path.GetRelativePath(HostDir, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+        foreach (string file in files) File.Delete(Path.Combine(copy, file));
+        return copy;
+    }
+
+    public static string Run(string script, string game = null, string extraArgs = "", string hostDir = null)
+    {
+        string host = Path.Combine(hostDir ?? HostDir, "Host.dll");
         var info = new ProcessStartInfo("dotnet", $"\"{host}\" \"{game ?? NewGameFolder()}\" {extraArgs}")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,

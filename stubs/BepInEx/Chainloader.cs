@@ -18,13 +18,20 @@ namespace BepInEx.Bootstrap
         public static GameObject ManagerObject { get; private set; }
         internal static PluginInfo Loading;
 
+        // An assembly the host itself references loads once, from the host's own folder.
+        static Assembly Load(AssemblyName name, string dll)
+        {
+            try { return Assembly.Load(name); }
+            catch (System.IO.FileNotFoundException) { return Assembly.LoadFrom(dll); }
+        }
+
         public static void Start(string pluginFolder)
         {
             var found = new Dictionary<string, PluginInfo>();
             foreach (string dll in Directory.GetFiles(pluginFolder, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
             {
                 var name = AssemblyName.GetAssemblyName(dll);
-                Assembly asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name) ?? Assembly.LoadFrom(dll);
+                Assembly asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name) ?? Load(name, dll);
                 foreach (Type t in asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
                 {
                     var meta = t.GetCustomAttribute<BepInPlugin>();

@@ -46,8 +46,10 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object =>
-            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+            GameObject.All.Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components).OfType<T>()
+                .Where(c => includeInactive || !(c is Behaviour b) || b.enabled).ToArray();
     }
 
     public partial class GameObject : Object
@@ -129,12 +131,15 @@ namespace UnityEngine
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
+        public SceneManagement.Scene scene => new SceneManagement.Scene(!destroyed);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             transform.Walk().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>()
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = transform; t != null; t = t.parent)
-                if (t.gameObject.GetComponent<T>() is T found && found != null) return found;
+                if ((includeInactive || t.gameObject.activeInHierarchy) && t.gameObject.GetComponent<T>() is T found && found != null) return found;
             return default;
         }
 
@@ -160,6 +165,8 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => gameObject.GetComponentsInChildren(includeInactive, result);
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
     }
 
@@ -206,7 +213,7 @@ namespace UnityEngine
         static LayerMask()
         {
             names[0] = "Default"; names[3] = "Player"; names[5] = "UI"; names[6] = "Props"; names[8] = "Room";
-            names[19] = "Enemies"; names[22] = "ScanNode";
+            names[14] = "MapRadar"; names[19] = "Enemies"; names[22] = "ScanNode";
         }
         public int value;
         public static implicit operator int(LayerMask m) => m.value;

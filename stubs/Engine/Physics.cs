@@ -106,3 +106,12 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine
+{
+    public partial class CharacterController : Collider
+    {
+        // Players stand on the level's floor.
+        public bool isGrounded => Mathf.Abs(transform.position.y) < 0.05f;
+    }
+}

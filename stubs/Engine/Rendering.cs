@@ -13,6 +13,12 @@ namespace UnityEngine
         public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
+        public void Encapsulate(Vector3 point)
+        {
+            Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
+            center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f;
+        }
+        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     }
 
     public partial class Mesh : Object
@@ -20,13 +26,39 @@ namespace UnityEngine
         public Vector3[] vertices = new Vector3[0];
         public Vector3[] normals = new Vector3[0];
         public Vector2[] uv = new Vector2[0];
-        public int[] triangles = new int[0];
+        List<int[]> submeshes = new List<int[]> { new int[0] };
         public BoneWeight[] boneWeights = new BoneWeight[0];
         public Matrix4x4[] bindposes = new Matrix4x4[0];
         public Bounds bounds;
         public Rendering.IndexFormat indexFormat;
         public int vertexCount => vertices.Length;
         public bool isReadable => true;
+
+        public int[] triangles
+        {
+            get => submeshes.SelectMany(t => t).ToArray();
+            set => submeshes = new List<int[]> { value ?? new int[0] };
+        }
+
+        public int subMeshCount
+        {
+            get => submeshes.Count;
+            set { while (submeshes.Count < value) submeshes.Add(new int[0]); if (submeshes.Count > value) submeshes.RemoveRange(value, submeshes.Count - value); }
+        }
+
+        public void SetTriangles(int[] tris, int submesh) { if (submesh >= subMeshCount) subMeshCount = submesh + 1; submeshes[submesh] = (int[])tris.Clone(); }
+        public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh);
+        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
+        public uint GetIndexCount(int submesh) => (uint)submeshes[submesh].Length;
+        public Rendering.SubMeshDescriptor GetSubMesh(int index)
+        {
+            int[] t = submeshes[index];
+            if (t.Length == 0) return new Rendering.SubMeshDescriptor { indexCount = 0 };
+            Vector3 lo = vertices[t[0]], hi = lo;
+            foreach (int i in t) { lo = Vector3.Min(lo, vertices[i]); hi = Vector3.Max(hi, vertices[i]); }
+            return new Rendering.SubMeshDescriptor { indexCount = t.Length, bounds = new Bounds((lo + hi) * 0.5f, hi - lo) };
+        }
+        public int blendShapeCount => 0;
 
         public void RecalculateBounds()
         {
@@ -63,6 +95,7 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
+        public int anisoLevel { get; set; } = 1;
     }
 
     public partial class Texture2D : Texture
@@ -151,6 +184,17 @@ namespace UnityEngine
         };
         internal string[] properties;
 
+        static readonly List<string> ids = new List<string>();
+        public static int PropertyToID(string name)
+        {
+            int i = ids.IndexOf(name);
+            if (i < 0) { ids.Add(name); i = ids.Count - 1; }
+            return i + 1;
+        }
+        public Rendering.ShaderTagId FindPassTagValue(int passIndex, Rendering.ShaderTagId tagName) =>
+            new Rendering.ShaderTagId(tagName.name == "LightMode" ? "Forward" : "");
+        internal static string IDToName(int id) => id >= 1 && id <= ids.Count ? ids[id - 1] : "";
+
         public static Shader Find(string name) =>
             known.TryGetValue(name, out var props) ? new Shader { name = name, properties = props } : null;
     }
@@ -166,6 +210,8 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
 
         public bool HasProperty(string name) => shader.properties.Contains(name) || values.ContainsKey(name);
+        public bool HasProperty(int id) => HasProperty(Shader.IDToName(id));
+        public Color GetColor(int id) => GetColor(Shader.IDToName(id));
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetColor(string name, Color value) => values[name] = value;
@@ -176,6 +222,10 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
+        public int passCount => 1;
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tag == "RenderType" && renderQueue >= 3000 ? "Transparent" : defaultValue;
+        readonly HashSet<string> disabledPasses = new HashSet<string>();
+        public void SetShaderPassEnabled(string passName, bool enabled) { if (enabled) disabledPasses.Remove(passName); else disabledPasses.Add(passName); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     }
@@ -185,6 +235,12 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
+
+    public partial struct SubMeshDescriptor
+    {
+        public int indexCount { get; set; }
+        public Bounds bounds { get; set; }
+    }
 }
 
 namespace UnityEngine
@@ -195,6 +251,23 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
+        public uint renderingLayerMask { get; set; } = 1;
+        // The cameras that drew this renderer in the last frame.
+        [System.NonSerialized] internal readonly List<string> seenBy = new List<string>();
+        public string SeenBy => seenBy.Count == 0 ? "unseen" : "seen by " + string.Join("+", seenBy);
+        Bounds? setBounds;
+        // The mesh's bounds unless set.
+        public Bounds localBounds
+        {
+            get => setBounds ?? ((this as SkinnedMeshRenderer)?.sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds ?? default;
+            set => setBounds = value;
+        }
+        [System.NonSerialized] MaterialPropertyBlock block;
+        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(sharedMaterials); }
+        public void GetPropertyBlock(MaterialPropertyBlock properties) { if (block != null) block.CopyTo(properties); else properties.Clear(); }
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => GetPropertyBlock(properties);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { block = new MaterialPropertyBlock(); properties?.CopyTo(block); }
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
         public Material[] sharedMaterials { get; set; } = new Material[0];
         public Material sharedMaterial
         {
@@ -232,7 +305,10 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public Bounds localBounds { get; set; }
+        public SkinQuality quality { get; set; }
+        [System.NonSerialized] Dictionary<int, float> blendWeights = new Dictionary<int, float>();
+        public float GetBlendShapeWeight(int index) => blendWeights.TryGetValue(index, out float w) ? w : 0f;
+        public void SetBlendShapeWeight(int index, float value) => blendWeights[index] = value;
 
         // The mesh as the bones pose it now, in this renderer's local space.
         public void BakeMesh(Mesh mesh)

@@ -57,7 +57,35 @@ namespace UnityEngine
             Send(mb, "OnDestroy");
         }
 
-        static IEnumerable<MonoBehaviour> Live() => behaviours.ToArray().Where(b => !b.destroyed && b.isActiveAndEnabled);
+        static readonly Dictionary<Type, int> order = new Dictionary<Type, int>();
+        static int Order(MonoBehaviour b)
+        {
+            Type t = b.GetType();
+            if (!order.TryGetValue(t, out int o)) order[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return o;
+        }
+
+        // Live behaviours, in [DefaultExecutionOrder] order (stable within an order).
+        static IEnumerable<MonoBehaviour> Live() => behaviours.ToArray().Where(b => !b.destroyed && b.isActiveAndEnabled).OrderBy(Order);
+
+        // Each enabled camera "renders": its callbacks fire, and the renderers it would draw are noted.
+        static void Render()
+        {
+            var renderers = Object.FindObjectsOfType<Renderer>();
+            foreach (var r in renderers) r.seenBy.Clear();
+            foreach (var camera in Object.FindObjectsOfType<Camera>())
+            {
+                if (!camera.isActiveAndEnabled) continue;
+                Rendering.RenderPipelineManager.Begin(camera);
+                Camera.FirePreCull(camera);
+                foreach (var r in renderers)
+                    if (r.enabled && !r.forceRenderingOff && r.gameObject.activeInHierarchy && r.shadowCastingMode != Rendering.ShadowCastingMode.ShadowsOnly
+                        && (camera.cullingMask & (1 << r.gameObject.layer)) != 0)
+                        r.seenBy.Add(camera.name);
+                Camera.FirePostRender(camera);
+                Rendering.RenderPipelineManager.End(camera);
+            }
+        }
 
         public static void Frame()
         {
@@ -67,6 +95,7 @@ namespace UnityEngine
             foreach (var agent in Object.FindObjectsOfType<AI.NavMeshAgent>()) agent.Step();
             foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.gameObject.activeInHierarchy) b.StepCoroutines();
             foreach (var b in Live()) if (b.started) Send(b, "LateUpdate");
+            Render();
             foreach (var b in Live()) if (b.started) Send(b, "OnGUI");
         }
 

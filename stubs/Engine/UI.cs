@@ -74,4 +74,11 @@ namespace UnityEngine.UI
 namespace UnityEngine.SceneManagement
 {
     public static partial class SceneManager { }
+
+    public partial struct Scene
+    {
+        readonly bool valid;
+        internal Scene(bool valid) { this.valid = valid; }
+        public bool IsValid() => valid;
+    }
 }

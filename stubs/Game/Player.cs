@@ -102,11 +102,20 @@ namespace GameNetcodeStuff
             isPlayerDead = true;
             isPlayerControlled = false;
             health = 0;
+            var ragdolls = StartOfRound.Instance.playerRagdolls;
+            if (spawnBody && ragdolls.Count > 0)
+            {
+                var body = Instantiate(ragdolls[deathAnimation >= 0 && deathAnimation < ragdolls.Count ? deathAnimation : 0], transform.position + positionOffset, transform.rotation);
+                deadBody = body.GetComponent<DeadBodyInfo>();
+                deadBody.playerScript = this;
+            }
             Debug.Log($"[game] {playerUsername} died ({causeOfDeath}, body {deathAnimation})");
         }
 
         public void Revive()
         {
+            if (deadBody != null) Destroy(deadBody.gameObject);
+            deadBody = null;
             isPlayerDead = false;
             isPlayerControlled = true;
             health = 100;

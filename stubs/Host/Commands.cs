@@ -45,6 +45,8 @@ partial class Commands
             ["key"] = a => { UnityEngine.InputSystem.Keyboard.current[a[1].ToLowerInvariant()].Press(); Frames(1); },
             ["spawn-enemy"] = a => SpawnEnemy(a),
             ["tree"] = a => Tree(string.Join(" ", a.Skip(1))),
+            ["emote"] = a => { EmotesAPI.CustomEmotesAPI.PlayEmote(Me.gameObject, a[1] == "stop" ? null : a[1]); Frames(10); },
+            ["suit"] = a => Suit(string.Join(" ", a.Skip(1)).Replace('_', ' ')),
         };
     }
 
@@ -120,6 +122,16 @@ partial class Commands
         if (type == null) { Console.WriteLine("no enemy named " + a[1]); return; }
         RoundManager.Instance.SpawnEnemyGameObject(V(a, 2), 0f, -1, type);
         Frames(1);
+    }
+
+    // suit NAME: put on the rack's suit of that name.
+    static void Suit(string name)
+    {
+        int id = StartOfRound.Instance.unlockablesList.unlockables.FindIndex(u => string.Equals(u.unlockableName, name, StringComparison.OrdinalIgnoreCase));
+        if (id < 0) { Console.WriteLine("no suit named " + name); return; }
+        Me.currentSuitID = id;
+        Console.WriteLine($"[game] {Me.playerUsername} put on {StartOfRound.Instance.unlockablesList.unlockables[id].unlockableName}");
+        Frames(20);
     }
 
     static void Grab()
@@ -206,11 +218,14 @@ partial class Commands
 
     static void Print(Transform t, int depth)
     {
+        // Bare transforms (bones, holders) with nothing below them are left out.
+        if (t.GetComponentsInChildren<Component>(true).All(c => c is Transform)) return;
         var parts = t.gameObject.GetComponents<Component>().Where(c => !(c is Transform)).Select(c =>
-            c is Renderer r ? $"{c.GetType().Name}({(r.enabled ? "on" : "off")}{(r.forceRenderingOff ? ",forced off" : "")}{(r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly ? ",shadow only" : "")})"
+            c is Renderer r ? $"{c.GetType().Name}({(r.enabled ? "on" : "off")}{(r.forceRenderingOff ? ",forced off" : "")}{(r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly ? ",shadow only" : "")},{r.SeenBy})"
             : c is Collider col ? $"{c.GetType().Name}({(col.enabled ? "on" : "off")})"
             : c is Behaviour b && !b.enabled ? c.GetType().Name + "(disabled)" : c.GetType().Name);
-        Console.WriteLine($"[tree] {new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " (inactive)")} at {t.position} [{string.Join(", ", parts)}]");
+        Console.WriteLine($"[tree] {new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " (inactive)")}{(t.gameObject.layer != 0 ? " layer " + t.gameObject.layer : "")}"
+            + $"{(t.localScale != Vector3.one ? " scale " + t.localScale : "")} at {t.position} [{string.Join(", ", parts)}]");
         for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), depth + 1);
     }
 

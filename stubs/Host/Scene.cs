@@ -19,7 +19,8 @@ static partial class Scene
 
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         var manager = new GameObject("RoundManager").AddComponent<RoundManager>();
-        new GameObject("HUDManager").AddComponent<HUDManager>();
+        var hud = new GameObject("HUDManager").AddComponent<HUDManager>();
+        Child(hud.gameObject, "PlayerCursor CrossHair", Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>().text = "+";
         var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
 
         var ship = new GameObject("HangarShip");
@@ -31,10 +32,19 @@ static partial class Scene
             manager.insideAINodes.Add(new GameObject("AINode") { tag = "AINode", transform = { position = p } });
         foreach (var p in new[] { new Vector3(-20, 0, 10), new Vector3(-25, 0, -15) })
             manager.outsideAINodes.Add(new GameObject("OutsideAINode") { tag = "OutsideAINode", transform = { position = p } });
-        round.playerRagdolls.Add(Prefab("PlayerRagdoll"));
+        var ragdoll = Prefab("PlayerRagdoll");
+        ragdoll.AddComponent<DeadBodyInfo>();
+        PlayerRig.Build(ragdoll.transform, "RagdollBody");
+        round.playerRagdolls.Add(ragdoll);
+        round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+        round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Orange suit" });
+        var map = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
+        map.mapCamera = Child(map.gameObject, "MapCamera", new Vector3(0, 50, 0)).AddComponent<Camera>();
+        map.mapCamera.cullingMask = 1 << LayerMask.NameToLayer("MapRadar");
+        round.mapScreen = map;
         var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
         menu.testAllEnemiesLevel = ScriptableObject.CreateInstance<SelectableLevel>();
-        round.allItemsList.itemsList.Add(Boombox());
+        round.allItemsList.itemsList.AddRange(VanillaItems());
 
         var players = new List<PlayerControllerB>();
         for (ulong id = 0; id <= net.LocalClientId; id++) players.Add(AddPlayer(round, id, new Vector3(0, 0, 3f * id)));
@@ -59,10 +69,19 @@ static partial class Scene
         player.gameplayCamera.enabled = id == NetworkManager.Singleton.LocalClientId;
         player.localItemHolder = Child(camera, "LocalItemHolder", new Vector3(0.3f, -0.3f, 0.5f)).transform;
         var model = Child(body, "ScavengerModel", Vector3.zero);
-        player.thisPlayerModel = Child(model, "LOD0", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
-        player.thisPlayerModelLOD1 = Child(model, "LOD1", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
-        player.thisPlayerModelLOD2 = Child(model, "LOD2", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
-        player.thisPlayerModelArms = Child(camera, "ScavengerModelArms", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+        player.thisPlayerModel = PlayerRig.Build(model.transform, "LOD1");
+        player.thisPlayerModelLOD1 = PlayerRig.Build(model.transform, "LOD2");
+        player.thisPlayerModelLOD2 = PlayerRig.Build(model.transform, "LOD3");
+        player.thisPlayerModelArms = PlayerRig.Arms(camera.transform);
+        player.thisController = body.AddComponent<CharacterController>();
+        player.usernameCanvas = Child(body, "PlayerNameCanvas", new Vector3(0, 2.2f, 0)).AddComponent<Canvas>();
+        player.usernameAlpha = player.usernameCanvas.gameObject.AddComponent<CanvasGroup>();
+        player.usernameBillboard = Child(player.usernameCanvas.gameObject, "usernameBillboard", Vector3.zero).transform;
+        player.usernameBillboardText = player.usernameBillboard.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        player.usernameBillboardText.text = player.playerUsername;
+        player.playerBadgeMesh = Child(model, "LevelSticker", new Vector3(0.1f, 1.3f, 0.1f)).AddComponent<MeshFilter>();
+        player.playerBadgeMesh.gameObject.AddComponent<MeshRenderer>();
+        player.playerBetaBadgeMesh = Child(model, "BetaBadge", new Vector3(-0.1f, 1.3f, 0.1f)).AddComponent<MeshRenderer>();
         player.serverItemHolder = Child(model, "ServerItemHolder", new Vector3(0.3f, 1.1f, 0.4f)).transform;
         player.headCostumeContainer = Child(model, "HeadCostumeContainer", new Vector3(0, 1.7f, 0)).transform;
         player.headCostumeContainerLocal = Child(camera, "HeadCostumeContainerLocal", Vector3.zero).transform;
@@ -86,21 +105,52 @@ static partial class Scene
         return go;
     }
 
-    // The game's own boombox item, whose music the program listens for.
-    static Item Boombox()
+    // The game's own items that the program's jobs take in hand.
+    static IEnumerable<Item> VanillaItems()
+    {
+        var box = Vanilla<BoomboxItem>("Boombox", false);
+        box.boomboxAudio = box.gameObject.AddComponent<AudioSource>();
+        box.boomboxAudio.playOnAwake = false;
+        box.musicAudios = new[] { AudioClip.Create("BoomboxMusic", 8000 * 30, 1, 8000, false) };
+        yield return box.itemProperties;
+        yield return Vanilla<Shovel>("Shovel", false).itemProperties;
+        yield return Vanilla<GrabbableObject>("Jetpack", true).itemProperties;
+        yield return Vanilla<BeltBagItem>("Belt bag", false).itemProperties;
+        yield return Vanilla<GrabbableObject>("Large axle", true).itemProperties;
+        var radar = Vanilla<RadarBoosterItem>("Radar booster", false);
+        var dot = Child(radar.gameObject, "RadarBoosterDot", new Vector3(0, 0.5f, 0));
+        dot.layer = LayerMask.NameToLayer("MapRadar");
+        dot.AddComponent<MeshFilter>().sharedMesh = radar.mainObjectRenderer.GetComponent<MeshFilter>().sharedMesh;
+        dot.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Unlit")) { name = "RadarDotMaterial" };
+        radar.radarIcon = dot.transform;
+        yield return radar.itemProperties;
+    }
+
+    // An item prefab: the item's component, a model renderer and a scan node.
+    static T Vanilla<T>(string name, bool twoHanded) where T : GrabbableObject
     {
         var item = ScriptableObject.CreateInstance<Item>();
-        item.name = item.itemName = "Boombox";
-        item.minValue = item.maxValue = 0;
-        item.spawnPrefab = Prefab("BoomboxItem");
+        item.name = item.itemName = name;
+        item.twoHanded = twoHanded;
+        item.spawnPrefab = Prefab(name.Replace(" ", "") + "Item");
         item.spawnPrefab.tag = "PhysicsProp";
+        item.spawnPrefab.layer = LayerMask.NameToLayer("Props");
         item.spawnPrefab.AddComponent<NetworkObject>();
-        var box = item.spawnPrefab.AddComponent<BoomboxItem>();
-        box.boomboxAudio = item.spawnPrefab.AddComponent<AudioSource>();
-        box.boomboxAudio.playOnAwake = false;
-        var music = AudioClip.Create("BoomboxMusic", 8000 * 30, 1, 8000, false);
-        box.musicAudios = new[] { music };
-        return item;
+        var grabbable = item.spawnPrefab.AddComponent<T>();
+        grabbable.itemProperties = item;
+        var model = Child(item.spawnPrefab, name + " model", Vector3.zero);
+        model.AddComponent<MeshFilter>().sharedMesh = new Mesh
+        {
+            name = name, vertices = new[] { new Vector3(-0.1f, 0, 0), new Vector3(0.1f, 0, 0), new Vector3(0, 0.3f, 0) }, triangles = new[] { 0, 1, 2 },
+        };
+        model.GetComponent<MeshFilter>().sharedMesh.RecalculateBounds();
+        grabbable.mainObjectRenderer = model.AddComponent<MeshRenderer>();
+        grabbable.mainObjectRenderer.sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = name };
+        var scan = Child(item.spawnPrefab, "ScanNode", Vector3.zero).AddComponent<ScanNodeProperties>();
+        scan.gameObject.layer = LayerMask.NameToLayer("ScanNode");
+        scan.headerText = name;
+        scan.maxRange = 13;
+        return grabbable;
     }
 
     static GameObject Child(GameObject parent, string name, Vector3 local)
