@@ -25,7 +25,7 @@ public class UnderCompanyJobTests
         string game = HostRun.NewGameFolder();
         HostRun.WriteConfig(game, "UnderCompany", "[3. Sans]\nEnabled = false\n");
         string output = HostRun.Run("", game);
-        Assert.Contains("FLOWEY scrap weight = 5 (0 item)", output);
+        Assert.Contains("FLOWEY scrap weight = 5 (1 item)", output);
         Assert.Contains("SansFigurine scrap weight = 0 (1 item)", output);
     }
 

@@ -45,6 +45,8 @@ partial class Commands
             ["key"] = a => { UnityEngine.InputSystem.Keyboard.current[a[1].ToLowerInvariant()].Press(); Frames(1); },
             ["spawn-enemy"] = a => SpawnEnemy(a),
             ["tree"] = a => Tree(string.Join(" ", a.Skip(1))),
+            ["save"] = a => Save(),
+            ["hit"] = a => Hit(),
         };
     }
 
@@ -140,8 +142,14 @@ partial class Commands
             .Select(n => (n, d: Vector3.Distance(n.transform.position, eye)))
             .Where(x => x.d >= x.n.minRange && x.d <= x.n.maxRange).OrderBy(x => x.d).ToArray();
         if (nodes.Length == 0) Console.WriteLine("[scan] nothing");
-        foreach (var (n, d) in nodes)
-            Console.WriteLine($"[scan] {n.headerText} | {n.subText} (type {n.nodeType}, {d:F1} m)");
+        // The HUD shows each node on an element: its header, sub text and any caption under them.
+        var elements = HUDManager.Instance.PingScan(nodes.Select(x => x.n));
+        Frames(1);
+        for (int i = 0; i < nodes.Length; i++)
+        {
+            var texts = elements[i].GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Where(t => t.gameObject.activeInHierarchy).Select(t => t.text);
+            Console.WriteLine($"[scan] {string.Join(" | ", texts)} (type {nodes[i].n.nodeType}, {nodes[i].d:F1} m)");
+        }
     }
 
     static void Clients(int count)
@@ -209,8 +217,11 @@ partial class Commands
         var parts = t.gameObject.GetComponents<Component>().Where(c => !(c is Transform)).Select(c =>
             c is Renderer r ? $"{c.GetType().Name}({(r.enabled ? "on" : "off")}{(r.forceRenderingOff ? ",forced off" : "")}{(r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly ? ",shadow only" : "")})"
             : c is Collider col ? $"{c.GetType().Name}({(col.enabled ? "on" : "off")})"
+            : c is AudioSource a && a.enabled ? $"AudioSource({(a.isPlaying ? "playing" : "stopped")}{(a.mute ? ",muted" : "")},volume {a.volume:F2},pitch {a.pitch:F2})"
             : c is Behaviour b && !b.enabled ? c.GetType().Name + "(disabled)" : c.GetType().Name);
-        Console.WriteLine($"[tree] {new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " (inactive)")} at {t.position} [{string.Join(", ", parts)}]");
+        string pose = (Quaternion.Angle(t.rotation, Quaternion.identity) > 0.01f ? $" rot {t.eulerAngles}" : "")
+            + (t.lossyScale != Vector3.one ? $" scale {t.lossyScale}" : "");
+        Console.WriteLine($"[tree] {new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " (inactive)")} at {t.position}{pose} [{string.Join(", ", parts)}]");
         for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), depth + 1);
     }
 

@@ -18,12 +18,13 @@ static partial class Program
         string gameRoot = Path.GetFullPath(args.FirstOrDefault(a => !a.StartsWith("--")) ?? exeDir);
         bool client = args.Contains("--client");
         Paths.SetPaths(gameRoot, Path.Combine(exeDir, "BepInEx", "plugins"));
+        GameNetworkManager.saveFolder = gameRoot;
 
         var net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         if (client) net.StartClient(); else net.StartHost();
         Scene.Build(net);
         AudioSource.Started += (source, clip) => Console.WriteLine($"[sound] {clip.name} on {source.gameObject.name}"
-            + (source.mute ? " (muted)" : "") + (source.volume != 1f ? $" volume {source.volume:F2}" : ""));
+            + (source.mute ? " (muted)" : "") + (source.volume != 1f ? $" volume {source.volume:F2}" : "") + (source.pitch != 1f ? $" pitch {source.pitch:F2}" : ""));
         Canvas.Opened += canvas => Console.WriteLine($"[screen] overlay {canvas.gameObject.name}");
         Chainloader.Start(Paths.PluginPath);
 

@@ -35,6 +35,7 @@ static partial class Scene
         var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
         menu.testAllEnemiesLevel = ScriptableObject.CreateInstance<SelectableLevel>();
         round.allItemsList.itemsList.Add(Boombox());
+        BuildFloweyParts(Level, menu, round);
 
         var players = new List<PlayerControllerB>();
         for (ulong id = 0; id <= net.LocalClientId; id++) players.Add(AddPlayer(round, id, new Vector3(0, 0, 3f * id)));

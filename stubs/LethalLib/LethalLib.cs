@@ -74,11 +74,12 @@ namespace LethalLib.Modules
     {
         static GameObject container;
 
-        // A prefab lives under an inactive container, so it never runs until instantiated.
+        // A prefab lives under an inactive container, so it never runs until instantiated; it is
+        // hidden and not saved (HideAndDontSave), which its clones inherit.
         public static GameObject CreateNetworkPrefab(string name)
         {
             if (container == null) { container = new GameObject("LethalLib network prefabs"); container.SetActive(false); }
-            var prefab = new GameObject(name);
+            var prefab = new GameObject(name) { hideFlags = HideFlags.HideAndDontSave };
             prefab.transform.SetParent(container.transform, false);
             prefab.AddComponent<NetworkObject>();
             return prefab;
