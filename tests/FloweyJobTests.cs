@@ -76,7 +76,7 @@ public class FloweyJobTests
         Assert.DoesNotContain("pitch 1.00", Music(Line(output, "[tree] BelbeZa_FLOWEY_Item")));
         Assert.Contains("[tree]       FLOWEY_Separate_SadMouth_3D at", output);
         string after = output.Substring(output.IndexOf("> grab"));
-        Assert.Contains("AudioSource(playing,volume 0.50,pitch 1.00)", after);
+        Assert.Contains("AudioSource(playing,volume 0.50,pitch 1.00,", after);
         Assert.Contains("FLOWEY_Separate_SadMouth_3D (inactive)", after);
     }
 
@@ -126,7 +126,7 @@ public class FloweyJobTests
     public void First_pickup_rolls_once_with_its_tip()
     {
         string output = HostRun.Run("spawn-item FLOWEY 0 0 1;seed 1;grab;wait 2;drop;grab;status");
-        Assert.Single(output.Split('\n'), l => l.StartsWith("[tip] FLOWEY /"));
+        Assert.Single(output.Split('\n'), l => l.Contains("FLOWEY pickup: "));
         Assert.Contains("[tip] FLOWEY / POISONED! -4 HP now, -20 HP over 9 seconds.", output);
         Assert.Contains("health 92 alive", output);
     }

@@ -1344,7 +1344,7 @@ namespace BelbeZa.Flowey
             {
                 _lastClickFrame = Time.frameCount;
                 FloweyItem held = player.currentlyHeldObjectServer as FloweyItem;
-                if (held != null && !held.isPocketed)
+                if (held != null && held.isHeld && !held.isPocketed)
                 {
                     // Held FLOWEY owns the left click for music; a pocketed item is ignored here.
                     held.TryToggleMusic();

@@ -588,9 +588,9 @@ public sealed class FloweyStability73 : BaseUnityPlugin
         if (net == null || !net.IsServer || __instance == null) return;
         CadaverBloomAI bloom = bloomField.GetValue(__instance) as CadaverBloomAI;
         if (bloom == null) return;
-        // ConditionalWeakTable.Add throws on a duplicate key, so any earlier anchor is removed
-        // first and a repeated metamorphosis takes its new birth position.
-        omegaAnchors.Remove(__instance);
+        // The host calls BeginMetamorphosis again every 0.6 s, and the original returns early once
+        // started, so only the first call (the birth) is captured.
+        if (omegaAnchors.TryGetValue(__instance, out OmegaAnchor captured)) return;
         omegaAnchors.Add(__instance, new OmegaAnchor { pos = bloom.transform.position });
         bloom.inSpecialAnimation = true;
         bloom.movingTowardsTargetPlayer = false;
@@ -754,7 +754,7 @@ public sealed class FloweyStability73 : BaseUnityPlugin
                 if (player == null || player.isPlayerDead || !player.isPlayerControlled) continue;
                 // Only players on the same side as the bloom count: indoor players for an indoor
                 // bloom, outdoor players for an outdoor one.
-                if (player.isInsideFactory != bloom.isOutside) continue;
+                if (player.isInsideFactory == bloom.isOutside) continue;
                 float d = (player.transform.position - bloom.transform.position).sqrMagnitude;
                 if (d < best) { best = d; target = player; }
             }

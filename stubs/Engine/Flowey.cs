@@ -1,6 +1,6 @@
-// Stand-in for the Unity engine members FLOWEY's code (002) touches beyond the base: more math, mesh
-// sub-meshes and blend shapes, texture pixels, material texture transforms, UI rect layout, IMGUI
-// events, scenes and type-based object searches.
+// Stand-in for the Unity engine members FLOWEY's code (002) and its parts (003, 006) touch beyond the
+// base: more math, mesh sub-meshes and blend shapes, texture pixels, material texture transforms, UI
+// rect layout, IMGUI events, scenes, type-based object searches and the network's server time.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -227,5 +227,33 @@ namespace UnityEngine.AI
     {
         public Vector3 desiredVelocity => isActiveAndEnabled && !isStopped && hasPath && remainingDistance > 0.01f
             ? (destinationPoint - transform.position).normalized * speed : Vector3.zero;
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class Component
+    {
+        public Component GetComponentInParent(Type type)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                if (t.gameObject.GetComponent(type) is Component found && found != null) return found;
+            return null;
+        }
+    }
+}
+
+namespace Unity.Netcode
+{
+    public partial struct NetworkTime
+    {
+        public double Time { get; }
+        public NetworkTime(double time) { Time = time; }
+    }
+
+    public partial class NetworkManager
+    {
+        // One process plays every peer's part, so the server's clock is this process's.
+        public NetworkTime ServerTime => new NetworkTime(UnityEngine.Time.time);
     }
 }

@@ -114,6 +114,17 @@ namespace GameNetcodeStuff
         public bool isExhausted, isGrabbingObjectAnimation, inSpecialInteractAnimation;
         public int currentSuitID;
 
+        // The server's answer to a grab, run on every client: a validated grab puts the item in the
+        // holder's hand, a refused one leaves it in the world.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
+        {
+            if (!grabbedObject.TryGet(out NetworkObject net)) return;
+            var item = net.GetComponentInChildren<GrabbableObject>();
+            if (grabValidated) item.transform.SetParent(item.parentObject, true);
+            else item.transform.SetParent(null, true);
+        }
+
         // The server's copy of a player's damage; the host is that server.
         public void DamagePlayerServerRpc(int damageNumber, int newHealthAmount) =>
             Debug.Log($"[game] {playerUsername} health {newHealthAmount} reported to the server ({damageNumber} damage)");

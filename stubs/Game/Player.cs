@@ -42,6 +42,7 @@ namespace GameNetcodeStuff
             item.isPocketed = false;
             item.playerHeldBy = this;
             item.parentObject = IsOwner ? localItemHolder : serverItemHolder;
+            if (item.NetworkObject != null && item.NetworkObject.IsSpawned) GrabObjectClientRpc(true, new NetworkObjectReference(item.NetworkObject));
             item.GrabItem();
             item.EquipItem();
         }
@@ -73,6 +74,7 @@ namespace GameNetcodeStuff
             ItemSlots[currentItemSlot] = null;
             currentlyHeldObjectServer = null;
             item.parentObject = null;
+            if (item.transform.parent != null && item.transform.IsChildOf(transform)) item.transform.SetParent(null, true);
             item.isHeld = false;
             item.isPocketed = false;
             item.playerHeldBy = null;

@@ -77,6 +77,7 @@ partial class Commands
     {
         var round = StartOfRound.Instance;
         round.inShipPhase = false;
+        round.elevatorTransform.position = Vector3.zero;
         RoundManager.Instance.LoadNewLevel(UnityEngine.Random.Range(0, 100000), Scene.Level);
         round.shipHasLanded = true;
         Console.WriteLine($"[game] ship landed on {Scene.Level.PlanetName}");
@@ -87,7 +88,8 @@ partial class Commands
     {
         var round = StartOfRound.Instance;
         round.shipIsLeaving = true;
-        Frames(60);
+        // The ship lifts off: 30 m up over the second it takes to leave.
+        for (int i = 0; i < 60; i++) { round.elevatorTransform.position += Vector3.up * 0.5f; Frames(1); }
         round.shipHasLanded = false;
         round.shipIsLeaving = false;
         round.inShipPhase = true;
@@ -217,7 +219,8 @@ partial class Commands
         var parts = t.gameObject.GetComponents<Component>().Where(c => !(c is Transform)).Select(c =>
             c is Renderer r ? $"{c.GetType().Name}({(r.enabled ? "on" : "off")}{(r.forceRenderingOff ? ",forced off" : "")}{(r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly ? ",shadow only" : "")})"
             : c is Collider col ? $"{c.GetType().Name}({(col.enabled ? "on" : "off")})"
-            : c is AudioSource a && a.enabled ? $"AudioSource({(a.isPlaying ? "playing" : "stopped")}{(a.mute ? ",muted" : "")},volume {a.volume:F2},pitch {a.pitch:F2})"
+            : c is AudioSource a && a.enabled ? $"AudioSource({(a.isPlaying ? "playing" : "stopped")}{(a.mute ? ",muted" : "")},volume {a.volume:F2},pitch {a.pitch:F2}"
+                + (a.spatialBlend > 0 ? $",3D {a.minDistance:F1}-{a.maxDistance:F1} m)" : ")")
             : c is Behaviour b && !b.enabled ? c.GetType().Name + "(disabled)" : c.GetType().Name);
         string pose = (Quaternion.Angle(t.rotation, Quaternion.identity) > 0.01f ? $" rot {t.eulerAngles}" : "")
             + (t.lossyScale != Vector3.one ? $" scale {t.lossyScale}" : "");
