@@ -9,7 +9,7 @@ public class FloweyJobTests
     // Sixteen clicks advance lines 1-16; the last line then types itself out.
     static readonly string Talk = Near + "wait 0.5;" + string.Concat(Enumerable.Repeat("click;", 16));
     // The whole talk, the 10 s countdown and the evil monologue, up to the bloom's release.
-    static readonly string ToBloom = Talk + "wait 4;wait 11;wait 8;wait 8;";
+    static readonly string ToBloom = Talk + "wait 4;wait 11;wait 12;wait 8;";
 
     static string Line(string output, string start) => output.Split('\n').First(l => l.StartsWith(start));
 
@@ -52,7 +52,7 @@ public class FloweyJobTests
     public void Dialogue_types_with_blips_and_clicks_advance_it_until_a_pickup_ends_it()
     {
         string output = HostRun.Run(Near + "wait 1;" + string.Concat(Enumerable.Repeat("click;wait 0.5;", 6)) + "wait 1;"
-            + string.Concat(Enumerable.Repeat("click;", 9)) + "wait 3.5;grab;drop;click");
+            + string.Concat(Enumerable.Repeat("click;", 9)) + "wait 5;grab;drop;click");
         Assert.Contains("FLOWEY: dialogue started", output);
         Assert.Contains("[sound] FLOWEY_Your_Best_Friend on BelbeZa_FLOWEY_Item(Clone) volume 0.95", output);
         Assert.Contains("FLOWEY dialogue: host advanced to 7 / 21", output);
@@ -83,7 +83,7 @@ public class FloweyJobTests
     [Fact]
     public void Sinister_stage_swaps_the_flower_speaks_evil_lines_and_laughs()
     {
-        string output = HostRun.Run(Talk + "wait 16;grab;wait 5");
+        string output = HostRun.Run(Talk + "wait 20;grab;wait 5");
         Assert.Contains("original BGM silenced; evil flower + trembling speech + user evil voice start together", output);
         Assert.Contains("FLOWEY evil monologue auto line 21/21", output);
         Assert.Contains("FLOWEY: playing supplied evil laugh for 0.10s", output);
@@ -118,7 +118,7 @@ public class FloweyJobTests
             + "recv 0 hihi.flowey.omega.sfx.v1 u64:3 u8:3;wait 6", extraArgs: "--client");
         Assert.Contains("FLOWEY OMEGA variant attached (network id=3, server=False)", output);
         Assert.Contains("FLOWEY Omega LIVE 47-bone rig ready: 1 skinned renderers, 7 playable animations", output);
-        Assert.Contains("[scan] OMEGA FLOWEY", output);
+        Assert.Contains("[scan] Omega Flowey", output);
         Assert.Contains("FLOWEY Omega: silent limp corpse after 5 seconds", output);
     }
 
@@ -137,7 +137,7 @@ public class FloweyJobTests
         string output = HostRun.Run("clients 1;move 0 0 -10;look 0 30;key F7;recv 1 hihi.flowey.testspawn.v1 f32:500 f32:0 f32:0");
         Assert.Contains("FLOWEY F7 spawned test scrap at (0.00, 0.07, -7.23)", output);
         Assert.Contains("[net] -> 1 hihi.flowey.testvalue.v1 12 bytes", output);
-        Assert.Contains("[tip] FLOWEY TEST / F7: 플라위가 조준 위치에 생성되었습니다.", output);
+        Assert.Contains("[tip] FLOWEY TEST / F7: Flowey spawned at the aimed position.", output);
         Assert.Contains("FLOWEY F7: rejected out-of-range/unknown client 1", output);
         Assert.Contains("[net] -> 0 hihi.flowey.testspawn.v1 12 bytes", HostRun.Run("key F7", extraArgs: "--client"));
     }

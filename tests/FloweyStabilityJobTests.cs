@@ -46,7 +46,7 @@ public class FloweyStabilityJobTests
     [Fact]
     public void Omega_is_held_at_its_birth_point_then_kicked_toward_the_nearest_player()
     {
-        string output = HostRun.Run("spawn-item FLOWEY 0 0 2;wait 0.5;" + string.Concat(Enumerable.Repeat("click;", 16)) + "wait 4;wait 11;wait 8;wait 3;status");
+        string output = HostRun.Run("spawn-item FLOWEY 0 0 2;wait 0.5;" + string.Concat(Enumerable.Repeat("click;", 16)) + "wait 4;wait 11;wait 12;wait 3;status");
         Assert.Contains("FLOWEY76: Omega chase resumed immediately after 4s rise; state=1, target=0, onNavMesh=True", output);
         Assert.Contains("enemies: Cadaver Bloom state 1 at (0.00, 0.00, 0.00)", output);
     }

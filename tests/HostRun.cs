@@ -25,10 +25,11 @@ static class HostRun
         File.WriteAllText(ConfigFile(game, guid), text);
     }
 
+    public static string HostDll => Path.Combine(Root, "stubs", "Host", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Host.dll");
+
     public static string Run(string script, string game = null, string extraArgs = "")
     {
-        string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-        string host = Path.Combine(Root, "stubs", "Host", "bin", config, "net10.0", "Host.dll");
+        string host = HostDll;
         var info = new ProcessStartInfo("dotnet", $"\"{host}\" \"{game ?? NewGameFolder()}\" {extraArgs}")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,

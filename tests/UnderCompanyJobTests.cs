@@ -42,7 +42,7 @@ public class UnderCompanyJobTests
     public void Language_is_handed_on_to_each_mod_or_warned_once()
     {
         string output = HostRun.Run("");
-        Assert.Single(output.Split('\n'), l => l.Contains("Flowey setting not applied: calsalia.flowey.language not loaded"));
+        Assert.Contains("calsalia.flowey.language General.Language = Auto", output);
         Assert.Contains("cyvatix.sans.figurine.scrap General.Language = English", output);
 
         string game = HostRun.NewGameFolder();

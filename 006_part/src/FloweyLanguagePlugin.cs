@@ -219,26 +219,6 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
                 }
             }
 
-            FieldInfo chatField = AccessTools.Field(itemType, "DialogueLines");
-            if (chatField != null)
-            {
-                // The static array is changed in place, so code holding the same array sees
-                // English. Null and unmapped entries stay as they are.
-                string[] lines = chatField.GetValue(null) as string[];
-                if (lines != null)
-                {
-                    for (int index = 0; index < lines.Length; index++)
-                    {
-                        string translated;
-                        if (lines[index] != null &&
-                            Map.TryGetValue(lines[index], out translated))
-                        {
-                            lines[index] = translated;
-                        }
-                    }
-                }
-            }
-
             string pluginDirectory =
                 Path.GetDirectoryName(typeof(FloweyLanguagePlugin).Assembly.Location);
             string atlasPath = Path.Combine(
@@ -270,6 +250,27 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
             }
 
             atlasField.SetValue(null, atlas);
+
+            FieldInfo chatField = AccessTools.Field(itemType, "DialogueLines");
+            if (chatField != null)
+            {
+                // The static array is changed in place, so code holding the same array sees
+                // English. Null and unmapped entries stay as they are.
+                string[] lines = chatField.GetValue(null) as string[];
+                if (lines != null)
+                {
+                    for (int index = 0; index < lines.Length; index++)
+                    {
+                        string translated;
+                        if (lines[index] != null &&
+                            Map.TryGetValue(lines[index], out translated))
+                        {
+                            lines[index] = translated;
+                        }
+                    }
+                }
+            }
+
             Logger.LogInfo("FLOWEY English dialogue, scan text and pixel font enabled.");
         }
         catch (Exception error)

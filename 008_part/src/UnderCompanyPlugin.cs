@@ -14,6 +14,7 @@ using UnityEngine;
 /// </summary>
 [BepInPlugin("UnderCompany", "UnderCompany", "1.0.2")]
 [BepInDependency("belbeza.flowey.item", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("calsalia.flowey.language", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("cyvatix.sans.figurine.scrap", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("raldabex.Muffet", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("raldabex.NapstablookMonster", BepInDependency.DependencyFlags.SoftDependency)]
