@@ -22,7 +22,7 @@ public class FriskJobTests
     [Fact]
     public void Own_body_is_shadow_only_in_first_person()
     {
-        Assert.Contains("Frisk_ContinuousBody_0 at (0.04, 0.55, 0.00) [SkinnedMeshRenderer(on,shadow only,unseen)]", HostRun.Run(Frisk + "tree Frisk_ContinuousBody"));
+        Assert.Contains("Frisk_ContinuousBody_0 at (0.04, 0.55, 0.00) scale (0.55, 0.55, 0.55) [SkinnedMeshRenderer(on,shadow only,unseen)]", HostRun.Run(Frisk + "tree Frisk_ContinuousBody"));
     }
 
     [Fact]
@@ -43,7 +43,7 @@ public class FriskJobTests
         Assert.Contains("Frisk_View_Shovel model", output);
         Assert.Contains("Shovel model at (0.30, 1.30, 0.50) [MeshFilter, MeshRenderer(on,forced off,unseen)]", output);
         Assert.Contains("Shovel model at (0.00, 0.00, 0.50) [MeshFilter, MeshRenderer(on,seen by PlayerCamera)]", output);
-        Assert.Contains("Frisk_World_Belt bag model scale (1.13, 1.13, 1.13) at (0.11, 0.21, 0.07) [MeshFilter, MeshRenderer(on,unseen)]", output);
+        Assert.Contains("Frisk_World_Belt bag model at (0.11, 0.21, 0.07) scale (0.62, 0.62, 0.62) [MeshFilter, MeshRenderer(on,unseen)]", output);
         Assert.Contains("Two-hand grip exceeds this rig's reach for LargeaxleItem(Clone)", output);
     }
 
@@ -74,8 +74,8 @@ public class FriskJobTests
     {
         string output = HostRun.Run(Frisk + "emote Dance;tree Frisk_ContinuousBody;tree PlayerCursor;emote stop;wait 0.3;tree PlayerCursor");
         Assert.Contains("[emote] third person on", output);
-        Assert.Contains("Frisk_ContinuousBody_0 layer 1 at (0.04, 0.55, 0.00) [SkinnedMeshRenderer(on,seen by PlayerCamera)]", output);
-        Assert.Contains("PlayerCursor CrossHair scale (0.00, 0.00, 0.00)", output);
+        Assert.Contains("Frisk_ContinuousBody_0 layer 1 at (0.04, 0.55, 0.00) scale (0.55, 0.55, 0.55) [SkinnedMeshRenderer(on,seen by PlayerCamera)]", output);
+        Assert.Contains("PlayerCursor CrossHair at (0.00, 0.00, 0.00) scale (0.00, 0.00, 0.00)", output);
         Assert.Contains("[tree] PlayerCursor CrossHair at (0.00, 0.00, 0.00) [TextMeshProUGUI]", output);
     }
 

@@ -25,6 +25,7 @@ static class HostRun
         File.WriteAllText(ConfigFile(game, guid), text);
     }
 
+    public static string HostDll => Path.Combine(HostDir, "Host.dll");
     public static string HostDir => Path.Combine(Root, "stubs", "Host", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0");
 
     // A copy of the built host without the given files (paths under its folder), in a temp folder.

@@ -25,7 +25,7 @@ public class UnderCompanyJobTests
         string game = HostRun.NewGameFolder();
         HostRun.WriteConfig(game, "UnderCompany", "[3. Sans]\nEnabled = false\n");
         string output = HostRun.Run("", game);
-        Assert.Contains("FLOWEY scrap weight = 5 (0 item)", output);
+        Assert.Contains("FLOWEY scrap weight = 5 (1 item)", output);
         Assert.Contains("SansFigurine scrap weight = 0 (1 item)", output);
     }
 
@@ -42,7 +42,7 @@ public class UnderCompanyJobTests
     public void Language_is_handed_on_to_each_mod_or_warned_once()
     {
         string output = HostRun.Run("");
-        Assert.Single(output.Split('\n'), l => l.Contains("Flowey setting not applied: calsalia.flowey.language not loaded"));
+        Assert.Contains("calsalia.flowey.language General.Language = Auto", output);
         Assert.Contains("cyvatix.sans.figurine.scrap General.Language = English", output);
 
         string game = HostRun.NewGameFolder();

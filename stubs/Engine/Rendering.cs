@@ -58,7 +58,6 @@ namespace UnityEngine
             foreach (int i in t) { lo = Vector3.Min(lo, vertices[i]); hi = Vector3.Max(hi, vertices[i]); }
             return new Rendering.SubMeshDescriptor { indexCount = t.Length, bounds = new Bounds((lo + hi) * 0.5f, hi - lo) };
         }
-        public int blendShapeCount => 0;
 
         public void RecalculateBounds()
         {
@@ -95,7 +94,6 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     public partial class Texture2D : Texture
@@ -306,9 +304,6 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
-        [System.NonSerialized] Dictionary<int, float> blendWeights = new Dictionary<int, float>();
-        public float GetBlendShapeWeight(int index) => blendWeights.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => blendWeights[index] = value;
 
         // The mesh as the bones pose it now, in this renderer's local space.
         public void BakeMesh(Mesh mesh)

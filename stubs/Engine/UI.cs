@@ -75,10 +75,4 @@ namespace UnityEngine.SceneManagement
 {
     public static partial class SceneManager { }
 
-    public partial struct Scene
-    {
-        readonly bool valid;
-        internal Scene(bool valid) { this.valid = valid; }
-        public bool IsValid() => valid;
-    }
 }

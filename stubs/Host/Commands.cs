@@ -47,6 +47,8 @@ partial class Commands
             ["tree"] = a => Tree(string.Join(" ", a.Skip(1))),
             ["emote"] = a => { EmotesAPI.CustomEmotesAPI.PlayEmote(Me.gameObject, a[1] == "stop" ? null : a[1]); Frames(10); },
             ["suit"] = a => Suit(string.Join(" ", a.Skip(1)).Replace('_', ' ')),
+            ["save"] = a => Save(),
+            ["hit"] = a => Hit(),
         };
     }
 
@@ -77,6 +79,7 @@ partial class Commands
     {
         var round = StartOfRound.Instance;
         round.inShipPhase = false;
+        round.elevatorTransform.position = Vector3.zero;
         RoundManager.Instance.LoadNewLevel(UnityEngine.Random.Range(0, 100000), Scene.Level);
         round.shipHasLanded = true;
         Console.WriteLine($"[game] ship landed on {Scene.Level.PlanetName}");
@@ -87,7 +90,8 @@ partial class Commands
     {
         var round = StartOfRound.Instance;
         round.shipIsLeaving = true;
-        Frames(60);
+        // The ship lifts off: 30 m up over the second it takes to leave.
+        for (int i = 0; i < 60; i++) { round.elevatorTransform.position += Vector3.up * 0.5f; Frames(1); }
         round.shipHasLanded = false;
         round.shipIsLeaving = false;
         round.inShipPhase = true;
@@ -152,8 +156,14 @@ partial class Commands
             .Select(n => (n, d: Vector3.Distance(n.transform.position, eye)))
             .Where(x => x.d >= x.n.minRange && x.d <= x.n.maxRange).OrderBy(x => x.d).ToArray();
         if (nodes.Length == 0) Console.WriteLine("[scan] nothing");
-        foreach (var (n, d) in nodes)
-            Console.WriteLine($"[scan] {n.headerText} | {n.subText} (type {n.nodeType}, {d:F1} m)");
+        // The HUD shows each node on an element: its header, sub text and any caption under them.
+        var elements = HUDManager.Instance.PingScan(nodes.Select(x => x.n));
+        Frames(1);
+        for (int i = 0; i < nodes.Length; i++)
+        {
+            var texts = elements[i].GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Where(t => t.gameObject.activeInHierarchy).Select(t => t.text);
+            Console.WriteLine($"[scan] {string.Join(" | ", texts)} (type {nodes[i].n.nodeType}, {nodes[i].d:F1} m)");
+        }
     }
 
     static void Clients(int count)
@@ -219,13 +229,16 @@ partial class Commands
     static void Print(Transform t, int depth)
     {
         // Bare transforms (bones, holders) with nothing below them are left out.
-        if (t.GetComponentsInChildren<Component>(true).All(c => c is Transform)) return;
+        if (depth > 0 && t.GetComponentsInChildren<Component>(true).All(c => c is Transform)) return;
         var parts = t.gameObject.GetComponents<Component>().Where(c => !(c is Transform)).Select(c =>
             c is Renderer r ? $"{c.GetType().Name}({(r.enabled ? "on" : "off")}{(r.forceRenderingOff ? ",forced off" : "")}{(r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly ? ",shadow only" : "")},{r.SeenBy})"
             : c is Collider col ? $"{c.GetType().Name}({(col.enabled ? "on" : "off")})"
+            : c is AudioSource a && a.enabled ? $"AudioSource({(a.isPlaying ? "playing" : "stopped")}{(a.mute ? ",muted" : "")},volume {a.volume:F2},pitch {a.pitch:F2}"
+                + (a.spatialBlend > 0 ? $",3D {a.minDistance:F1}-{a.maxDistance:F1} m)" : ")")
             : c is Behaviour b && !b.enabled ? c.GetType().Name + "(disabled)" : c.GetType().Name);
-        Console.WriteLine($"[tree] {new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " (inactive)")}{(t.gameObject.layer != 0 ? " layer " + t.gameObject.layer : "")}"
-            + $"{(t.localScale != Vector3.one ? " scale " + t.localScale : "")} at {t.position} [{string.Join(", ", parts)}]");
+        string pose = (Quaternion.Angle(t.rotation, Quaternion.identity) > 0.01f ? $" rot {t.eulerAngles}" : "")
+            + (t.lossyScale != Vector3.one ? $" scale {t.lossyScale}" : "");
+        Console.WriteLine($"[tree] {new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " (inactive)")}{(t.gameObject.layer != 0 ? " layer " + t.gameObject.layer : "")} at {t.position}{pose} [{string.Join(", ", parts)}]");
         for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), depth + 1);
     }
 

@@ -45,6 +45,7 @@ static partial class Scene
         var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
         menu.testAllEnemiesLevel = ScriptableObject.CreateInstance<SelectableLevel>();
         round.allItemsList.itemsList.AddRange(VanillaItems());
+        BuildFloweyParts(Level, menu, round);
 
         var players = new List<PlayerControllerB>();
         for (ulong id = 0; id <= net.LocalClientId; id++) players.Add(AddPlayer(round, id, new Vector3(0, 0, 3f * id)));
@@ -113,7 +114,9 @@ static partial class Scene
         box.boomboxAudio.playOnAwake = false;
         box.musicAudios = new[] { AudioClip.Create("BoomboxMusic", 8000 * 30, 1, 8000, false) };
         yield return box.itemProperties;
-        yield return Vanilla<Shovel>("Shovel", false).itemProperties;
+        var shovel = Vanilla<Shovel>("Shovel", false).itemProperties;
+        shovel.isConductiveMetal = true;
+        yield return shovel;
         yield return Vanilla<GrabbableObject>("Jetpack", true).itemProperties;
         yield return Vanilla<BeltBagItem>("Belt bag", false).itemProperties;
         yield return Vanilla<GrabbableObject>("Large axle", true).itemProperties;
