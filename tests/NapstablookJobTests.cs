@@ -25,7 +25,7 @@ public class NapstablookJobTests
         HostRun.WriteConfig(game, "UnderCompany", "[5. Napstablook]\nSpawnChancePercent = 100\n");
         string output = HostRun.Run("land;wait 4", game);
         Assert.Contains("raldabex.NapstablookMonster Spawn.LandingChancePercent = 100", output);
-        Assert.Contains("Landing Napstablook roll: 61.98 / 100% => selected; pending indoor spawn", output);
+        Assert.Contains("Landing Napstablook roll: 48.80 / 100% => selected; pending indoor spawn", output);
         Assert.Contains("Napstablook spawned indoors at (30.00, 0.00, 30.00)", output);
     }
 

@@ -30,10 +30,11 @@ public class UnderCompanyJobTests
     }
 
     [Fact]
-    public void Spawn_settings_of_a_mod_that_is_not_loaded_give_one_warning()
+    public void Spawn_settings_are_handed_on_to_each_loaded_mod()
     {
         string output = HostRun.Run("");
-        Assert.Single(output.Split('\n'), l => l.Contains("Muffet setting not applied: raldabex.Muffet not loaded"));
+        Assert.DoesNotContain("setting not applied: raldabex", output);
+        Assert.Contains("raldabex.Muffet Spawn.RoundChancePercent = 12", output);
         Assert.Contains("raldabex.NapstablookMonster Spawn.EnableNaturalSpawn = True", output);
         Assert.Contains("Chainloader startup complete", output);
     }

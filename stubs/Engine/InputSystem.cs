@@ -7,12 +7,14 @@ namespace UnityEngine.InputSystem.Controls
 {
     public partial class ButtonControl
     {
-        internal int pressedFrame = -1;
+        internal int pressedFrame = -1, releasedFrame = -1;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool isPressed => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => pressedFrame == Time.frameCount - 1;
+        public bool isPressed => Time.frameCount >= pressedFrame && Time.frameCount < releasedFrame;
+        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
         // Held down during the next frame.
-        public void Press() => pressedFrame = Time.frameCount + 1;
+        public void Press() => Hold(1);
+        // Held down from the next frame for `frames` frames.
+        public void Hold(int frames) { pressedFrame = Time.frameCount + 1; releasedFrame = pressedFrame + frames; }
     }
 
     public partial class KeyControl : ButtonControl { }

@@ -195,7 +195,7 @@ namespace UnityEngine
     // The fixed table of tag and layer names the code uses.
     static partial class Tags
     {
-        static readonly string[] known = { "Untagged", "Player", "PhysicsProp", "MainCamera", "Enemy", "AINode", "OutsideAINode" };
+        static readonly string[] known = { "Untagged", "Player", "PhysicsProp", "MainCamera", "Enemy", "AINode", "OutsideAINode", "InteractTrigger", "DoNotSet" };
         internal static string Check(string tag) =>
             Array.IndexOf(known, tag) >= 0 ? tag : throw new UnityException("Tag: " + tag + " is not defined.");
     }
@@ -205,7 +205,7 @@ namespace UnityEngine
         static readonly string[] names = new string[32];
         static LayerMask()
         {
-            names[0] = "Default"; names[3] = "Player"; names[5] = "UI"; names[6] = "Props"; names[8] = "Room";
+            names[0] = "Default"; names[3] = "Player"; names[5] = "UI"; names[6] = "Props"; names[8] = "Room"; names[9] = "InteractableObject";
             names[19] = "Enemies"; names[22] = "ScanNode";
         }
         public int value;

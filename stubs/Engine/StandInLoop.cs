@@ -25,7 +25,11 @@ namespace UnityEngine
         {
             var m = Find(c.GetType(), message);
             if (m == null) return;
-            try { m.Invoke(c, null); }
+            try
+            {
+                // A Start that returns an IEnumerator runs as a coroutine.
+                if (m.Invoke(c, null) is System.Collections.IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
+            }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 

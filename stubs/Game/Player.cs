@@ -27,8 +27,12 @@ namespace GameNetcodeStuff
         public float grabDistance = 3f;
         public float movementSpeed = 4.6f;
 
+        // The local player's E interacts with the trigger in front of their eyes.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Update() { }
+        public void Update()
+        {
+            if (IsOwner && !isPlayerDead && UnityEngine.InputSystem.Keyboard.current.eKey.wasPressedThisFrame) Interact();
+        }
 
         public void Grab(GrabbableObject item)
         {
@@ -41,6 +45,7 @@ namespace GameNetcodeStuff
             item.isHeld = true;
             item.isPocketed = false;
             item.playerHeldBy = this;
+            carryWeight += Mathf.Max(0f, item.itemProperties.weight - 1f);
             item.parentObject = IsOwner ? localItemHolder : serverItemHolder;
             item.GrabItem();
             item.EquipItem();
@@ -72,6 +77,7 @@ namespace GameNetcodeStuff
             if (item == null) return;
             ItemSlots[currentItemSlot] = null;
             currentlyHeldObjectServer = null;
+            carryWeight -= Mathf.Max(0f, item.itemProperties.weight - 1f);
             item.parentObject = null;
             item.isHeld = false;
             item.isPocketed = false;

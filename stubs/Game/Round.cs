@@ -52,8 +52,8 @@ public partial class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; private set; }
     public SelectableLevel currentLevel;
-    public List<GameObject> insideAINodes = new List<GameObject>();
-    public List<GameObject> outsideAINodes = new List<GameObject>();
+    public GameObject[] insideAINodes = new GameObject[0];
+    public GameObject[] outsideAINodes = new GameObject[0];
 
     void Awake() => Instance = this;
 
@@ -63,7 +63,8 @@ public partial class RoundManager : NetworkBehaviour
         currentLevel = newLevel;
         if (!IsServer) return;
         SpawnScrapInLevel();
-        SpawnEnemyInLevel();
+        ResetEnemySpawningVariables();
+        BeginEnemySpawning();
     }
 
     // One inside enemy picked by rarity, if any has a rarity above 0 (host only).
@@ -74,7 +75,7 @@ public partial class RoundManager : NetworkBehaviour
         if (total == 0) return;
         int roll = Random.Range(0, total);
         var pick = pool.First(e => (roll -= e.rarity) < 0);
-        var node = insideAINodes[Random.Range(0, insideAINodes.Count)].transform.position;
+        var node = insideAINodes[Random.Range(0, insideAINodes.Length)].transform.position;
         SpawnEnemyGameObject(node, 0f, -1, pick.enemyType);
     }
 
@@ -98,7 +99,7 @@ public partial class RoundManager : NetworkBehaviour
         {
             int roll = Random.Range(0, total);
             var pick = pool.First(s => (roll -= s.rarity) < 0);
-            var node = insideAINodes[Random.Range(0, insideAINodes.Count)].transform.position;
+            var node = insideAINodes[Random.Range(0, insideAINodes.Length)].transform.position;
             SpawnItem(pick.spawnableItem, node + new Vector3(Random.Range(-2f, 2f), 0f, Random.Range(-2f, 2f)), true);
         }
     }

@@ -25,11 +25,12 @@ partial class Commands
             ["seed"] = a => UnityEngine.Random.InitState(int.Parse(a[1])),
             ["land"] = a => Land(),
             ["leave"] = a => Leave(),
-            ["move"] = a => Me.transform.position = V(a, 1),
+            ["move"] = a => { Me.transform.position = V(a, 1); Me.isInsideFactory = Scene.Interior.Contains(V(a, 1)); },
             ["look"] = a => Look(F(a, 1), F(a, 2)),
             ["spawn-item"] = a => SpawnItem(a),
             ["grab"] = a => Grab(),
             ["use"] = a => { Held?.UseItemOnClient(true); Frames(1); },
+            ["hold-use"] = a => HoldUse(F(a, 1)),
             ["click"] = a => { Input.PressMouse(0); Frames(1); },
             ["slot"] = a => { Me.SwitchToSlot(int.Parse(a[1])); Frames(1); },
             ["pocket"] = a => { Me.Pocket(); Frames(1); },
@@ -42,7 +43,9 @@ partial class Commands
             ["recv"] = a => Recv(a),
             ["new-session"] = a => NewSession(),
             ["as"] = a => As(a),
-            ["key"] = a => { UnityEngine.InputSystem.Keyboard.current[a[1].ToLowerInvariant()].Press(); Frames(1); },
+            ["key"] = a => Key(a),
+            ["hit"] = a => Hit(),
+            ["save"] = a => GameNetworkManager.Instance.SaveItemsInShip(),
             ["spawn-enemy"] = a => SpawnEnemy(a),
             ["tree"] = a => Tree(string.Join(" ", a.Skip(1))),
         };
@@ -119,6 +122,33 @@ partial class Commands
         var type = Resources.FindObjectsOfTypeAll<EnemyType>().FirstOrDefault(t => string.Equals(t.enemyName, a[1].Replace('_', ' '), StringComparison.OrdinalIgnoreCase));
         if (type == null) { Console.WriteLine("no enemy named " + a[1]); return; }
         RoundManager.Instance.SpawnEnemyGameObject(V(a, 2), 0f, -1, type);
+        Frames(1);
+    }
+
+    // key NAME [ctrl]: the key (with Ctrl held) down for one frame.
+    static void Key(string[] a)
+    {
+        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        keyboard[a[1].ToLowerInvariant()].Press();
+        if (a.Length > 2 && a[2] == "ctrl") keyboard["leftctrl"].Press();
+        Frames(1);
+    }
+
+    // hold-use S: use with the held item, the left button held down for S seconds (and a frame
+    // more, so that an S-second hold is complete however the frame times round).
+    static void HoldUse(float seconds)
+    {
+        int frames = (int)Math.Round(seconds / StandInLoop.Step) + 2;
+        Held?.UseItemOnClient(true);
+        UnityEngine.InputSystem.Mouse.current.leftButton.Hold(frames);
+        Frames(frames + 1);
+    }
+
+    // hit: a swing of the held shovel.
+    static void Hit()
+    {
+        if (!(Held is Shovel shovel)) { Console.WriteLine("not holding a shovel"); return; }
+        shovel.HitShovel();
         Frames(1);
     }
 
@@ -209,6 +239,7 @@ partial class Commands
         var parts = t.gameObject.GetComponents<Component>().Where(c => !(c is Transform)).Select(c =>
             c is Renderer r ? $"{c.GetType().Name}({(r.enabled ? "on" : "off")}{(r.forceRenderingOff ? ",forced off" : "")}{(r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly ? ",shadow only" : "")})"
             : c is Collider col ? $"{c.GetType().Name}({(col.enabled ? "on" : "off")})"
+            : c is TextMesh text ? $"TextMesh(\"{text.text}\")"
             : c is Behaviour b && !b.enabled ? c.GetType().Name + "(disabled)" : c.GetType().Name);
         Console.WriteLine($"[tree] {new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " (inactive)")} at {t.position} [{string.Join(", ", parts)}]");
         for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), depth + 1);
@@ -217,7 +248,7 @@ partial class Commands
     static void Status()
     {
         var p = Me;
-        Console.WriteLine($"player {p.playerUsername} at {p.transform.position} health {p.health} {(p.isPlayerDead ? "dead" : "alive")} speed {p.movementSpeed:F2}");
+        Console.WriteLine($"player {p.playerUsername} at {p.transform.position} health {p.health} {(p.isPlayerDead ? "dead" : "alive")} speed {p.movementSpeed:F2} weight {p.carryWeight:F3}");
         Console.WriteLine("held: " + Describe(p.currentlyHeldObjectServer));
         Console.WriteLine("slots: " + string.Join(" ", p.ItemSlots.Select((g, i) => $"[{i}{(i == p.currentItemSlot ? "*" : "")} {Describe(g)}]")));
         var items = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld)

@@ -18,6 +18,7 @@ static partial class Program
         string gameRoot = Path.GetFullPath(args.FirstOrDefault(a => !a.StartsWith("--")) ?? exeDir);
         bool client = args.Contains("--client");
         Paths.SetPaths(gameRoot, Path.Combine(exeDir, "BepInEx", "plugins"));
+        Application.persistentDataPath = gameRoot;
 
         var net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         if (client) net.StartClient(); else net.StartHost();
@@ -25,6 +26,13 @@ static partial class Program
         AudioSource.Started += (source, clip) => Console.WriteLine($"[sound] {clip.name} on {source.gameObject.name}"
             + (source.mute ? " (muted)" : "") + (source.volume != 1f ? $" volume {source.volume:F2}" : ""));
         Canvas.Opened += canvas => Console.WriteLine($"[screen] overlay {canvas.gameObject.name}");
+        // An IMGUI box counts as opened on the first frame it is drawn after one without it.
+        int lastBoxFrame = -2;
+        GUI.Boxed += text =>
+        {
+            if (Time.frameCount > lastBoxFrame + 1) Console.WriteLine("[screen] overlay box: " + text.Split('\n')[0]);
+            lastBoxFrame = Time.frameCount;
+        };
         Chainloader.Start(Paths.PluginPath);
 
         var commands = new Commands();

@@ -1,6 +1,7 @@
 // The host's part: the game's scene, as the host game would build it before plug-ins load: the ship,
 // one level with a floor and AI nodes, and the players (the local one and, on a guest, the host's).
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -9,6 +10,8 @@ static partial class Scene
 {
     public static PlayerControllerB LocalPlayer;
     public static SelectableLevel Level;
+    // The facility's interior, around the level's AI nodes: a player there is inside the factory.
+    public static readonly Bounds Interior = new Bounds(new Vector3(35, 0, 35), new Vector3(40, 20, 40));
 
     public static void Build(NetworkManager net)
     {
@@ -17,6 +20,15 @@ static partial class Scene
         box.center = new Vector3(0, -0.5f, 0);
         box.size = new Vector3(400, 1, 400);
 
+        // The facility's walls around its interior.
+        foreach (var (center, size) in new[] { (new Vector3(15, 2, 35), new Vector3(0.5f, 4, 40)), (new Vector3(55, 2, 35), new Vector3(0.5f, 4, 40)),
+            (new Vector3(35, 2, 15), new Vector3(40, 4, 0.5f)), (new Vector3(35, 2, 55), new Vector3(40, 4, 0.5f)) })
+        {
+            var wall = new GameObject("FacilityWall") { layer = LayerMask.NameToLayer("Room") };
+            wall.transform.position = center;
+            wall.AddComponent<BoxCollider>().size = size;
+        }
+
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         var manager = new GameObject("RoundManager").AddComponent<RoundManager>();
         new GameObject("HUDManager").AddComponent<HUDManager>();
@@ -24,17 +36,24 @@ static partial class Scene
 
         var ship = new GameObject("HangarShip");
         round.elevatorTransform = ship.transform;
+        var shipBounds = ship.AddComponent<BoxCollider>();
+        shipBounds.isTrigger = true;
+        shipBounds.center = new Vector3(0, 1.5f, 0);
+        shipBounds.size = new Vector3(4, 3, 8);
+        round.shipBounds = shipBounds;
+        manager.spawnedScrapContainer = new GameObject("Environment").transform;
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
         round.currentLevel = Level = ScriptableObject.CreateInstance<SelectableLevel>();
         Level.name = "ExperimentationLevel";
-        foreach (var p in new[] { new Vector3(30, 0, 30), new Vector3(40, 0, 25), new Vector3(35, 0, 45) })
-            manager.insideAINodes.Add(new GameObject("AINode") { tag = "AINode", transform = { position = p } });
-        foreach (var p in new[] { new Vector3(-20, 0, 10), new Vector3(-25, 0, -15) })
-            manager.outsideAINodes.Add(new GameObject("OutsideAINode") { tag = "OutsideAINode", transform = { position = p } });
+        manager.insideAINodes = new[] { new Vector3(30, 0, 30), new Vector3(40, 0, 25), new Vector3(35, 0, 45) }
+            .Select(p => new GameObject("AINode") { tag = "AINode", transform = { position = p } }).ToArray();
+        manager.outsideAINodes = new[] { new Vector3(-20, 0, 10), new Vector3(-25, 0, -15) }
+            .Select(p => new GameObject("OutsideAINode") { tag = "OutsideAINode", transform = { position = p } }).ToArray();
         round.playerRagdolls.Add(Prefab("PlayerRagdoll"));
         var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
         menu.testAllEnemiesLevel = ScriptableObject.CreateInstance<SelectableLevel>();
         round.allItemsList.itemsList.Add(Boombox());
+        round.allItemsList.itemsList.Add(Shovel());
 
         var players = new List<PlayerControllerB>();
         for (ulong id = 0; id <= net.LocalClientId; id++) players.Add(AddPlayer(round, id, new Vector3(0, 0, 3f * id)));
@@ -63,6 +82,7 @@ static partial class Scene
         player.thisPlayerModelLOD1 = Child(model, "LOD1", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
         player.thisPlayerModelLOD2 = Child(model, "LOD2", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
         player.thisPlayerModelArms = Child(camera, "ScavengerModelArms", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+        player.localArmsTransform = player.thisPlayerModelArms.transform;
         player.serverItemHolder = Child(model, "ServerItemHolder", new Vector3(0.3f, 1.1f, 0.4f)).transform;
         player.headCostumeContainer = Child(model, "HeadCostumeContainer", new Vector3(0, 1.7f, 0)).transform;
         player.headCostumeContainerLocal = Child(camera, "HeadCostumeContainerLocal", Vector3.zero).transform;
@@ -100,6 +120,18 @@ static partial class Scene
         box.boomboxAudio.playOnAwake = false;
         var music = AudioClip.Create("BoomboxMusic", 8000 * 30, 1, 8000, false);
         box.musicAudios = new[] { music };
+        return item;
+    }
+
+    // The game's own shovel, which hits enemies.
+    static Item Shovel()
+    {
+        var item = ScriptableObject.CreateInstance<Item>();
+        item.name = item.itemName = "Shovel";
+        item.spawnPrefab = Prefab("ShovelItem");
+        item.spawnPrefab.tag = "PhysicsProp";
+        item.spawnPrefab.AddComponent<NetworkObject>();
+        item.spawnPrefab.AddComponent<Shovel>();
         return item;
     }
 

@@ -1,5 +1,5 @@
 // Small working replacement of LethalLib: the "evaisa.lethallib" plug-in, network prefabs and the scrap
-// registry, which records each registration with the calling assembly's name as its mod name. When the
+// registry, which records and logs each registration with the calling assembly's name as its mod name. When the
 // round's level is set up, registered scrap joins its spawn list with its current rarity, and the items
 // join the game's item list.
 using System.Collections.Generic;
@@ -35,6 +35,7 @@ namespace LethalLib.Modules
 
     public static partial class Enemies
     {
+        static readonly BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("LethalLib");
         public enum SpawnType { Default, Daytime, Outside }
 
         public partial class SpawnableEnemy
@@ -50,14 +51,20 @@ namespace LethalLib.Modules
         public static List<SpawnableEnemy> spawnableEnemies = new List<SpawnableEnemy>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void RegisterEnemy(EnemyType enemy, int rarity, Levels.LevelTypes levelFlags, SpawnType spawnType, TerminalNode infoNode = null, TerminalKeyword infoKeyword = null) =>
+        public static void RegisterEnemy(EnemyType enemy, int rarity, Levels.LevelTypes levelFlags, SpawnType spawnType, TerminalNode infoNode = null, TerminalKeyword infoKeyword = null)
+        {
             spawnableEnemies.Add(new SpawnableEnemy { enemy = enemy, rarity = rarity, spawnType = spawnType, terminalNode = infoNode, infoKeyword = infoKeyword,
                 modName = Assembly.GetCallingAssembly().GetName().Name });
+            Log.LogInfo($"Registered enemy {enemy.enemyName} (rarity {rarity}, bestiary \"{infoKeyword?.word}\")");
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void RegisterEnemy(EnemyType enemy, int rarity, Levels.LevelTypes levelFlags, TerminalNode infoNode = null, TerminalKeyword infoKeyword = null) =>
+        public static void RegisterEnemy(EnemyType enemy, int rarity, Levels.LevelTypes levelFlags, TerminalNode infoNode = null, TerminalKeyword infoKeyword = null)
+        {
             spawnableEnemies.Add(new SpawnableEnemy { enemy = enemy, rarity = rarity, spawnType = enemy.isOutsideEnemy ? SpawnType.Outside : SpawnType.Default,
                 terminalNode = infoNode, infoKeyword = infoKeyword, modName = Assembly.GetCallingAssembly().GetName().Name });
+            Log.LogInfo($"Registered enemy {enemy.enemyName} (rarity {rarity}, bestiary \"{infoKeyword?.word}\")");
+        }
 
         internal static void JoinLevel(SelectableLevel level)
         {
@@ -87,6 +94,7 @@ namespace LethalLib.Modules
 
     public static partial class Items
     {
+        static readonly BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("LethalLib");
         public partial class ScrapItem
         {
             public Item item;
@@ -105,6 +113,7 @@ namespace LethalLib.Modules
             var entry = new ScrapItem { item = spawnableItem, modName = Assembly.GetCallingAssembly().GetName().Name, rarity = rarity, spawnLevels = levelFlags };
             entry.levelRarities[levelFlags] = rarity;
             scrapItems.Add(entry);
+            Log.LogInfo($"Registered scrap {spawnableItem.itemName} (rarity {rarity}) from {entry.modName}");
         }
 
         internal static void JoinLevel(SelectableLevel newLevel)

@@ -1,0 +1,48 @@
+// Stand-in for the Unity engine's further rendering, scene, animator and audio members the program
+// uses: plain values, nothing drawn or played.
+using System.Linq;
+
+namespace UnityEngine.Rendering
+{
+    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public partial struct Scene
+    {
+        internal bool valid;
+        public bool IsValid() => valid;
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class Material
+    {
+        public void SetInt(string name, int value) => SetFloat(name, value);
+    }
+
+    public partial class GameObject
+    {
+        // Every live object belongs to the one loaded scene.
+        public SceneManagement.Scene scene => new SceneManagement.Scene { valid = !destroyed };
+    }
+
+    public partial class Object
+    {
+        public static Object FindObjectOfType(System.Type type) =>
+            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components).FirstOrDefault(type.IsInstanceOfType);
+    }
+
+    public partial class Animator
+    {
+        readonly System.Collections.Generic.Dictionary<string, bool> bools = new System.Collections.Generic.Dictionary<string, bool>();
+        public void SetBool(string name, bool value) => bools[name] = value;
+    }
+
+    public partial class AudioSource
+    {
+        public float time { get; set; }
+    }
+}
