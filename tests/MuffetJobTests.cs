@@ -52,10 +52,11 @@ public class MuffetJobTests
     }
 
     [Fact]
-    public void Trades_refuse_cheap_items_and_count_a_valuable_one_as_half()
+    public void Trades_need_an_item_refuse_cheap_ones_and_count_a_valuable_one_as_half()
     {
-        string output = HostRun.Run(Near + "spawn-item Boombox;grab;key E;tree Muffet_Trade_Rejection;wait 3;"
+        string output = HostRun.Run(Near + "key E;spawn-item Boombox;grab;key E;tree Muffet_Trade_Rejection;wait 3;"
             + "spawn-item SansFigurineItem;grab;key E;tree Muffet_Happy_Heart_0;tree Donation;status");
+        Assert.Contains("[tip] Muffet / You're not holding anything.", output);
         Assert.Contains("[MuffetTrade] REJECT item=Boombox, value=0", output);
         Assert.Contains("[sound] Muffet_Reject", output);
         Assert.Contains("TRADE_REACTION: You don't understand", output);

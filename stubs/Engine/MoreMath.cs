@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's further vector, angle and random math the program uses (real math,
-// the engine's conventions: degrees, left-handed, Y up).
+// Stand-in for the Unity engine's further vector, angle and random math and its unscaled frame step,
+// as the program uses them (real math, the engine's conventions: degrees, left-handed, Y up).
 using System;
 
 namespace UnityEngine

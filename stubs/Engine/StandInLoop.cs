@@ -28,7 +28,7 @@ namespace UnityEngine
             try
             {
                 // A Start that returns an IEnumerator runs as a coroutine.
-                if (m.Invoke(c, null) is System.Collections.IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
+                if (m.Invoke(c, null) is System.Collections.IEnumerator routine && message == "Start" && c is MonoBehaviour mb) mb.StartCoroutine(routine);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
