@@ -70,10 +70,6 @@ namespace UnityEngine
     public partial class Mesh
     {
         public Color[] colors = new Color[0];
-        readonly List<(string name, Vector3[] deltas)> blendShapes = new List<(string, Vector3[])>();
-        public int blendShapeCount => blendShapes.Count;
-
-        public void MarkDynamic() { }
 
         public void Clear()
         {
@@ -81,10 +77,6 @@ namespace UnityEngine
             triangles = new int[0];
         }
 
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents) =>
-            blendShapes.Add((shapeName, (Vector3[])deltaVertices.Clone()));
     }
 
     public partial class SkinnedMeshRenderer

@@ -164,7 +164,7 @@ public partial class Shovel
         {
             var detect = hit.collider.GetComponent<EnemyAICollisionDetect>();
             if (detect == null || detect.mainScript == null || !hitEnemies.Add(detect.mainScript)) continue;
-            Debug.Log($"[game] shovel hit {detect.mainScript.enemyType?.enemyName ?? detect.mainScript.name}");
+            Debug.Log($"[game] shovel hit {detect.mainScript.enemyType?.enemyName ?? detect.mainScript.name} (force {shovelHitForce})");
             detect.mainScript.HitEnemy(shovelHitForce, playerHeldBy, true, -1);
         }
         if (hitEnemies.Count == 0) Debug.Log("[game] shovel hit nothing");
@@ -243,10 +243,12 @@ public partial class GameNetworkManager
     public static string saveFolder;
     static string SaveFile => System.IO.Path.Combine(saveFolder ?? ".", "SaveFile.txt");
 
-    // Writes each spawned item's name, place, value and, where its Item asks, its own save data.
+    // Saves the ship's items, then writes each spawned item's name, place, value and, where its Item
+    // asks, its own save data.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveGame()
     {
+        SaveItemsInShip();
         var lines = new List<string>();
         foreach (var item in Object.FindObjectsOfType<GrabbableObject>())
         {

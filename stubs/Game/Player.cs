@@ -27,8 +27,12 @@ namespace GameNetcodeStuff
         public float grabDistance = 3f;
         public float movementSpeed = 4.6f;
 
+        // The local player's E interacts with the trigger in front of their eyes.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Update() { }
+        public void Update()
+        {
+            if (IsOwner && !isPlayerDead && UnityEngine.InputSystem.Keyboard.current.eKey.wasPressedThisFrame) Interact();
+        }
 
         public void Grab(GrabbableObject item)
         {
@@ -41,6 +45,7 @@ namespace GameNetcodeStuff
             item.isHeld = true;
             item.isPocketed = false;
             item.playerHeldBy = this;
+            carryWeight += Mathf.Max(0f, item.itemProperties.weight - 1f);
             item.parentObject = IsOwner ? localItemHolder : serverItemHolder;
             if (item.NetworkObject != null && item.NetworkObject.IsSpawned) GrabObjectClientRpc(true, new NetworkObjectReference(item.NetworkObject));
             item.GrabItem();
@@ -73,6 +78,7 @@ namespace GameNetcodeStuff
             if (item == null) return;
             ItemSlots[currentItemSlot] = null;
             currentlyHeldObjectServer = null;
+            carryWeight -= Mathf.Max(0f, item.itemProperties.weight - 1f);
             item.parentObject = null;
             if (item.transform.parent != null && item.transform.IsChildOf(transform)) item.transform.SetParent(null, true);
             item.isHeld = false;

@@ -25,11 +25,12 @@ partial class Commands
             ["seed"] = a => UnityEngine.Random.InitState(int.Parse(a[1])),
             ["land"] = a => Land(),
             ["leave"] = a => Leave(),
-            ["move"] = a => Me.transform.position = V(a, 1),
+            ["move"] = a => { Me.transform.position = V(a, 1); Me.isInsideFactory = Scene.Interior.Contains(V(a, 1)); },
             ["look"] = a => Look(F(a, 1), F(a, 2)),
             ["spawn-item"] = a => SpawnItem(a),
             ["grab"] = a => Grab(),
             ["use"] = a => { Held?.UseItemOnClient(true); Frames(1); },
+            ["hold-use"] = a => HoldUse(F(a, 1)),
             ["click"] = a => { Input.PressMouse(0); Frames(1); },
             ["slot"] = a => { Me.SwitchToSlot(int.Parse(a[1])); Frames(1); },
             ["pocket"] = a => { Me.Pocket(); Frames(1); },
@@ -42,7 +43,7 @@ partial class Commands
             ["recv"] = a => Recv(a),
             ["new-session"] = a => NewSession(),
             ["as"] = a => As(a),
-            ["key"] = a => { UnityEngine.InputSystem.Keyboard.current[a[1].ToLowerInvariant()].Press(); Frames(1); },
+            ["key"] = a => Key(a),
             ["spawn-enemy"] = a => SpawnEnemy(a),
             ["tree"] = a => Tree(string.Join(" ", a.Skip(1))),
             ["emote"] = a => { EmotesAPI.CustomEmotesAPI.PlayEmote(Me.gameObject, a[1] == "stop" ? null : a[1]); Frames(10); },
@@ -136,6 +137,25 @@ partial class Commands
         Me.currentSuitID = id;
         Console.WriteLine($"[game] {Me.playerUsername} put on {StartOfRound.Instance.unlockablesList.unlockables[id].unlockableName}");
         Frames(20);
+    }
+
+    // key NAME [ctrl]: the key (with Ctrl held) down for one frame.
+    static void Key(string[] a)
+    {
+        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        keyboard[a[1].ToLowerInvariant()].Press();
+        if (a.Length > 2 && a[2] == "ctrl") keyboard["leftctrl"].Press();
+        Frames(1);
+    }
+
+    // hold-use S: use with the held item, the left button held down for S seconds (and a frame
+    // more, so that an S-second hold is complete however the frame times round).
+    static void HoldUse(float seconds)
+    {
+        int frames = (int)Math.Round(seconds / StandInLoop.Step) + 2;
+        Held?.UseItemOnClient(true);
+        UnityEngine.InputSystem.Mouse.current.leftButton.Hold(frames);
+        Frames(frames + 1);
     }
 
     static void Grab()
@@ -235,6 +255,7 @@ partial class Commands
             : c is Collider col ? $"{c.GetType().Name}({(col.enabled ? "on" : "off")})"
             : c is AudioSource a && a.enabled ? $"AudioSource({(a.isPlaying ? "playing" : "stopped")}{(a.mute ? ",muted" : "")},volume {a.volume:F2},pitch {a.pitch:F2}"
                 + (a.spatialBlend > 0 ? $",3D {a.minDistance:F1}-{a.maxDistance:F1} m)" : ")")
+            : c is TextMesh text ? $"TextMesh(\"{text.text}\")"
             : c is Behaviour b && !b.enabled ? c.GetType().Name + "(disabled)" : c.GetType().Name);
         string pose = (Quaternion.Angle(t.rotation, Quaternion.identity) > 0.01f ? $" rot {t.eulerAngles}" : "")
             + (t.lossyScale != Vector3.one ? $" scale {t.lossyScale}" : "");
@@ -245,7 +266,7 @@ partial class Commands
     static void Status()
     {
         var p = Me;
-        Console.WriteLine($"player {p.playerUsername} at {p.transform.position} health {p.health} {(p.isPlayerDead ? "dead" : "alive")} speed {p.movementSpeed:F2}");
+        Console.WriteLine($"player {p.playerUsername} at {p.transform.position} health {p.health} {(p.isPlayerDead ? "dead" : "alive")} speed {p.movementSpeed:F2} weight {p.carryWeight:F3}");
         Console.WriteLine("held: " + Describe(p.currentlyHeldObjectServer));
         Console.WriteLine("slots: " + string.Join(" ", p.ItemSlots.Select((g, i) => $"[{i}{(i == p.currentItemSlot ? "*" : "")} {Describe(g)}]")));
         var items = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld)

@@ -1,6 +1,7 @@
 // The host's part: the game's scene, as the host game would build it before plug-ins load: the ship,
 // one level with a floor and AI nodes, and the players (the local one and, on a guest, the host's).
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -9,6 +10,8 @@ static partial class Scene
 {
     public static PlayerControllerB LocalPlayer;
     public static SelectableLevel Level;
+    // The facility's interior, around the level's AI nodes: a player there is inside the factory.
+    public static readonly Bounds Interior = new Bounds(new Vector3(35, 0, 35), new Vector3(40, 20, 40));
 
     public static void Build(NetworkManager net)
     {
@@ -16,6 +19,15 @@ static partial class Scene
         var box = floor.AddComponent<BoxCollider>();
         box.center = new Vector3(0, -0.5f, 0);
         box.size = new Vector3(400, 1, 400);
+
+        // The facility's walls around its interior.
+        foreach (var (center, size) in new[] { (new Vector3(15, 2, 35), new Vector3(0.5f, 4, 40)), (new Vector3(55, 2, 35), new Vector3(0.5f, 4, 40)),
+            (new Vector3(35, 2, 15), new Vector3(40, 4, 0.5f)), (new Vector3(35, 2, 55), new Vector3(40, 4, 0.5f)) })
+        {
+            var wall = new GameObject("FacilityWall") { layer = LayerMask.NameToLayer("Room") };
+            wall.transform.position = center;
+            wall.AddComponent<BoxCollider>().size = size;
+        }
 
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         var manager = new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -25,13 +37,19 @@ static partial class Scene
 
         var ship = new GameObject("HangarShip");
         round.elevatorTransform = ship.transform;
+        var shipBounds = ship.AddComponent<BoxCollider>();
+        shipBounds.isTrigger = true;
+        shipBounds.center = new Vector3(0, 1.5f, 0);
+        shipBounds.size = new Vector3(4, 3, 8);
+        round.shipBounds = shipBounds;
+        manager.spawnedScrapContainer = new GameObject("Environment").transform;
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
         round.currentLevel = Level = ScriptableObject.CreateInstance<SelectableLevel>();
         Level.name = "ExperimentationLevel";
-        foreach (var p in new[] { new Vector3(30, 0, 30), new Vector3(40, 0, 25), new Vector3(35, 0, 45) })
-            manager.insideAINodes.Add(new GameObject("AINode") { tag = "AINode", transform = { position = p } });
-        foreach (var p in new[] { new Vector3(-20, 0, 10), new Vector3(-25, 0, -15) })
-            manager.outsideAINodes.Add(new GameObject("OutsideAINode") { tag = "OutsideAINode", transform = { position = p } });
+        manager.insideAINodes = new[] { new Vector3(30, 0, 30), new Vector3(40, 0, 25), new Vector3(35, 0, 45) }
+            .Select(p => new GameObject("AINode") { tag = "AINode", transform = { position = p } }).ToArray();
+        manager.outsideAINodes = new[] { new Vector3(-20, 0, 10), new Vector3(-25, 0, -15) }
+            .Select(p => new GameObject("OutsideAINode") { tag = "OutsideAINode", transform = { position = p } }).ToArray();
         var ragdoll = Prefab("PlayerRagdoll");
         ragdoll.AddComponent<DeadBodyInfo>();
         PlayerRig.Build(ragdoll.transform, "RagdollBody");
@@ -83,6 +101,7 @@ static partial class Scene
         player.playerBadgeMesh = Child(model, "LevelSticker", new Vector3(0.1f, 1.3f, 0.1f)).AddComponent<MeshFilter>();
         player.playerBadgeMesh.gameObject.AddComponent<MeshRenderer>();
         player.playerBetaBadgeMesh = Child(model, "BetaBadge", new Vector3(-0.1f, 1.3f, 0.1f)).AddComponent<MeshRenderer>();
+        player.localArmsTransform = player.thisPlayerModelArms.transform;
         player.serverItemHolder = Child(model, "ServerItemHolder", new Vector3(0.3f, 1.1f, 0.4f)).transform;
         player.headCostumeContainer = Child(model, "HeadCostumeContainer", new Vector3(0, 1.7f, 0)).transform;
         player.headCostumeContainerLocal = Child(camera, "HeadCostumeContainerLocal", Vector3.zero).transform;
@@ -155,6 +174,8 @@ static partial class Scene
         scan.maxRange = 13;
         return grabbable;
     }
+
+    // The game's own shovel, which hits enemies.
 
     static GameObject Child(GameObject parent, string name, Vector3 local)
     {
