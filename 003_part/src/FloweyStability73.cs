@@ -590,7 +590,7 @@ public sealed class FloweyStability73 : BaseUnityPlugin
         if (bloom == null) return;
         // The host calls BeginMetamorphosis again every 0.6 s, and the original returns early once
         // started, so only the first call (the birth) is captured.
-        if (omegaAnchors.TryGetValue(__instance, out OmegaAnchor captured)) return;
+        if (omegaAnchors.TryGetValue(__instance, out _)) return;
         omegaAnchors.Add(__instance, new OmegaAnchor { pos = bloom.transform.position });
         bloom.inSpecialAnimation = true;
         bloom.movingTowardsTargetPlayer = false;
