@@ -16,8 +16,7 @@ namespace UnityEngine
 
     public partial class Object
     {
-        public static Object FindObjectOfType(System.Type type) =>
-            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components).FirstOrDefault(type.IsInstanceOfType);
+        public static Object FindObjectOfType(System.Type type) => FindObjectsOfType(type).FirstOrDefault();
     }
 
     public partial class AudioSource
