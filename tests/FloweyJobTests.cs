@@ -123,6 +123,15 @@ public class FloweyJobTests
     }
 
     [Fact]
+    public void Guest_joining_after_the_omega_died_sees_the_limp_corpse_at_its_resting_place()
+    {
+        string output = HostRun.Run("wait 0.2;spawn-enemy Cadaver_Bloom 0 0 8;recv 0 hihi.flowey.omega.variant.v2 u64:3 u64:2 u8:1 f32:30;frames 3;"
+            + "tree FLOWEY_OmegaNightmare_Cosmetic", extraArgs: "--client");
+        Assert.Contains("FLOWEY Omega: silent limp corpse after 5 seconds", output);
+        Assert.Contains("[tree] FLOWEY_OmegaNightmare_Cosmetic at (0.00, -0.01, 8.00)", output);
+    }
+
+    [Fact]
     public void First_pickup_rolls_once_with_its_tip()
     {
         string output = HostRun.Run("spawn-item FLOWEY 0 0 1;seed 1;grab;wait 2;drop;grab;status");

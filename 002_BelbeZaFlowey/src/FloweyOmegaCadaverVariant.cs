@@ -424,6 +424,8 @@ public sealed class FloweyOmegaCadaverVariant : MonoBehaviour
         // Late-joining clients reconstruct the existing limp corpse rather
         // than replaying the whole death sequence.
         omegaDiedAt = Time.time - FloweyPlugin.CorpseSilenceSeconds;
+        if (omegaCosmetic != null)
+            omegaCosmetic.transform.localPosition = new Vector3(0f, -0.015f, 0);
         if (omegaRig != null)
             omegaRig.LockCorpseImmediately();
         SilenceCorpseAudio();

@@ -47,7 +47,8 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
 
     /// <summary>
     /// Keys are the exact Korean literals, spaces included. Y is 0.034 for the upper half of a
-    /// two-part line, -0.034 for the lower half and 0 for a one-part line.
+    /// two-part line, -0.034 for the lower half and 0 for a one-part line. Line 15's two lower
+    /// rows share one call and start at 11, so "I mean, FLOWEY." ends with the 26-letter line.
     /// </summary>
     private static readonly Dictionary<string, Chunk> Chunks =
         new Dictionary<string, Chunk>
@@ -72,8 +73,8 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
             { "장난치는거야?", new Chunk(0, 0.000f, 0.0320f, 0.056f, -1, 0) },
             { "너 무뇌아니?", new Chunk(0, 0.000f, 0.0369f, 0.0646f, -1, 0) },
             { "날 집어. 집으라고.", new Chunk(0, 0.034f, 0.0377f, 0.066f, -1, 0) },
-            { "식인꽃을.", new Chunk(12, -0.034f, 0.0343f, 0.060f, -1, 0) },
-            { "플라위를.", new Chunk(12, -0.034f, 0.0320f, 0.056f, -1, 0) },
+            { "식인꽃을.", new Chunk(11, -0.034f, 0.0343f, 0.060f, -1, 0) },
+            { "플라위를.", new Chunk(11, -0.034f, 0.0320f, 0.056f, -1, 0) },
             { "눈치채고", new Chunk(0, 0.034f, 0.0371f, 0.065f, -1, 0) },
             { "있던거지?", new Chunk(10, -0.034f, 0.0371f, 0.065f, -1, 0) },
             { "응?", new Chunk(0, 0.000f, 0.0503f, 0.088f, -1, 0) },
