@@ -132,6 +132,22 @@ public class FloweyJobTests
     }
 
     [Fact]
+    public void Round_end_audits_the_flowers_before_the_ones_outside_the_ship_are_despawned()
+    {
+        string output = HostRun.Run("spawn-item FLOWEY 0 0 2;spawn-item FLOWEY 0 0 10;wait 1;leave;status");
+        Assert.Contains("FLOWEY vanilla pre-round-despawn: networked=2 unspawned=0", output);
+        Assert.Matches(@"^nearby items: FLOWEY \(value \d+\) at \(0\.00, 30\.00, 2\.00\)$", Line(output, "nearby items:"));
+    }
+
+    [Fact]
+    public void New_session_cleans_up_the_old_sessions_flower_and_keeps_the_new_one()
+    {
+        string output = HostRun.Run("spawn-item FLOWEY 0 0 10;wait 1;new-session;spawn-item FLOWEY 0 0 2;wait 11;status");
+        Assert.Contains("FLOWEY session cleanup: destroyed 1 unspawned orphan clone(s); kept 1 valid networked FLOWEY object(s).", output);
+        Assert.Matches(@"^nearby items: FLOWEY \(value \d+\) at \(0\.00, 0\.00, 2\.00\)$", Line(output, "nearby items:"));
+    }
+
+    [Fact]
     public void First_pickup_rolls_once_with_its_tip()
     {
         string output = HostRun.Run("spawn-item FLOWEY 0 0 1;seed 1;grab;wait 2;drop;grab;status");

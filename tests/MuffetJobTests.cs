@@ -171,6 +171,14 @@ public class MuffetJobTests
     }
 
     [Fact]
+    public void Ship_save_in_orbit_before_the_first_landing_keeps_the_tea()
+    {
+        string output = HostRun.Run("spawn-item Muffet's_Hot_Tea 0 0 1;save");
+        Assert.Contains("droppedInside=1 savedIds=1 slot=LCSaveFile1", output);
+        Assert.DoesNotContain("Tea is NOT in allItemsList", output);
+    }
+
+    [Fact]
     public void Undercompany_language_reaches_her_texts_on_the_next_start()
     {
         string game = HostRun.NewGameFolder();

@@ -74,11 +74,12 @@ namespace UnityEngine
         public void RecalculateNormals()
         {
             var n = new Vector3[vertices.Length];
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
+            int[] t = triangles;
+            for (int i = 0; i + 2 < t.Length; i += 3)
             {
-                Vector3 a = vertices[triangles[i]], b = vertices[triangles[i + 1]], c = vertices[triangles[i + 2]];
+                Vector3 a = vertices[t[i]], b = vertices[t[i + 1]], c = vertices[t[i + 2]];
                 Vector3 face = Vector3.Cross(b - a, c - a);
-                for (int k = 0; k < 3; k++) n[triangles[i + k]] += face;
+                for (int k = 0; k < 3; k++) n[t[i + k]] += face;
             }
             normals = n.Select(v => v.normalized).ToArray();
         }

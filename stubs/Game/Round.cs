@@ -104,6 +104,17 @@ public partial class RoundManager : NetworkBehaviour
         }
     }
 
+    // The round's end (host only): the items left outside the ship, and not held, are despawned.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DespawnPropsAtEndOfRound()
+    {
+        if (!IsServer) return;
+        Bounds ship = StartOfRound.Instance.shipBounds.bounds;
+        foreach (var item in FindObjectsOfType<GrabbableObject>())
+            if (item.IsSpawned && !item.isHeld && !item.isPocketed && !item.isInShipRoom && !item.isInElevator && !ship.Contains(item.transform.position))
+                item.NetworkObject.Despawn();
+    }
+
     public static GrabbableObject SpawnItem(Item item, Vector3 position, bool inFactory)
     {
         var go = Instantiate(item.spawnPrefab, position, Quaternion.identity);

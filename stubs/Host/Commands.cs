@@ -91,6 +91,8 @@ partial class Commands
     {
         var round = StartOfRound.Instance;
         round.shipIsLeaving = true;
+        // The round ends as the ship leaves: what lies outside it stays behind.
+        RoundManager.Instance.DespawnPropsAtEndOfRound();
         // The ship lifts off: 30 m up over the second it takes to leave.
         for (int i = 0; i < 60; i++) { round.elevatorTransform.position += Vector3.up * 0.5f; Frames(1); }
         round.shipHasLanded = false;
@@ -225,6 +227,8 @@ partial class Commands
         Frames(1);
     }
 
+    // new-session: a new lobby: the old session's objects are despawned, the players spawn again
+    // and the round starts again.
     static void NewSession()
     {
         var net = NetworkManager.Singleton;
@@ -232,6 +236,8 @@ partial class Commands
         net.Shutdown();
         Frames(1);
         if (server) net.StartHost(); else net.StartClient();
+        foreach (var p in StartOfRound.Instance.allPlayerScripts) p.NetworkObject.SpawnWithOwnership(p.actualClientId);
+        StandInLoop.Send(StartOfRound.Instance, "Start");
         Console.WriteLine("[net] new session started");
         Frames(1);
     }

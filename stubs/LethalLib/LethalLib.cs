@@ -1,7 +1,7 @@
 // Small working replacement of LethalLib: the "evaisa.lethallib" plug-in, network prefabs and the scrap
 // registry, which records and logs each registration with the calling assembly's name as its mod name. When the
-// round's level is set up, registered scrap joins its spawn list with its current rarity, and the items
-// join the game's item list.
+// game starts, the registered items join the game's item list; when the round's level is set up, registered
+// scrap joins its spawn list with its current rarity.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -20,6 +20,8 @@ namespace LethalLib
         {
             new Harmony("evaisa.lethallib").Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.LoadNewLevel)),
                 prefix: new HarmonyMethod(typeof(Modules.Items), nameof(Modules.Items.JoinLevel)));
+            new Harmony("evaisa.lethallib").Patch(AccessTools.Method(typeof(StartOfRound), "Start"),
+                prefix: new HarmonyMethod(typeof(Modules.Items), nameof(Modules.Items.JoinItemsList)));
             Logger.LogInfo("LethalLib stand-in ready");
         }
     }
@@ -125,9 +127,14 @@ namespace LethalLib.Modules
                 int rarity = entry.levelRarities.TryGetValue(Levels.LevelTypes.All, out int r) ? r : entry.rarity;
                 newLevel.spawnableScrap.RemoveAll(s => s.spawnableItem == entry.item);
                 newLevel.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = entry.item, rarity = rarity });
-                var all = StartOfRound.Instance.allItemsList.itemsList;
-                if (!all.Contains(entry.item)) all.Add(entry.item);
             }
+        }
+
+        // The game's start: registered scrap joins the game's item list, before any save or load.
+        internal static void JoinItemsList(StartOfRound __instance)
+        {
+            foreach (var entry in scrapItems)
+                if (!__instance.allItemsList.itemsList.Contains(entry.item)) __instance.allItemsList.itemsList.Add(entry.item);
         }
     }
 }

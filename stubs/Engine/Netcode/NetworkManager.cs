@@ -30,8 +30,10 @@ namespace Unity.Netcode
         public bool StartHost() => Begin(true, 0);
         public bool StartClient() => Begin(false, 1);
 
+        // The session's spawned objects are despawned; they stay in the scene.
         public void Shutdown()
         {
+            foreach (var obj in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values)) obj.Despawn(false);
             IsListening = false;
             CustomMessagingManager = null;
             ConnectedClientsIds.Clear();
