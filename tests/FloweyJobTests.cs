@@ -35,7 +35,8 @@ public class FloweyJobTests
     {
         string output = HostRun.Run("spawn-item FLOWEY 0 0 1;grab;use;wait 0.2;click");
         Assert.Contains("[sound] FLOWEY_Your_Best_Friend on BelbeZa_FLOWEY_Item(Clone) volume 0.50", output);
-        Assert.True(output.IndexOf("FLOWEY BGM OFF (LMB)") < output.IndexOf("FLOWEY BGM ON (LMB)"));
+        Assert.Contains("> use\n[Info   :FLOWEY] FLOWEY BGM OFF (LMB)", output);
+        Assert.Contains("> click\n[Info   :FLOWEY] FLOWEY BGM ON (LMB)", output);
     }
 
     [Fact]

@@ -46,8 +46,10 @@ public class FloweyStabilityJobTests
     [Fact]
     public void Omega_is_held_at_its_birth_point_then_kicked_toward_the_nearest_player()
     {
-        string output = HostRun.Run("spawn-item FLOWEY 0 0 2;wait 0.5;" + string.Concat(Enumerable.Repeat("click;", 16)) + "wait 4;wait 11;wait 12;wait 3;status");
-        Assert.Contains("FLOWEY76: Omega chase resumed immediately after 4s rise; state=1, target=0, onNavMesh=True", output);
+        string output = HostRun.Run("spawn-item FLOWEY 0 0 2;wait 0.5;" + string.Concat(Enumerable.Repeat("click;", 16)) + "wait 4;wait 11;wait 8;status;wait 7;status");
+        // Mid-rise it stands frozen where it was born; it is released once, not again at each 0.6 s metamorphosis call.
+        Assert.Contains("enemies: Cadaver Bloom state 0 at (0.00, 0.00, 2.00)", output);
+        Assert.Single(output.Split('\n'), l => l.Contains("FLOWEY76: Omega chase resumed immediately after 4s rise; state=1, target=0, onNavMesh=True"));
         Assert.Contains("enemies: Cadaver Bloom state 1 at (0.00, 0.00, 0.00)", output);
     }
 
@@ -55,9 +57,10 @@ public class FloweyStabilityJobTests
     public void Guest_follows_the_hosts_emergence_clock_and_sinks_the_source_flower()
     {
         string output = HostRun.Run("wait 0.2;spawn-item FLOWEY 0 0 6.5;spawn-enemy Cadaver_Bloom 0 0 9;recv 0 hihi.flowey.omega.variant.v2 u64:4 u64:18446744073709551615 u8:0 f32:0;"
-            + "recv 0 calsalia.flowey.omega.clock77 u64:4 u64:3 f64:-1 f32:0 f32:0 f32:9;wait 0.1;tree FLOWEY_Flower", extraArgs: "--client");
+            + "recv 0 calsalia.flowey.omega.clock77 u64:4 u64:3 f64:-1 f32:1 f32:0 f32:8;wait 0.1;tree FLOWEY_Flower;status", extraArgs: "--client");
         Assert.Contains("[sound] FLOWEY_Your_Best_Friend on BelbeZa_FLOWEY_Item(Clone) volume 0.77", output);
         Assert.Contains("[tree] FLOWEY_Flower at (-0.03, -0.83, 6.48)", output);
+        Assert.Contains("enemies: Cadaver Bloom state 0 at (1.00, 0.00, 8.00)", output);
     }
 
     [Fact]

@@ -104,7 +104,7 @@ public class MuffetJobTests
     [Fact]
     public void Drinking_the_tea_rolls_an_effect_that_wears_off()
     {
-        string output = HostRun.Run("land;spawn-item SansFigurineItem;grab;key F8 ctrl;move 0 0 1;grab;wait 0.5;hold-use 2.5;wait 91;status", Hotkeys());
+        string output = HostRun.Run("land;spawn-item SansFigurineItem;grab;key F8 ctrl;move 0 0 1;grab;damage 40;wait 0.5;hold-use 2.5;wait 91;status", Hotkeys());
         Assert.Contains("[sound] Muffet_TeaDrink", output);
         string effect = Regex.Match(output, @"SERVER_ACCEPT effect=(\w+)").Groups[1].Value;
         Assert.Contains("EFFECT_START " + effect, output);
@@ -112,12 +112,17 @@ public class MuffetJobTests
         Assert.Contains("Effect toast: " + (good ? "Lucky!" : "Unlucky!"), output);
         Assert.Contains("slots: [0 샌즈 피규어", output);
         if (effect == "Hurt30") Assert.Contains("took 30 damage", output);
-        else if (effect == "Heal30") Assert.Contains("[MuffetTea66] HEAL_SYNC hp=100", output);
-        else if (effect.StartsWith("Price")) Assert.Contains("[MuffetTea65] PRICE_SYNC", output);
+        else if (effect == "Heal30") Assert.Contains("[MuffetTea66] HEAL_SYNC hp=90", output);
+        else if (effect.StartsWith("Price"))
+        {
+            Match price = Regex.Match(output, @"\[MuffetTea65\] PRICE_SYNC netId=\d+ from=(\d+) to=(\d+)");
+            Assert.Equal(effect == "PriceUp", int.Parse(price.Groups[2].Value) > int.Parse(price.Groups[1].Value));
+            Assert.NotEqual(price.Groups[1].Value, price.Groups[2].Value);
+        }
         else
         {
             Assert.Contains("Effect toast: The tea's effect wore off.", output);
-            Assert.Contains("health 100 alive speed 4.60 weight 1.040", output);
+            Assert.Contains("health 60 alive speed 4.60 weight 1.040", output);
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using MuffetMod;
 using UnityEngine;
 using Xunit;
@@ -84,11 +85,32 @@ public class MuffetRuleTests
         Assert.DoesNotContain("Tea spawned with random value", output);
     }
 
+    static readonly string Assets = Path.Combine(HostRun.Root, "007_MuffetMod", "Assets");
+
     [Fact]
-    public void Glb_and_json_readers_refuse_malformed_files()
+    public void Glb_icon_and_json_readers_take_the_shipped_files_and_refuse_malformed_ones()
     {
-        byte[] glb = File.ReadAllBytes(Path.Combine(HostRun.Root, "007_MuffetMod", "Assets", "TEA_50.glb"));
+        MuffetPlugin.Log = new BepInEx.Logging.ManualLogSource("Muffet");
+        Sprite icon = DonutModelLoader.LoadIcon(Path.Combine(Assets, "SpiderDonut", "spider_donut_icon.png"));
+        Assert.Equal((64, 64), (icon.texture.width, icon.texture.height));
+        var skin = GltfRuntime.Import(Path.Combine(Assets, "MUFFET_07.glb"), out _).GetComponentInChildren<MuffetSourceSkin>(true);
+        Assert.Equal(20, skin.GetComponent<MeshFilter>().sharedMesh.bindposes.Length);
+
+        byte[] glb = File.ReadAllBytes(Path.Combine(Assets, "TEA_50.glb"));
         string path = Path.GetTempFileName();
+
+        // The tea with the icon as its embedded texture: the image goes at the end of its buffer.
+        var json = JsonNode.Parse(glb.AsSpan(20, BitConverter.ToInt32(glb, 12)));
+        byte[] bin = glb[(28 + BitConverter.ToInt32(glb, 12))..];
+        byte[] png = File.ReadAllBytes(Path.Combine(Assets, "SpiderDonut", "spider_donut_icon.png"));
+        json["bufferViews"].AsArray().Add(new JsonObject { ["buffer"] = 0, ["byteOffset"] = bin.Length, ["byteLength"] = png.Length });
+        json["images"] = new JsonArray(new JsonObject { ["bufferView"] = json["bufferViews"].AsArray().Count - 1 });
+        json["textures"] = new JsonArray(new JsonObject { ["source"] = 0 });
+        json["materials"] = new JsonArray(new JsonObject { ["pbrMetallicRoughness"] = new JsonObject { ["baseColorTexture"] = new JsonObject { ["index"] = 0 } } });
+        json["meshes"][0]["primitives"][0]["material"] = 0;
+        File.WriteAllBytes(path, Glb(System.Text.Encoding.UTF8.GetBytes(json.ToJsonString()), bin.Concat(png).ToArray()));
+        var texture = GltfRuntime.Import(path, out _).GetComponentInChildren<MeshRenderer>().sharedMaterial.mainTexture;
+        Assert.Equal((64, 64), (texture.width, texture.height));
 
         byte[] notGlb = (byte[])glb.Clone();
         notGlb[0] = (byte)'x';
@@ -103,5 +125,18 @@ public class MuffetRuleTests
         File.WriteAllBytes(path, badJson);
         Assert.Throws<FormatException>(() => GltfRuntime.Import(path, out _));
         Assert.Throws<FormatException>(() => J.Parse("{\"nodes\":[{\"name\":\"Head\"},]}"));
+    }
+
+    // A GLB of a JSON chunk and a BIN chunk, each padded to 4 bytes.
+    static byte[] Glb(byte[] json, byte[] bin)
+    {
+        json = json.Concat(Enumerable.Repeat((byte)' ', (4 - json.Length % 4) % 4)).ToArray();
+        bin = bin.Concat(new byte[(4 - bin.Length % 4) % 4]).ToArray();
+        var bytes = new MemoryStream();
+        var w = new BinaryWriter(bytes);
+        w.Write(0x46546C67); w.Write(2); w.Write(28 + json.Length + bin.Length);
+        w.Write(json.Length); w.Write(0x4E4F534A); w.Write(json);
+        w.Write(bin.Length); w.Write(0x004E4942); w.Write(bin);
+        return bytes.ToArray();
     }
 }

@@ -44,7 +44,9 @@ public class NapstablookJobTests
         Assert.Contains("F8 manual DEV spawn requested at (0.00, 0.00, 3.00)", output);
         // +25 -25 +25 stays under 40; the next +25 reaches the falling threshold.
         Assert.Single(output.Split('\n'), l => l.Contains("[sound] lie_down"));
-        Assert.True(output.IndexOf("> key F6\n> key F6") < output.IndexOf("[sound] lie_down"));
+        // The fall comes with the fourth key (the first after the pause), before the fifth.
+        string afterPause = output.Substring(output.IndexOf("> wait 1\n"));
+        Assert.InRange(afterPause.IndexOf("[sound] lie_down"), afterPause.IndexOf("> key F6"), afterPause.LastIndexOf("> key F6"));
     }
 
     [Fact]
@@ -85,8 +87,13 @@ public class NapstablookJobTests
     [Fact]
     public void Host_sends_state_and_resyncs_a_late_client_which_mirrors_it()
     {
-        string host = HostRun.Run("land;key F8;wait 1;clients 1;wait 0.5", DebugKeys());
+        string host = HostRun.Run(Crying + "wait 11;clients 1;wait 0.5;tree Napstablook_Water", DebugKeys());
         Assert.True(host.Split('\n').Count(l => l.Contains("[net] -> 1 " + Net + "state.2 26 bytes")) >= 3);
+        // On joining, the client gets the state and every puddle at once, before the next frame.
+        string[] resync = host.Substring(host.IndexOf("> clients 1\n")).Split("\n> ")[0].Split('\n');
+        Assert.Single(resync, l => l == "[net] -> 1 " + Net + "state.2 26 bytes");
+        Assert.Equal(3, host.Split('\n').Count(l => l.StartsWith("[tree] Napstablook_Water_GLTF(Clone)")));
+        Assert.Equal(3, resync.Count(l => l == "[net] -> 1 " + Net + "water.2 20 bytes"));
         string guest = HostRun.Run("land;wait 0.5;recv 0 " + Net + "state.2 f32:30 f32:0 f32:30 f32:0 u8:4 f32:1 f32:80 b:0;tree NAPSTABLOOK", extraArgs: "--client");
         Assert.Contains("[sound] crying", guest);
         Assert.Contains("[tree] NAPSTABLOOK_MONSTER_AI at (30.00, 0.00, 30.00)", guest);

@@ -20,9 +20,14 @@ public class SansJobTests
     }
 
     [Fact]
-    public void Held_figure_is_posed_toward_the_holder()
+    public void Held_figure_is_posed_toward_the_holder_and_reset_on_drop()
     {
-        Assert.Contains("Sans held visual aligned upright toward holder.", HostRun.Run(HoldFigure));
+        string output = HostRun.Run("spawn-item SansFigurineItem;grab;look 90 0;frames 1;tree SansFigureModel;drop;tree SansFigureModel");
+        Assert.Contains("Sans held visual aligned upright toward holder.", output);
+        string[] model = output.Split('\n').Where(l => l.StartsWith("[tree] SansFigureModel")).ToArray();
+        // Held, it stands upright facing the holder's way (yaw 90) while the item itself turns to 270; dropped, it sits as the item does.
+        Assert.Contains("at (0.52, 1.48, -0.30) rot (0.00, 90.00, 0.00)", model[0]);
+        Assert.Contains("at (0.50, 0.17, 0.00) rot (0.00, 270.00, 0.00)", model[1]);
     }
 
     [Fact]

@@ -50,5 +50,9 @@ public class UnderCompanyJobTests
         HostRun.WriteConfig(game, "UnderCompany", "[1. Language]\nLanguage = Korean\n");
         HostRun.Run("", game);
         Assert.Contains("Language = Korean", File.ReadAllText(HostRun.ConfigFile(game, "cyvatix.sans.figurine.scrap")));
+
+        output = HostRun.Run("", hostDir: HostRun.HostWithout("BepInEx/plugins/MuffetMod/MuffetMod.dll"));
+        Assert.Single(output.Split('\n'), l => l.Contains("setting not applied"));
+        Assert.Contains("[Warning:UnderCompany] Muffet setting not applied: raldabex.Muffet not loaded", output);
     }
 }
