@@ -100,8 +100,9 @@ public class MuffetRuleTests
         string path = Path.GetTempFileName();
 
         // The tea with the icon as its embedded texture: the image goes at the end of its buffer.
-        var json = JsonNode.Parse(glb.AsSpan(20, BitConverter.ToInt32(glb, 12)));
-        byte[] bin = glb[(28 + BitConverter.ToInt32(glb, 12))..];
+        int jsonLength = BitConverter.ToInt32(glb, 12);
+        var json = JsonNode.Parse(glb.AsSpan(20, jsonLength));
+        byte[] bin = glb[(28 + jsonLength)..];
         byte[] png = File.ReadAllBytes(Path.Combine(Assets, "SpiderDonut", "spider_donut_icon.png"));
         json["bufferViews"].AsArray().Add(new JsonObject { ["buffer"] = 0, ["byteOffset"] = bin.Length, ["byteLength"] = png.Length });
         json["images"] = new JsonArray(new JsonObject { ["bufferView"] = json["bufferViews"].AsArray().Count - 1 });

@@ -18,9 +18,10 @@ namespace LethalLib
     {
         void Awake()
         {
-            new Harmony("evaisa.lethallib").Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.LoadNewLevel)),
+            var harmony = new Harmony("evaisa.lethallib");
+            harmony.Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.LoadNewLevel)),
                 prefix: new HarmonyMethod(typeof(Modules.Items), nameof(Modules.Items.JoinLevel)));
-            new Harmony("evaisa.lethallib").Patch(AccessTools.Method(typeof(StartOfRound), "Start"),
+            harmony.Patch(AccessTools.Method(typeof(StartOfRound), "Start"),
                 prefix: new HarmonyMethod(typeof(Modules.Items), nameof(Modules.Items.JoinItemsList)));
             Logger.LogInfo("LethalLib stand-in ready");
         }
@@ -133,8 +134,9 @@ namespace LethalLib.Modules
         // The game's start: registered scrap joins the game's item list, before any save or load.
         internal static void JoinItemsList(StartOfRound __instance)
         {
+            var all = __instance.allItemsList.itemsList;
             foreach (var entry in scrapItems)
-                if (!__instance.allItemsList.itemsList.Contains(entry.item)) __instance.allItemsList.itemsList.Add(entry.item);
+                if (!all.Contains(entry.item)) all.Add(entry.item);
         }
     }
 }
