@@ -86,6 +86,9 @@ public class SansJobTests
         string output = HostRun.Run(HoldFigure + "seed 12;use;wait 50;revive;wait 4");
         Assert.Contains("Sans revive monitor: local player is still marked", output);
         Assert.Contains("Sans revive monitor: native alive state confirmed", output);
+        // Revived while the scene still holds the view on the body: the room's audio is unmuted again.
+        output = HostRun.Run(HoldFigure + "seed 12;use;wait 20.5;revive;wait 1;tree SansFigurineScrap(Clone)");
+        Assert.Contains("SansFigurineScrap, SansFigurineHeldVisual, BoxCollider(on), AudioSource(stopped,volume 1.00", output);
     }
 
     [Fact]

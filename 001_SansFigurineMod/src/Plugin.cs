@@ -1351,9 +1351,10 @@ namespace SansFigurineMod
         {
             NetworkManager manager=NetworkManager.Singleton;if(manager==null||!manager.IsServer||!fatalPendingUntil.ContainsKey(victimId))return;
             // The relay goes to every client except the victim and the host itself. The host plays
-            // its copy below, unless it is the victim.
+            // its copy below, unless it is the victim or is in its own fatal scene, which shares
+            // the blaster arrays.
             foreach(ulong client in manager.ConnectedClientsIds)if(client!=victimId&&client!=manager.LocalClientId)using(FastBufferWriter writer=new FastBufferWriter(16,Allocator.Temp,-1)){writer.WriteValueSafe(victimId);manager.CustomMessagingManager.SendNamedMessage(BlastStartMessage,client,writer,NetworkDelivery.ReliableSequenced);}
-            if(manager.IsServer && manager.IsClient && manager.LocalClientId!=victimId)
+            if(manager.IsServer && manager.IsClient && manager.LocalClientId!=victimId && !fatalSceneActive)
             {
                 StartOfRound start=StartOfRound.Instance;if(start==null)return;
                 for(int i=0;i<start.allPlayerScripts.Length;i++){PlayerControllerB p=start.allPlayerScripts[i];if(p!=null&&p.actualClientId==victimId){Runner.StartCoroutine(PlayRemoteBlast(p));break;}}
@@ -1534,8 +1535,10 @@ namespace SansFigurineMod
 
         private void CleanupFatalScene()
         {
-            // Clearing fatalSceneActive here lets a later result start a new scene.
+            // Clearing fatalSceneActive here lets a later result start a new scene. The room hold
+            // ends here too, since a stopped coroutine never reaches its finally.
             showFatalScreen = false; blackRoomVideoOverlay=false; fatalSceneActive = false; blastWhiteout=0f;
+            keepPlayerInRoom=false;hasCinematicAnchor=false;roomOccupant=null;
             RestoreBlasterCamera();
             DestroyBlasters();
             RestoreRoomAudio();
