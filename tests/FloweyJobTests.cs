@@ -60,6 +60,8 @@ public class FloweyJobTests
         Assert.Contains("volume 0.95 pitch 0.89", output);
         Assert.Contains("FLOWEY dialogue slip corrected: 식인꽃을 -> 플라위를 (0.7 seconds)", output);
         Assert.DoesNotContain("host advanced to 17 / 21", output.Substring(output.IndexOf("> grab")));
+        // A click from 4 m, outside the bubble's 3 m, opens the talk on its first line.
+        Assert.Contains("FLOWEY dialogue: host advanced to 1 / 21", HostRun.Run("spawn-item FLOWEY 0 0 4;wait 0.5;click"));
     }
 
     [Fact]
@@ -79,6 +81,12 @@ public class FloweyJobTests
         string after = output.Substring(output.IndexOf("> grab"));
         Assert.Contains("AudioSource(playing,volume 0.50,pitch 1.00,", after);
         Assert.Contains("FLOWEY_Separate_SadMouth_3D (inactive)", after);
+        // A guest's music follows the host's countdown down and back when the threat is undone.
+        string guest = HostRun.Run("wait 0.2;" + Near + "recv 0 hihi.flowey.dialog.state.v1 u64:3 u32:1 i32:16 i32:3 u8:5 f32:0.3;tree BelbeZa_FLOWEY_Item;"
+            + "recv 0 hihi.flowey.dialog.state.v1 u64:3 u32:2 i32:0 i32:0 u8:16 f32:0;tree BelbeZa_FLOWEY_Item", extraArgs: "--client");
+        var music = guest.Split('\n').Where(l => l.StartsWith("[tree] BelbeZa_FLOWEY_Item")).Select(Music).ToArray();
+        Assert.Contains("pitch 0.76", music[0]);
+        Assert.StartsWith("AudioSource(playing,volume 0.50,pitch 1.00,", music[1]);
     }
 
     [Fact]

@@ -45,6 +45,7 @@ public class FloweyRuleTests
         flower.isHeld = true;
         Assert.False(flower.ServerAdvanceDialogue(player));
         flower.isHeld = false;
+        Assert.True(flower.ServerAdvanceDialogue(player));
         for (int line = 1; line <= 16; line++) Assert.True(flower.ServerAdvanceDialogue(player));
         Assert.False(flower._conversationEnded);
         Assert.True(flower.ServerAdvanceDialogue(player));

@@ -89,7 +89,7 @@ namespace BelbeZa.Flowey
             if (best == null && initial != null && !initial.isPlayerDead && initial.isInsideFactory != bloom.isOutside)
             {
                 float d = (initial.transform.position - bloom.transform.position).sqrMagnitude;
-                if (d <= radius * radius) best = initial;
+                if (d <= radius * radius) { best = initial; bestDist = d; }
             }
             if (best == null) return;
             // Reassigns and forces state 1 when the nearest player changes, when the vanilla

@@ -122,7 +122,7 @@ namespace BelbeZa.Flowey
             get
             {
                 NetworkManager manager = NetworkManager.Singleton;
-                return _dialogueListener != null ? _dialogueListener.playerClientId : (manager != null ? manager.LocalClientId : 0);
+                return _dialogueListener != null ? _dialogueListener.actualClientId : (manager != null ? manager.LocalClientId : 0);
             }
         }
 
@@ -425,9 +425,11 @@ namespace BelbeZa.Flowey
                 return false;
             if ((player.transform.position - transform.position).sqrMagnitude > DialogueClickDistance * DialogueClickDistance)
                 return false;
-            if (_dialogueListener == null)
+            // A click that opens the talk shows its first line; only later clicks advance it.
+            bool startedNow = _dialogueListener == null;
+            if (startedNow)
                 StartDialogue(player);
-            bool advanced = AdvanceDialogue();
+            bool advanced = startedNow || AdvanceDialogue();
             // Zeroing the send time makes the next PublishDialogueState broadcast the advanced
             // line at once instead of waiting out the throttle.
             if (advanced) _nextDialogueStateSend = 0f;
@@ -561,6 +563,12 @@ namespace BelbeZa.Flowey
                     _music.pitch = Mathf.Lerp(0.63f, 0.42f, second);
                     _music.volume = _musicOn ? Mathf.Lerp(0.14f, 0f, second) : 0f;
                 }
+            }
+            // As on the host, a countdown or sinister stage that was undone gives the music back.
+            else if (_music != null && (previousEvil || _music.pitch != 1f))
+            {
+                _music.pitch = 1f;
+                SetMusicState(_musicOn);
             }
         }
 
@@ -1220,7 +1228,7 @@ namespace BelbeZa.Flowey
             if (round == null || round.allPlayerScripts == null) return false;
             PlayerControllerB player = null;
             foreach (PlayerControllerB current in round.allPlayerScripts)
-                if (current != null && current.playerClientId == senderId && current.isPlayerControlled && !current.isPlayerDead)
+                if (current != null && current.actualClientId == senderId && current.isPlayerControlled && !current.isPlayerDead)
                 { player = current; break; }
             if (player == null) return false;
             foreach (FloweyItem flower in ActiveFlowers)
@@ -1239,7 +1247,7 @@ namespace BelbeZa.Flowey
             if (round == null || round.allPlayerScripts == null) return;
             PlayerControllerB player = null;
             foreach (PlayerControllerB current in round.allPlayerScripts)
-                if (current != null && current.playerClientId == senderId && current.isPlayerControlled && !current.isPlayerDead)
+                if (current != null && current.actualClientId == senderId && current.isPlayerControlled && !current.isPlayerDead)
                 { player = current; break; }
             if (player == null || !FloweyPlugin.IsEvilSpawnAuthorized(senderId, networkId)) return;
             foreach (FloweyItem flower in ActiveFlowers)

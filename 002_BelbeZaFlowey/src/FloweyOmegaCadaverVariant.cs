@@ -24,6 +24,7 @@ public sealed class FloweyOmegaCadaverVariant : MonoBehaviour
     private bool bloomPoseApplied;
     private float nextPoseCheck;
     private int poseAttempts;
+    private bool burstRequested;
     private GameObject omegaCosmetic;
     private FloweyOmegaRigRuntime omegaRig;
     private bool deathQueued;
@@ -699,10 +700,13 @@ public sealed class FloweyOmegaCadaverVariant : MonoBehaviour
             }
             else
             {
-                // Burst is triggered only on the very first attempt. Warnings are logged on every
-                // tenth attempt.
-                if (poseAttempts == 0)
+                // Burst is triggered only once, on the first attempt that finds the animator
+                // ready. Warnings are logged on every tenth attempt.
+                if (!burstRequested)
+                {
                     animator.SetTrigger("Burst");
+                    burstRequested = true;
+                }
                 if (poseAttempts++ % 10 == 0)
                     FloweyPlugin.Log.LogWarning(
                         $"FLOWEY OMEGA pose: Walk state missing; Burst transition requested, id={networkId}");

@@ -309,10 +309,12 @@ namespace BelbeZa.Flowey
         private void OnGUI()
         {
             Event current = Event.current;
-            if (current != null && current.type == EventType.MouseDown && current.button == 0)
+            if (current != null && current.type == EventType.MouseDown && current.button == 0 &&
+                _lastClickFrame != Time.frameCount)
             {
                 // OnGUI can run several times a frame. It only sets the same flag, so extra events
-                // still count as one click.
+                // still count as one click, and a click Update already handled this frame is not
+                // flagged again for the next one.
                 _pendingDialogueClick = true;
             }
         }
@@ -373,6 +375,7 @@ namespace BelbeZa.Flowey
             // new session. They are cleared before the new handlers can deliver fresh entries.
             _omegaVariantIds.Clear();
             _omegaDeadIds.Clear();
+            _omegaFlowerSourceIds.Clear();
             _omegaMorphAge.Clear();
             _omegaMorphAgeReceivedAt.Clear();
             _waitingScrapValues.Clear();
@@ -1004,7 +1007,7 @@ namespace BelbeZa.Flowey
                 {
                     foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
                     {
-                        if (player != null && player.playerClientId == evilStageOwner &&
+                        if (player != null && player.actualClientId == evilStageOwner &&
                             player.isPlayerControlled && !player.isPlayerDead)
                         {
                             requester = player;
