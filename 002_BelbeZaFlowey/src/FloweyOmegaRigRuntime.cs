@@ -17,6 +17,7 @@ namespace BelbeZa.Flowey
         private readonly List<Material> crtMaterials = new List<Material>();
         private readonly Dictionary<string, int> jointLookup = new Dictionary<string, int>(StringComparer.Ordinal);
         private readonly List<Texture2D> crtVideoFrames = new List<Texture2D>();
+        private readonly List<UnityEngine.Object> created = new List<UnityEngine.Object>();
         private string currentClip = "Idle";
         /// <summary>
         /// -1 means death has not started.
@@ -184,8 +185,8 @@ namespace BelbeZa.Flowey
                 {
                     byte[] b = File.ReadAllBytes(f);
                     Texture2D t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                    // Files that fail to decode are skipped. An exception stops loading but keeps
-                    // frames already added.
+                    // Files that fail to decode are skipped and their texture destroyed. An
+                    // exception stops loading but keeps frames already added.
                     if (ImageConversion.LoadImage(t, b))
                     {
                         t.name = Path.GetFileName(f);
@@ -194,6 +195,7 @@ namespace BelbeZa.Flowey
                         t.filterMode = FilterMode.Point;
                         crtVideoFrames.Add(t);
                     }
+                    else UnityEngine.Object.Destroy(t);
                 }
                 if (crtVideoFrames.Count > 0) FloweyPlugin.Log.LogInfo("FLOWEY Omega CRT video frames loaded: " + crtVideoFrames.Count);
             }
@@ -303,7 +305,7 @@ namespace BelbeZa.Flowey
                 {
                     // A repeated joint name overwrites the lookup, so Joint returns the later
                     // index.
-                    string name = ReadString(r); GameObject go = new GameObject(name); joints[i] = go.transform; jointLookup[name] = i;
+                    string name = ReadString(r); GameObject go = new GameObject(name); go.transform.SetParent(transform, false); joints[i] = go.transform; jointLookup[name] = i;
                     parents[i] = r.ReadInt32(); restPos[i] = ReadV3(r); restRot[i] = ReadQ(r); restScale[i] = ReadV3(r);
                 }
                 // Parents are resolved in a second pass so a joint may be listed before its
@@ -336,7 +338,7 @@ namespace BelbeZa.Flowey
                             // gets the same settings.
                             bool crt = matNames[i].StartsWith("CRT /", StringComparison.Ordinal);
                             // Only non-CRT textures get mipmaps.
-                            t = new Texture2D(2, 2, TextureFormat.RGBA32, !crt);
+                            t = new Texture2D(2, 2, TextureFormat.RGBA32, !crt); created.Add(t);
                             // A missing file or undecodable image aborts the whole load.
                             if (!ImageConversion.LoadImage(t, File.ReadAllBytes(p))) throw new InvalidDataException("FLOWEY Omega texture corrupted: " + tex);
                             t.name = tex;
@@ -383,7 +385,7 @@ namespace BelbeZa.Flowey
                     // This is an index count and must be a multiple of three.
                     int triCount = r.ReadInt32(); if (triCount <= 0 || triCount > 3500000 || triCount % 3 != 0) throw new InvalidDataException("FLOWEY Omega triangles invalid");
                     int[] tris = new int[triCount]; for (int i = 0; i < triCount; i++) tris[i] = r.ReadInt32();
-                    Mesh mesh = new Mesh(); mesh.name = meshName;
+                    Mesh mesh = new Mesh(); mesh.name = meshName; created.Add(mesh);
                     // 32-bit indices so large meshes are not truncated.
                     mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                     mesh.vertices = pos; mesh.normals = nor; mesh.uv = uv; mesh.colors = cols; mesh.boneWeights = weights;
@@ -405,7 +407,7 @@ namespace BelbeZa.Flowey
                     smr.localBounds = new Bounds(new Vector3(0f, 1.5f, 0f), new Vector3(20f, 16f, 20f));
                     // vertexCount is at least 3, so the division is defined.
                     colourSum /= (float)vertexCount;
-                    smr.sharedMaterial = CreateMaterial(matNames[mat], matColors[mat], BrightenColor(colourSum), matTextures[mat], transparentMaterial[mat]);
+                    smr.sharedMaterial = CreateMaterial(matNames[mat], matColors[mat], BrightenColor(colourSum), matTextures[mat], transparentMaterial[mat]); created.Add(smr.sharedMaterial);
                     bool crtMesh = matNames[mat].StartsWith("CRT /", StringComparison.Ordinal);
                     if (crtMesh) crtMaterials.Add(smr.sharedMaterial);
                     // If several meshes use the fixed grin material, the last one sets the
@@ -792,9 +794,10 @@ namespace BelbeZa.Flowey
             UpdateCrtCycle();
         }
         /// <summary>
-        /// Releases the tendril object when this component is destroyed.
+        /// Releases the tendril object, and the meshes, materials and textures Load made, when this
+        /// component is destroyed.
         /// </summary>
-        private void OnDestroy() { if (organicTendrils != null) { organicTendrils.Dispose(); organicTendrils = null; } }
+        private void OnDestroy() { if (organicTendrils != null) { organicTendrils.Dispose(); organicTendrils = null; } foreach (UnityEngine.Object o in created) if (o != null) Destroy(o); foreach (Texture2D t in crtVideoFrames) if (t != null) Destroy(t); }
 
         /// <summary>
         /// Per-joint local position, scale and rotation, plus a mouth weight clamped to 0..1 when

@@ -21,7 +21,6 @@ internal sealed class FloweyOrganicTendrils
 
     internal FloweyOrganicTendrils(Transform root, Transform[] joints)
     {
-        CreateMaterials();
         // Joints are matched by exact, case-sensitive name. If two joints share a name, the later
         // one in the array wins.
         Dictionary<string, Transform> lookup = new(StringComparer.Ordinal);
@@ -36,6 +35,7 @@ internal sealed class FloweyOrganicTendrils
         // rethrowing, so the caller gets no half-built instance.
         try
         {
+            CreateMaterials();
             foreach (string side in new[] { "L", "R" })
             {
                 int signX = side == "L" ? -1 : 1;
@@ -263,6 +263,7 @@ internal sealed class FloweyOrganicTendrils
         filter.sharedMesh = mesh;
         clusters.Add(new Cluster
         {
+            host = host,
             mesh = mesh,
             vertices = vertices,
             tendrils = grown
@@ -302,8 +303,8 @@ internal sealed class FloweyOrganicTendrils
                         tendril.axisA * (push * Mathf.Sin(timePhase * 1.28f + uRing * tendril.curl * 1.6f)) +
                         tendril.axisB * (push * .78f * Mathf.Cos(timePhase * 1.65f - uRing * tendril.curl));
                     // Adds an extra flick over the outer 30% of each tendril, growing from zero at
-                    // uRing 0.7 to full at the tip.
-                    if (uRing > .7f)
+                    // uRing 0.7 to full at the tip. Death has none, so the tips freeze straight too.
+                    if (uRing > .7f && activity > 0f)
                     {
                         float local = (uRing - .7f) / .3f;
                         center += tendril.axisB * (tendril.length * .13f * local * local *
@@ -346,6 +347,7 @@ internal sealed class FloweyOrganicTendrils
 
     private sealed class Cluster
     {
+        internal GameObject host;
         internal Mesh mesh;
         internal Vector3[] vertices;
         internal Tendril[] tendrils;
@@ -355,6 +357,10 @@ internal sealed class FloweyOrganicTendrils
     {
         foreach (Cluster cluster in clusters)
         {
+            if (cluster.host != null)
+            {
+                UnityEngine.Object.Destroy(cluster.host);
+            }
             if (cluster.mesh != null)
             {
                 UnityEngine.Object.Destroy(cluster.mesh);

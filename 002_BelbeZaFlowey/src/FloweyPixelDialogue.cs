@@ -19,6 +19,7 @@ namespace BelbeZa.Flowey
         private const int AtlasPixelSize = GlyphPixelSize * 2;
         private Texture2D _glyphAtlas;
         private Mesh _mesh;
+        private Material[] _materials;
         private bool _lastCorrected;
         private bool _ready;
         private bool _shakeEnabled;
@@ -64,7 +65,7 @@ namespace BelbeZa.Flowey
             Material yellowMaterial = new Material(shader);
             yellowMaterial.name = "FLOWEY_PixelText_Yellow";
             SetUnlitColor(yellowMaterial, new Color(0.88f, 0.6f, 0f, 1f));
-            renderer.sharedMaterials = new[] { blackMaterial, yellowMaterial };
+            renderer.sharedMaterials = _materials = new[] { blackMaterial, yellowMaterial };
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
             _ready = true;
@@ -72,6 +73,25 @@ namespace BelbeZa.Flowey
             // again.
             _lastLine = -1;
             SetDialogue(0, 0);
+        }
+
+        /// <summary>
+        /// Releases the mesh and both materials of the last Initialize. Initialize keeps the previous
+        /// ones, since a spawned flower's copy holds the prefab's until its own Initialize.
+        /// </summary>
+        private void OnDestroy()
+        {
+            if (_mesh != null)
+            {
+                Destroy(_mesh);
+            }
+            if (_materials != null)
+            {
+                foreach (Material material in _materials)
+                {
+                    Destroy(material);
+                }
+            }
         }
 
         /// <summary>
