@@ -82,9 +82,10 @@ internal static class FriskReferenceArms
             var mapped = 0;
             for (var i = 0; i < mapping.Length; i++)
             {
-                // Array.IndexOf gives -1 when no live bone matches; an index past the bind pose
-                // array is also treated as unmatched.
-                mapping[i] = Array.IndexOf(liveBones, FriskBones.Find(liveBones, _names[i]));
+                // -1 when no live bone matches, even where the bone array has an empty slot; an
+                // index past the bind pose array is also treated as unmatched.
+                var bone = FriskBones.Find(liveBones, _names[i]);
+                mapping[i] = bone != null ? Array.IndexOf(liveBones, bone) : -1;
                 if (mapping[i] < 0 || mapping[i] >= liveBind.Length)
                 {
                     mapping[i] = -1;
