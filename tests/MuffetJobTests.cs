@@ -124,6 +124,11 @@ public class MuffetJobTests
             Assert.Contains("Effect toast: The tea's effect wore off.", output);
             Assert.Contains("health 60 alive speed 4.60 weight 1.040", output);
         }
+        // Six teas drunk in her web, so one of them is nearly sure to be timed: after it wears off there,
+        // stepping out of the web gives the plain speed back.
+        output = HostRun.Run("land;spawn-enemy Muffet 35 0 35;wait 1;move 35 0 25;"
+            + string.Concat(Enumerable.Repeat("key F8 ctrl;grab;wait 0.5;hold-use 2.5;wait 91;", 6)) + "move 0 0 0;frames 2;status", Hotkeys());
+        Assert.Matches(@"at \(0\.00, 0\.00, 0\.00\) health \d+ alive speed 4\.60", output);
     }
 
     [Fact]

@@ -122,7 +122,7 @@ namespace MuffetMod
                 if (direction.sqrMagnitude < .0001f) continue;
                 float dot = Vector3.Dot(forward, direction.normalized);
                 if (dot < .78f) continue;
-                if (best == null || distance < bestDistance || dot > bestDot)
+                if (best == null || distance < bestDistance || (distance == bestDistance && dot > bestDot))
                 {
                     best = actor; bestDistance = distance; bestDot = dot;
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -9,11 +10,11 @@ namespace MuffetMod
     internal static class MuffetRoundChance
     {
         /// <summary>
-        /// Only the first Muffet entry's rarity is saved, together with the round it was changed
-        /// in, so it can be restored.
+        /// Every Muffet entry's rarity is saved, together with the round it was changed in, so it
+        /// can be restored; originalRarity is the first entry's, for the log.
         /// </summary>
         static RoundManager roundManager;
-        static SpawnableEnemyWithRarity affectedEntry;
+        static readonly Dictionary<SpawnableEnemyWithRarity, int> affectedEntries = new Dictionary<SpawnableEnemyWithRarity, int>();
         static int originalRarity;
         static bool rolledThisRound;
 
@@ -21,12 +22,12 @@ namespace MuffetMod
         {
             // Only the host changes level data; clients return here.
             if (round == null || !round.IsServer) return;
-            if (affectedEntry != null)
+            if (affectedEntries.Count > 0)
             {
-                // The rarity is restored before the next roll, so a round's zeroed weight never
+                // The rarities are restored before the next roll, so a round's zeroed weight never
                 // carries over.
-                affectedEntry.rarity = originalRarity;
-                affectedEntry = null;
+                foreach (var saved in affectedEntries) saved.Key.rarity = saved.Value;
+                affectedEntries.Clear();
             }
             roundManager = round;
             rolledThisRound = false;
@@ -37,9 +38,9 @@ namespace MuffetMod
             // A second BeginEnemySpawning call in the same round does not roll again.
             if (round == null || !round.IsServer || rolledThisRound) return;
             rolledThisRound = true;
-            // If a different RoundManager arrives without a Reset, the saved rarity is restored
+            // If a different RoundManager arrives without a Reset, the saved rarities are restored
             // and the new one adopted.
-            if (roundManager != round) { if (affectedEntry != null) affectedEntry.rarity = originalRarity; affectedEntry = null; roundManager = round; }
+            if (roundManager != round) { foreach (var saved in affectedEntries) saved.Key.rarity = saved.Value; affectedEntries.Clear(); roundManager = round; }
             if (MuffetPlugin.EnemyItem == null || MuffetPlugin.RoundChancePercent == null || round.currentLevel == null || round.currentLevel.Enemies == null)
             {
                 MuffetPlugin.Log.LogWarning("[MuffetChance70] Indoor spawn list unavailable; natural chance was not applied.");
@@ -57,7 +58,8 @@ namespace MuffetMod
                 var entry = round.currentLevel.Enemies[i];
                 if (entry == null || entry.enemyType != MuffetPlugin.EnemyItem) continue;
                 entries++;
-                if (affectedEntry == null) { affectedEntry = entry; originalRarity = entry.rarity; }
+                if (!affectedEntries.ContainsKey(entry)) affectedEntries[entry] = entry.rarity;
+                if (entries == 1) originalRarity = affectedEntries[entry];
                 // On a pass the existing weight is kept, with a negative weight raised to 0. On a
                 // fail the weight is 0 for this round only.
                 entry.rarity = allowed ? Mathf.Max(0, entry.rarity) : 0;

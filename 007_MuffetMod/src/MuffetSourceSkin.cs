@@ -165,7 +165,9 @@ public sealed class MuffetSourceSkin : MonoBehaviour
             "[MuffetGLB] Original single-piece skin: face morphs=" + shapeDeltas.Length +
             " affected vertices=" + affectedMorphVertices.Length + "; GLB blink and 50-degree head-look shapes enabled.");
 
-        // The copy is deformed, so the original mesh stays untouched.
+        // The copy is deformed, so the original mesh stays untouched. A copy from an earlier setup
+        // is destroyed first.
+        if (output != null) Destroy(output);
         output = Instantiate(original);
         output.name = "Muffet_Original_GLBSkin_OnePiece_Runtime";
         output.MarkDynamic();

@@ -171,7 +171,11 @@ namespace MuffetMod {
             if (inWeb) appliedSpeedFactor *= Mathf.Clamp(MuffetPlugin.WebSpeedMultiplier.Value, .1f, 1f);
             if (effectActive && Time.time - effectStartedAt >= EffectDuration) {
                 effectActive = false;
+                // This frame's web factor is not applied yet, so the restore leaves it out and it
+                // is applied below as usual.
+                float webFactor = appliedSpeedFactor; appliedSpeedFactor = 1f;
                 RestoreModifiers();
+                appliedSpeedFactor = webFactor;
                 if (cameraRoll != null) cameraRoll.enabled = false;
                 if (HUDManager.Instance != null) MuffetTeaEffectToast.Show(MuffetText.T("차의 효과가 사라졌습니다."), true);
             }

@@ -88,6 +88,10 @@ internal sealed class MuffetTeaEffectToast : MonoBehaviour
         catch (Exception ex)
         {
             MuffetPlugin.Log.LogError($"[MuffetTea76] Pixel font failed: {ex}");
+            // Without its glyphs the toast stays hidden rather than showing an empty box.
+            if (atlas != null)
+                Destroy(atlas);
+            atlas = null;
         }
     }
 
@@ -193,7 +197,6 @@ internal sealed class MuffetTeaEffectToast : MonoBehaviour
         // Alpha stays 1 until the last half second, then falls linearly; at age 5.25 s it is 0.5.
         var fade = Mathf.Clamp01((VisibleSeconds - age) * 2f);
         var oldColor = GUI.color;
-        var oldDepth = GUI.depth;
         try
         {
             // The whole pixel box draws at one fixed depth.
@@ -239,9 +242,9 @@ internal sealed class MuffetTeaEffectToast : MonoBehaviour
         }
         finally
         {
-            // Restoring both keeps this tint and depth out of other OnGUI code.
+            // Restoring the tint keeps it out of other OnGUI code. The depth stays set, as it is
+            // read after OnGUI returns to order this script's GUI.
             GUI.color = oldColor;
-            GUI.depth = oldDepth;
         }
     }
 

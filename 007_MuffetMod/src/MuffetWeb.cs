@@ -368,8 +368,8 @@ public sealed class MuffetWeb : MonoBehaviour {
     }
 
     /// <summary>
-    /// Meshes are per web and destroyed here. Materials come from the shared static cache and are
-    /// left alone.
+    /// Meshes are per web and destroyed here, and so are the material copies a fade gave each
+    /// renderer. Materials from the shared static cache are left alone.
     /// </summary>
     private void OnDestroy() {
         Active.Remove(this);
@@ -377,6 +377,8 @@ public sealed class MuffetWeb : MonoBehaviour {
             if (go == null) continue;
             MeshFilter f = go.GetComponent<MeshFilter>();
             if (f != null && f.sharedMesh != null) Destroy(f.sharedMesh);
+            MeshRenderer r = go.GetComponent<MeshRenderer>();
+            if (r != null && r.sharedMaterial != null && !silkMaterials.ContainsValue(r.sharedMaterial)) Destroy(r.sharedMaterial);
         }
     }
 }
