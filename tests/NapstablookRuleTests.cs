@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using NapstablookMonster;
 using Xunit;
 
@@ -33,6 +35,19 @@ public class NapstablookRuleTests
         int status = output.IndexOf("> status");
         Assert.DoesNotContain("[sound] crying", output.Substring(0, status));
         Assert.Contains("[sound] crying", output.Substring(status));
+    }
+
+    [Fact]
+    public void Disposing_the_ghost_model_destroys_its_meshes_materials_and_texture()
+    {
+        var scene = GlbScene.Open(Path.Combine(HostRun.Root, "005_NapstablookMonster", "assets", "Napstablook_Animated.glb"));
+        // The cloth and the glint each have a mesh and a material; the cloth's material has the texture.
+        var materials = scene.Renderers.SelectMany(r => r.sharedMaterials).ToList();
+        var made = new List<UnityEngine.Object>(materials) { materials[0].GetTexture("_BaseColorMap") };
+        made.AddRange(scene.Renderers.Select(r => r is UnityEngine.SkinnedMeshRenderer skin ? skin.sharedMesh : r.GetComponent<UnityEngine.MeshFilter>().sharedMesh));
+        Assert.Equal(5, made.Count(o => o != null));
+        scene.Dispose();
+        Assert.All(made, o => Assert.True(o == null));
     }
 
     [Fact]

@@ -101,6 +101,8 @@ internal sealed class GlbScene
     private List<Renderer> _renderers = new();
     private List<Renderer> _glints = new();
     private Material[][] _baseMats;
+    // Meshes, materials and textures made for this scene, destroyed with Root in Dispose.
+    private readonly HashSet<UnityEngine.Object> _owned = new();
     private bool _isPuddle;
 
     public static GlbScene Open(string path, bool isPuddle = false)
@@ -176,11 +178,13 @@ internal sealed class GlbScene
                 // fresh because the bind poses of its skin are written onto the mesh itself.
                 var sharedMesh=details["skin"] == null && meshMap.TryGetValue(meshKey, out var reused) ? reused : MakeMesh(r,prim);
                 if (details["skin"] == null) meshMap[meshKey] = sharedMesh;
+                _owned.Add(sharedMesh);
                 var child=new GameObject("render_"+p);child.transform.SetParent(Nodes[node],false);
                 // A missing or out-of-range material index falls back to a white default.
                 var mat=prim["material"]!=null && (int)prim["material"]<mats.Length ? mats[(int)prim["material"]] : NapstaRuntimeMaterials.Make("Napstablook_Default",Color.white);
                 // Material entries are null where material creation returned null.
                 if (mat == null) { NapstablookPlugin.ModLogger.LogWarning("Skipped mesh with no HDRP-supported material: " + name); continue; }
+                _owned.Add(mat);
                 Renderer renderer;
                 if(details["skin"]!=null && skins!=null)
                 {
@@ -195,6 +199,7 @@ internal sealed class GlbScene
                 // Each renderer gets its own material copy, so opacity changes in SetMoodVisual
                 // don't spread to other renderers that use the same glTF material.
                 renderer.sharedMaterial = new Material(mat);
+                _owned.Add(renderer.sharedMaterial);
                 renderer.shadowCastingMode = ShadowCastingMode.Off;
                 renderer.receiveShadows = false;
                 _renderers.Add(renderer);
@@ -205,7 +210,7 @@ internal sealed class GlbScene
         _baseMats=new Material[Renderers.Length][];
         // These are the materials the renderer draws with, so opacity set on them by SetMoodVisual
         // is what appears on screen.
-        for(var i=0;i<Renderers.Length;i++)_baseMats[i]=Renderers[i].materials;
+        for(var i=0;i<Renderers.Length;i++)_baseMats[i]=Renderers[i].sharedMaterials;
         ReadClips(r);
         Root.SetActive(true);
     }
@@ -252,7 +257,7 @@ internal sealed class GlbScene
         return false;
     }
 
-    public void Dispose() { if (Root != null) UnityEngine.Object.Destroy(Root); }
+    public void Dispose() { if (Root != null) UnityEngine.Object.Destroy(Root); foreach (var asset in _owned) if (asset != null) UnityEngine.Object.Destroy(asset); }
 
     public void Animate(string name,float time,bool loop)
     {
@@ -315,7 +320,7 @@ internal sealed class GlbScene
             Clips[clip.Name]=clip;
         }
     }
-    private static Material[] MakeMaterials(Reader r,bool isPuddle)
+    private Material[] MakeMaterials(Reader r,bool isPuddle)
     {
         var materials=r.Json["materials"] as JArray; var output=new Material[materials==null ? 0 : materials.Count]; var textures=r.Json["textures"] as JArray; var images=r.Json["images"] as JArray;
         var loaded=new Dictionary<int,Texture2D>();
@@ -358,7 +363,7 @@ internal sealed class GlbScene
                         else
                         {
                             texture.wrapMode=TextureWrapMode.Repeat;texture.filterMode=FilterMode.Bilinear;
-                            loaded[image]=texture;
+                            loaded[image]=texture;_owned.Add(texture);
                         }
                     }
                 }
@@ -371,7 +376,7 @@ internal sealed class GlbScene
                         mat.SetTexture("_MainTex",texture);
                 }
             }
-            output[i]=mat;
+            output[i]=mat;_owned.Add(mat);
         }
         return output;
     }

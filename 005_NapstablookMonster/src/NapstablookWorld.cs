@@ -56,6 +56,7 @@ namespace NapstablookMonster
             NapstablookPlugin.ModLogger?.LogWarning("[NAP DEV18] World runtime destroyed; next game/UI frame will recreate it.");
             if(Active==this)Active=null;
             Unbind();Clear();
+            if(waterTemplate!=null)waterTemplate.Dispose();
             // Sound clips outlive individual ghosts and are freed only here.
             for(int i=0;i<soundClips.Length;i++)if(soundClips[i]!=null)Destroy(soundClips[i]);
             if(evaporationMaterial!=null)Destroy(evaporationMaterial);
@@ -1069,6 +1070,7 @@ namespace NapstablookMonster
             if(!purificationActive)return;
             purificationActive=false;
             foreach(PuddleStamp puddle in puddles)if(puddle.WaterObject!=null)Destroy(puddle.WaterObject);
+            foreach(PuddleStamp puddle in puddles)foreach(Material material in puddle.Materials)Destroy(material);
             puddles.Clear();
             ClearEvaporationMotes();SendPurification(3);
             NapstablookPlugin.ModLogger.LogInfo("Tear water fully purified by boombox music.");
@@ -1097,6 +1099,7 @@ namespace NapstablookMonster
             {
                 purificationActive=false;
                 foreach(PuddleStamp puddle in puddles)if(puddle.WaterObject!=null)Destroy(puddle.WaterObject);
+                foreach(PuddleStamp puddle in puddles)foreach(Material material in puddle.Materials)Destroy(material);
                 puddles.Clear();ClearEvaporationMotes();
             }
         }
@@ -1294,6 +1297,7 @@ namespace NapstablookMonster
                 if (fade >= 1f)
                 {
                     if (puddle.WaterObject != null) Destroy(puddle.WaterObject);
+                    foreach (Material material in puddle.Materials) Destroy(material);
                     fadingPuddles.RemoveAt(i);
                 }
             }
@@ -1337,6 +1341,7 @@ namespace NapstablookMonster
             if (lyingColliderBakeMesh != null) { Destroy(lyingColliderBakeMesh); lyingColliderBakeMesh = null; }
             foreach (PuddleStamp puddle in puddles) if (puddle.WaterObject != null) Destroy(puddle.WaterObject);
             foreach (PuddleStamp puddle in fadingPuddles) if (puddle.WaterObject != null) Destroy(puddle.WaterObject);
+            foreach (PuddleStamp puddle in puddles.Concat(fadingPuddles)) foreach (Material material in puddle.Materials) Destroy(material);
             puddles.Clear();
             fadingPuddles.Clear();
             waterSequence=0;purificationActive=false;happyMusicTime=0f;ClearEvaporationMotes();
