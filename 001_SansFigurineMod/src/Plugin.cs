@@ -503,7 +503,7 @@ namespace SansFigurineMod
             try
             {
                 // 16 bytes holds the single 8-byte object id.
-                using (FastBufferWriter writer = new FastBufferWriter(16, Allocator.Temp, -1)) { writer.WriteValueSafe(objectId); manager.CustomMessagingManager.SendNamedMessage(UseMessage, 0UL, writer, NetworkDelivery.ReliableSequenced); }
+                using (FastBufferWriter writer = new FastBufferWriter(16, Allocator.Temp, -1)) { writer.WriteValueSafe(objectId); manager.CustomMessagingManager.SendNamedMessage(UseMessage, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced); }
                 Log.LogInfo("Sans use request delivered to NGO messaging layer; awaiting host result.");
             }
             catch (Exception ex) { Log.LogWarning("Sans use message failed: " + ex.Message); }
@@ -705,7 +705,7 @@ namespace SansFigurineMod
             if (manager.IsServer) { ClearFatalLockOnHost(playerId,"local cinematic finished"); return; }
             if (!manager.IsListening || manager.CustomMessagingManager == null) return;
             using (FastBufferWriter writer = new FastBufferWriter(1, Allocator.Temp, -1))
-                manager.CustomMessagingManager.SendNamedMessage(FatalEndMessage, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                manager.CustomMessagingManager.SendNamedMessage(FatalEndMessage, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
         }
 
         internal void Gui()
@@ -1115,7 +1115,7 @@ namespace SansFigurineMod
                 // The mask excludes only bit 30. Hits on the target's own body, on rigidbodies, or
                 // closer than 0.12 m are ignored. The distance stops 0.14 m short of the first
                 // real obstacle.
-                RaycastHit[] hits=Physics.SphereCastAll(focus,.2f,direction,maxDistance,~1073741824,QueryTriggerInteraction.Ignore);
+                RaycastHit[] hits=Physics.SphereCastAll(focus,.2f,direction,maxDistance,~(1 << CinematicBlasterLayer),QueryTriggerInteraction.Ignore);
                 for(int hitIndex=0;hitIndex<hits.Length;hitIndex++){RaycastHit hit=hits[hitIndex];if(hit.collider==null||hit.collider.transform.IsChildOf(thirdPersonTarget.transform)||hit.collider.attachedRigidbody!=null||hit.distance<.12f)continue;maxDistance=Mathf.Min(maxDistance,hit.distance-.14f);}
                 float score=maxDistance-index*.045f;
                 if(score>bestScore){bestScore=score;bestDirection=direction;bestDistance=maxDistance;}
@@ -1327,7 +1327,7 @@ namespace SansFigurineMod
             // relays.
             if(manager.IsServer){RelayBlastToOthers(manager.LocalClientId,victimId);return;}
             // 16 bytes holds the single 8-byte victim id.
-            using(FastBufferWriter writer=new FastBufferWriter(16,Allocator.Temp,-1)){writer.WriteValueSafe(victimId);manager.CustomMessagingManager.SendNamedMessage(BlastStartMessage,0UL,writer,NetworkDelivery.ReliableSequenced);}
+            using(FastBufferWriter writer=new FastBufferWriter(16,Allocator.Temp,-1)){writer.WriteValueSafe(victimId);manager.CustomMessagingManager.SendNamedMessage(BlastStartMessage,NetworkManager.ServerClientId,writer,NetworkDelivery.ReliableSequenced);}
         }
 
         private void HandleBlastStart(ulong sender,FastBufferReader reader)
