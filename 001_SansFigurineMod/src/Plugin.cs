@@ -363,10 +363,10 @@ namespace SansFigurineMod
             if(start==null || start.allPlayerScripts==null)return null;
             try
             {
-                int classIndex;
+                int playerIndex;
                 // This uses the round's client-to-index map when its entry is valid. Any failure
                 // there falls through to the linear scan.
-                if(start.ClientPlayerList!=null && start.ClientPlayerList.TryGetValue(clientId,out classIndex) && classIndex>=0 && classIndex<start.allPlayerScripts.Length && start.allPlayerScripts[classIndex]!=null)return start.allPlayerScripts[classIndex];
+                if(start.ClientPlayerList!=null && start.ClientPlayerList.TryGetValue(clientId,out playerIndex) && playerIndex>=0 && playerIndex<start.allPlayerScripts.Length && start.allPlayerScripts[playerIndex]!=null)return start.allPlayerScripts[playerIndex];
             } catch(Exception){}
             // The scan skips slots that are neither controlled nor dead, so unused player scripts
             // with a matching default id are not picked.
@@ -1010,8 +1010,8 @@ namespace SansFigurineMod
             HideForThirdPerson(victim.gameplayCamera!=null?victim.gameplayCamera.transform:null);
             GameObject helmet=GameObject.Find("PlayerHUDHelmetModel"); if(helmet!=null)HideForThirdPerson(helmet.transform);
             bool primaryForced=false;
-            bool visiblePrimary=victim.thisPlayerModel!=null && originalPlayerForceRenderingStates.TryGetValue(victim.thisPlayerModel,out primaryForced) && primaryForced;
-            if(visiblePrimary)foreach(string name in new[]{"headCostumeContainer","headCostumeContainerLocal","lowerTorsoCostumeContainer"}){System.Reflection.FieldInfo field=typeof(PlayerControllerB).GetField(name,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);Transform costume=field!=null?field.GetValue(victim) as Transform:null;HideForThirdPerson(costume);}
+            bool primaryWasForcedOff=victim.thisPlayerModel!=null && originalPlayerForceRenderingStates.TryGetValue(victim.thisPlayerModel,out primaryForced) && primaryForced;
+            if(primaryWasForcedOff)foreach(string name in new[]{"headCostumeContainer","headCostumeContainerLocal","lowerTorsoCostumeContainer"}){System.Reflection.FieldInfo field=typeof(PlayerControllerB).GetField(name,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);Transform costume=field!=null?field.GetValue(victim) as Transform:null;HideForThirdPerson(costume);}
         }
         private void HideForThirdPerson(Transform root)
         {
@@ -1061,9 +1061,9 @@ namespace SansFigurineMod
                 if(victim.thisPlayerModelLOD1!=null) camera.cullingMask |= 1 << victim.thisPlayerModelLOD1.gameObject.layer;
                 if(victim.thisPlayerModelLOD2!=null) camera.cullingMask |= 1 << victim.thisPlayerModelLOD2.gameObject.layer;
                 KeepThirdPersonBodyVisible(victim);
-                System.Reflection.FieldInfo headField=typeof(PlayerControllerB).GetField("thisPlayerModel",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);
-                Renderer headRenderer=headField!=null?headField.GetValue(victim) as Renderer:null;
-                if(headRenderer!=null)Log.LogInfo(string.Format("Sans third-person full body: active={0}, enabled={1}, shadows={2}, forceOff={3}, layer={4}",headRenderer.gameObject.activeInHierarchy,headRenderer.enabled,headRenderer.shadowCastingMode,headRenderer.forceRenderingOff,headRenderer.gameObject.layer));else Log.LogWarning("Sans third-person body renderer not found; provide the BepInEx log if the character is invisible.");
+                System.Reflection.FieldInfo bodyField=typeof(PlayerControllerB).GetField("thisPlayerModel",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);
+                Renderer bodyRenderer=bodyField!=null?bodyField.GetValue(victim) as Renderer:null;
+                if(bodyRenderer!=null)Log.LogInfo(string.Format("Sans third-person full body: active={0}, enabled={1}, shadows={2}, forceOff={3}, layer={4}",bodyRenderer.gameObject.activeInHierarchy,bodyRenderer.enabled,bodyRenderer.shadowCastingMode,bodyRenderer.forceRenderingOff,bodyRenderer.gameObject.layer));else Log.LogWarning("Sans third-person body renderer not found; provide the BepInEx log if the character is invisible.");
                 SkinnedMeshRenderer[] bodyParts=victim.GetComponentsInChildren<SkinnedMeshRenderer>(true);
                 for(int index=0;index<bodyParts.Length;index++)
                     camera.cullingMask |= 1 << bodyParts[index].gameObject.layer;
@@ -1239,9 +1239,9 @@ namespace SansFigurineMod
                 // Heads enter in turn, 0.18 s apart, each over 0.48 s. Blaster 4 starts at 0.72 s
                 // and settles at 1.20 s, and its jaw finishes opening at 1.60 s, before the 2 s
                 // charge ends.
-                float entranceStart=i*BlasterEntranceStep,value=Mathf.Clamp01((elapsed-entranceStart)/BlasterEntranceDuration);
+                float entranceStart=i*BlasterEntranceStep,entranceProgress=Mathf.Clamp01((elapsed-entranceStart)/BlasterEntranceDuration);
                 // Eased entrance; once complete the head stays fixed until firing.
-                float eased=value*value*(3f-2f*value);
+                float eased=entranceProgress*entranceProgress*(3f-2f*entranceProgress);
                 // deathDirection points away from the camera, so the row sits 3.85 m behind the
                 // target as seen by the viewer. Offsets (i − 2) × 1.16 spread the five heads from
                 // −2.32 to +2.32 m. Even indices sit 1.12 m up and odd ones 0.7 m down.
@@ -1253,19 +1253,19 @@ namespace SansFigurineMod
                 head.transform.position=currentPosition;
                 Vector3 aim=(target-currentPosition).normalized;
                 head.transform.rotation=Quaternion.LookRotation(-aim,Vector3.up);
-                head.transform.localScale=Vector3.one*.94f*Mathf.SmoothStep(0f,1f,value);
+                head.transform.localScale=Vector3.one*.94f*Mathf.SmoothStep(0f,1f,entranceProgress);
                 // The jaw opens after the head's entrance completes.
                 float jawOpen=Mathf.SmoothStep(0f,1f,Mathf.Clamp01((elapsed-entranceStart-BlasterEntranceDuration)/.4f));
                 Transform jaw=blasterJaws[i]; if(jaw!=null) { jaw.localPosition=new Vector3(0f,-0.23f*jawOpen,-0.10f*jawOpen); jaw.localRotation=Quaternion.Euler(24f*jawOpen,0f,0f); }
                 GameObject orb=blasterChargeLights[i]; if(orb!=null)
                 {
-                    bool charging=value>.98f && elapsed<BlastChargeSeconds; orb.SetActive(charging);
+                    bool charging=entranceProgress>.98f && elapsed<BlastChargeSeconds; orb.SetActive(charging);
                     if(charging)
                     {
                         // The orb grows until the charge ends, with a slight pulse.
-                        float countdownValue=Mathf.Clamp01((elapsed-entranceStart-BlasterEntranceDuration)/Mathf.Max(.1f,(BlastChargeSeconds-entranceStart-BlasterEntranceDuration)));
+                        float chargeProgress=Mathf.Clamp01((elapsed-entranceStart-BlasterEntranceDuration)/Mathf.Max(.1f,(BlastChargeSeconds-entranceStart-BlasterEntranceDuration)));
                         // The orb grows from 0.1 to 0.46 with a ±0.025 pulse.
-                        float chargeSize=.1f+.36f*countdownValue+.025f*Mathf.Sin(elapsed*26f);
+                        float chargeSize=.1f+.36f*chargeProgress+.025f*Mathf.Sin(elapsed*26f);
                         orb.transform.localScale=Vector3.one*Mathf.Max(.08f,chargeSize);
                     }
                 }
