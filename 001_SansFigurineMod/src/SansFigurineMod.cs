@@ -24,7 +24,7 @@ namespace SansFigurineMod
         {
             byte[] data = File.ReadAllBytes(path);
             if (data.Length < 44 || ReadFour(data, 0) != "RIFF" || ReadFour(data, 8) != "WAVE") throw new InvalidDataException("Not a RIFF WAV: " + path);
-            int offset = 12, channels = 0, rate = 0, fmt = 0, dataOffset = -1, dataSize = 0;
+            int offset = 12, channels = 0, rate = 0, bitsPerSample = 0, dataOffset = -1, dataSize = 0;
             ushort fmtCode = 0;
             while (offset + 8 <= data.Length)
             {
@@ -32,7 +32,7 @@ namespace SansFigurineMod
                 // The 8L promotes the sum to long, so a huge declared size cannot overflow int and
                 // slip past the bounds check.
                 if (size < 0 || offset + 8L + size > data.Length) throw new InvalidDataException("Invalid WAV chunk");
-                if (id == "fmt ") { fmtCode = BitConverter.ToUInt16(data, offset + 8); channels = BitConverter.ToUInt16(data, offset + 10); rate = BitConverter.ToInt32(data, offset + 12); fmt = BitConverter.ToUInt16(data, offset + 22); }
+                if (id == "fmt ") { fmtCode = BitConverter.ToUInt16(data, offset + 8); channels = BitConverter.ToUInt16(data, offset + 10); rate = BitConverter.ToInt32(data, offset + 12); bitsPerSample = BitConverter.ToUInt16(data, offset + 22); }
                 // If several data chunks exist, the last one wins.
                 if (id == "data") { dataOffset = offset + 8; dataSize = size; }
                 // RIFF pads odd-sized chunks to an even length, so the pad byte is skipped.
@@ -41,7 +41,7 @@ namespace SansFigurineMod
             }
             // A format code of 1 means uncompressed PCM. The value read at chunk offset 22 is bits
             // per sample.
-            if (fmtCode != 1 || fmt != 16 || channels < 1 || channels > 2 || rate < 8000 || dataOffset < 0) throw new NotSupportedException("Only mono/stereo PCM16 WAV is supported: " + path);
+            if (fmtCode != 1 || bitsPerSample != 16 || channels < 1 || channels > 2 || rate < 8000 || dataOffset < 0) throw new NotSupportedException("Only mono/stereo PCM16 WAV is supported: " + path);
             // Each sample is 2 bytes. For example, a 1000-byte stereo data chunk gives 250 frames
             // and 500 samples. Bytes that don't fill a whole frame are dropped.
             int frames = dataSize / 2 / channels; float[] samples = new float[frames * channels];
