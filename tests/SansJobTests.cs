@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// 001_SansFigurineMod: each job through the host, as a user would see it.
+// SansFigurineMod: each job through the host, as a user would see it.
 public class SansJobTests
 {
     const string Msg = "cyvatix.sans.figurine.scrap.";

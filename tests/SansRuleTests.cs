@@ -3,7 +3,7 @@ using System.IO;
 using SansFigurineMod;
 using Xunit;
 
-// 001_SansFigurineMod: the rules its jobs rest on.
+// SansFigurineMod: the rules its jobs rest on.
 public class SansRuleTests
 {
     [Fact]
@@ -47,7 +47,7 @@ public class SansRuleTests
     public void Mesh_loaders_refuse_malformed_files()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
-        string assets = Path.Combine(HostRun.Root, "001_SansFigurineMod", "assets");
+        string assets = Path.Combine(HostRun.Root, "SansFigurineMod", "assets");
         byte[] mesh = File.ReadAllBytes(Path.Combine(assets, "sans_mesh.bin"));
         File.WriteAllBytes(Path.Combine(dir, "sans_mesh.bin"), mesh[..^1]);
         File.Copy(Path.Combine(assets, "sans_texture.png"), Path.Combine(dir, "sans_texture.png"));
