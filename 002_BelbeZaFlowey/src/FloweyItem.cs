@@ -1583,7 +1583,7 @@ namespace BelbeZa.Flowey
                 if (right.sqrMagnitude < 0.001f) right = Vector3.right;
                 right.Normalize();
                 Vector3 cameraForward = forward.normalized;
-                Visual.position = base.transform.position - right * 0.135f + cameraForward * 0.13f - Vector3.up * 0.09f;
+                Visual.position = transform.position - right * 0.135f + cameraForward * 0.13f - Vector3.up * 0.09f;
                 _lastHeld = true;
                 return;
             }

@@ -406,7 +406,7 @@ namespace BelbeZa.Flowey
                     // prone remains visible.
                     smr.localBounds = new Bounds(new Vector3(0f, 1.5f, 0f), new Vector3(20f, 16f, 20f));
                     // vertexCount is at least 3, so the division is defined.
-                    colourSum /= (float)vertexCount;
+                    colourSum /= vertexCount;
                     smr.sharedMaterial = CreateMaterial(matNames[mat], matColors[mat], BrightenColor(colourSum), matTextures[mat], transparentMaterial[mat]); created.Add(smr.sharedMaterial);
                     bool crtMesh = matNames[mat].StartsWith("CRT /", StringComparison.Ordinal);
                     if (crtMesh) crtMaterials.Add(smr.sharedMaterial);

@@ -45,18 +45,18 @@ internal sealed class FloweyPickupHazards : MonoBehaviour
             notifiedUnspawnedFlowerInstanceIds.Clear();
             rememberedNetworkSession = active;
         }
-        NetworkObject networked = ((NetworkBehaviour)flower).NetworkObject;
+        NetworkObject networked = flower.NetworkObject;
         return networked != null && networked.IsSpawned
             ? notifiedFlowerNetworkIds.Add(networked.NetworkObjectId)
-            : notifiedUnspawnedFlowerInstanceIds.Add(((Object)flower).GetInstanceID());
+            : notifiedUnspawnedFlowerInstanceIds.Add(flower.GetInstanceID());
     }
 
     internal static FloweyPickupHazards GetOrAdd(PlayerControllerB localPlayer)
     {
-        FloweyPickupHazards component = ((Component)localPlayer).GetComponent<FloweyPickupHazards>();
+        FloweyPickupHazards component = localPlayer.GetComponent<FloweyPickupHazards>();
         if (component == null)
         {
-            component = ((Component)localPlayer).gameObject.AddComponent<FloweyPickupHazards>();
+            component = localPlayer.gameObject.AddComponent<FloweyPickupHazards>();
         }
         // Reassigned on every call so the component always targets the controller passed in.
         component.player = localPlayer;
