@@ -198,9 +198,8 @@ namespace BelbeZa.Flowey
         private void UpdateMetamorphosis()
         {
             if (Visual == null) return;
-            const float Duration = 2.85f;
             float elapsed = Time.time - _metamorphosisStartedAt;
-            float t = Mathf.Clamp01(elapsed / Duration);
+            float t = Mathf.Clamp01(elapsed / FloweyPlugin.MorphSeconds);
             float eased = t * t * (3f - 2f * t);
             float phase = elapsed * (17f + 15f * t);
             float shakeStrength = (0.27f + Mathf.Sin(Mathf.PI * t)) * (1f - eased);
@@ -781,7 +780,7 @@ namespace BelbeZa.Flowey
             PlayerControllerB presentedTo = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             // The bubble is drawn only for a living local player within 18 m.
             bool anyoneNearSpeechBubble = presentedTo != null && !presentedTo.isPlayerDead &&
-                (presentedTo.transform.position - transform.position).sqrMagnitude <= 18f * 18f;
+                (presentedTo.transform.position - transform.position).sqrMagnitude <= SharedDialogueViewDistance * SharedDialogueViewDistance;
             float bubbleTarget = (_nearPlayer && !_conversationEnded) &&
                 anyoneNearSpeechBubble ? 1f : 0f;
             // 4.5 per second opens or closes the bubble in about 0.22 s.
@@ -1430,7 +1429,7 @@ namespace BelbeZa.Flowey
                     bloom.agent.isStopped = true;
                 FloweyPlugin.MarkOmegaVariant(monsterNet, NetworkObject != null ? NetworkObject.NetworkObjectId : ulong.MaxValue);
                 _bloomSpawnSucceeded = true;
-                FloweyPlugin.Log.LogInfo("FLOWEY -> OMEGA: flower sinks underground for " + 2.85f + "s then Omega rises for " + 4f +
+                FloweyPlugin.Log.LogInfo("FLOWEY -> OMEGA: flower sinks underground for " + FloweyPlugin.MorphSeconds + "s then Omega rises for " + FloweyPlugin.OmegaEmergenceSeconds +
                     "s; AI frozen, pos=" + position);
             }
             catch (Exception error)

@@ -261,7 +261,7 @@ namespace BelbeZa.Flowey
                 {
                     // Left-front and right-rear get phase 0; left-rear and right-front get half a
                     // cycle.
-                    float rowPhase = (side == "L") == (row == "Front") ? 0f : 3.1415927f;
+                    float rowPhase = (side == "L") == (row == "Front") ? 0f : Mathf.PI;
                     float swing = Mathf.Sin(cycle + rowPhase);
                     // Negative sine is cut to zero, so knees lift only during half of each step.
                     float lift = Mathf.Max(0f, Mathf.Sin(cycle + rowPhase + 0.7f));
@@ -576,7 +576,7 @@ namespace BelbeZa.Flowey
             if (corpsePoseLocked || joints == null) return;
             // Backdates the start by CorpseSilentAfterSeconds (5 s) so the death timing reads as
             // already finished.
-            deathStartedAt = Time.time - 5f;
+            deathStartedAt = Time.time - CorpseSilentAfterSeconds;
             // Samples the last Death frame directly rather than playing the clip.
             Clip clip = clips["Death"]; float f; int next; Pose p = GetSample(clip, clip.duration, false, out f, out next);
             for (int i = 0; i < joints.Length; i++) { joints[i].localPosition = p.p[i]; joints[i].localRotation = p.q[i]; joints[i].localScale = p.s[i]; }

@@ -81,7 +81,7 @@ internal sealed class FloweyPickupHazards : MonoBehaviour
         else if (roll < 60)
         {
             // Max means a new roll can only extend the fatigue, never shorten it.
-            fatigueEndsAt = Mathf.Max(fatigueEndsAt, Time.time + 8f);
+            fatigueEndsAt = Mathf.Max(fatigueEndsAt, Time.time + FatigueDuration);
             player.sprintMeter = Mathf.Min(player.sprintMeter, .1f);
             player.isExhausted = true;
             Tip("EXHAUSTED! No sprint for 8 seconds.");
@@ -118,12 +118,12 @@ internal sealed class FloweyPickupHazards : MonoBehaviour
         }
         // Health is recorded before the hit so VerifyPoisonDamage can measure what really landed.
         poisonHealthBeforeTick = player.health;
-        poisonDamageExpected = 4;
+        poisonDamageExpected = PoisonTickDamage;
         poisonDamageVerifyAt = Time.time + PoisonVerifyDelay;
         poisonDamageVerificationPending = true;
         try
         {
-            player.DamagePlayer(4, true, true, CauseOfDeath.Unknown, 0);
+            player.DamagePlayer(PoisonTickDamage, true, true, CauseOfDeath.Unknown, 0);
             FloweyPlugin.Log.LogInfo("FLOWEY poison tick: requested 4 HP, before="
                 + poisonHealthBeforeTick + ", immediatelyAfter=" + player.health);
         }
