@@ -520,11 +520,11 @@ namespace BelbeZa.Flowey
                 GetNearbyPlayer(10f) == GameNetworkManager.Instance.localPlayerController &&
                 _dialogueAudio != null)
             {
-                AudioClip dialogueClipAudioObject = _sinisterActive ? FloweyPlugin.EvilDialogueVoice : FloweyPlugin.DialogueVoice;
-                if (dialogueClipAudioObject != null)
+                AudioClip voiceClip = _sinisterActive ? FloweyPlugin.EvilDialogueVoice : FloweyPlugin.DialogueVoice;
+                if (voiceClip != null)
                 {
                     _dialogueAudio.Stop();
-                    _dialogueAudio.clip = dialogueClipAudioObject;
+                    _dialogueAudio.clip = voiceClip;
                     _dialogueAudio.pitch = 1f;
                     _dialogueAudio.Play();
                 }

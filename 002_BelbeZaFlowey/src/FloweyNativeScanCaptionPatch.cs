@@ -183,12 +183,12 @@ namespace BelbeZa.Flowey
                     // counted as active.
                     if (omega)
                     {
-                        TextMeshProUGUI[] destroyerTexts = rt.GetComponentsInChildren<TextMeshProUGUI>(true);
-                        if (destroyerTexts.Length != 0 && destroyerTexts[0] != null)
+                        TextMeshProUGUI[] omegaTexts = rt.GetComponentsInChildren<TextMeshProUGUI>(true);
+                        if (omegaTexts.Length != 0 && omegaTexts[0] != null)
                         {
-                            TMP_FontAsset hangul = ResolveHangulFont(destroyerTexts[0].font);
-                            if (hangul != null) destroyerTexts[0].font = hangul;
-                            destroyerTexts[0].text = hangul != null ? "오메가 플라위" : "OMEGA FLOWEY";
+                            TMP_FontAsset hangul = ResolveHangulFont(omegaTexts[0].font);
+                            if (hangul != null) omegaTexts[0].font = hangul;
+                            omegaTexts[0].text = hangul != null ? "오메가 플라위" : "OMEGA FLOWEY";
                         }
                         continue;
                     }

@@ -768,14 +768,14 @@ public sealed class FloweyOmegaCadaverVariant : MonoBehaviour
         BoxCollider trigger = omegaScanObject.AddComponent<BoxCollider>();
         trigger.isTrigger = true;
         trigger.size = new Vector3(2.9f, 3f, 2.5f);
-        ScanNodeProperties node2 = omegaScanObject.AddComponent<ScanNodeProperties>();
-        node2.headerText = "오메가 플라위";
-        node2.subText = "";
-        node2.nodeType = 1;
-        node2.minRange = 1;
-        node2.maxRange = 18;
-        node2.requiresLineOfSight = true;
-        node2.creatureScanID = -1;
+        ScanNodeProperties scanNode = omegaScanObject.AddComponent<ScanNodeProperties>();
+        scanNode.headerText = "오메가 플라위";
+        scanNode.subText = "";
+        scanNode.nodeType = 1;
+        scanNode.minRange = 1;
+        scanNode.maxRange = 18;
+        scanNode.requiresLineOfSight = true;
+        scanNode.creatureScanID = -1;
         FloweyPlugin.Log.LogInfo(
             "FLOWEY Omega: native monster scan name set to 오메가 플라위; vanilla corpse scan hidden on this enemy only");
     }

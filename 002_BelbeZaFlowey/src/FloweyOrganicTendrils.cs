@@ -47,11 +47,11 @@ internal sealed class FloweyOrganicTendrils
                 Add(lookup, "Rig_" + side + "_Arm_Claw", 3, false, signX, 0);
                 Add(lookup, "Rig_" + side + "_Arm_Branch", 3, false, signX, 3);
                 Add(lookup, "Rig_" + side + "_Arm_BranchTip", 3, false, signX, 1);
-                foreach (string front in new[] { "Front", "Rear" })
+                foreach (string row in new[] { "Front", "Rear" })
                 {
-                    Add(lookup, "Rig_" + side + "_" + front + "_Leg_Hip", 4, true, signX, 3);
-                    Add(lookup, "Rig_" + side + "_" + front + "_Leg_Knee", 3, true, signX, 0);
-                    Add(lookup, "Rig_" + side + "_" + front + "_Leg_Ankle", 3, true, signX, 1);
+                    Add(lookup, "Rig_" + side + "_" + row + "_Leg_Hip", 4, true, signX, 3);
+                    Add(lookup, "Rig_" + side + "_" + row + "_Leg_Knee", 3, true, signX, 0);
+                    Add(lookup, "Rig_" + side + "_" + row + "_Leg_Ankle", 3, true, signX, 1);
                 }
             }
             FloweyPlugin.Log.LogInfo("FLOWEY Omega: " + totalTendrils + " living 3D tendrils anchored to " + clusters.Count + " arm/leg joints; writhing during chase and attack");
@@ -224,32 +224,32 @@ internal sealed class FloweyOrganicTendrils
         {
             for (int ring = 0; ring < Rings; ring++)
             {
-                for (int side2 = 0; side2 < Sides; side2++)
+                for (int tubeSide = 0; tubeSide < Sides; tubeSide++)
                 {
-                    int id = i * vertsPerTendril + ring * Sides + side2;
+                    int id = i * vertsPerTendril + ring * Sides + tubeSide;
                     // The texture repeats 1.7 times around each tube and 2.8 times along it.
-                    uv[id] = new Vector2(side2 / (float)Sides * 1.7f, ring / (float)(Rings - 1) * 2.8f);
+                    uv[id] = new Vector2(tubeSide / (float)Sides * 1.7f, ring / (float)(Rings - 1) * 2.8f);
                     float tone = .8f + .2f * Mathf.Sin(i * 3.1f + ring * 1.7f);
                     colors[id] = new Color(tone, tone * .85f, tone * .87f, 1f);
                 }
             }
             for (int ring = 0; ring < Rings - 1; ring++)
             {
-                for (int side2 = 0; side2 < Sides; side2++)
+                for (int tubeSide = 0; tubeSide < Sides; tubeSide++)
                 {
-                    int a = i * vertsPerTendril + ring * Sides + side2;
+                    int a = i * vertsPerTendril + ring * Sides + tubeSide;
                     // The modulo joins the last side to the first, closing the tube. The root and
                     // tip ends have no caps.
-                    int b = i * vertsPerTendril + ring * Sides + (side2 + 1) % Sides;
-                    // c2 and d are the same two sides on the next ring out.
-                    int c2 = a + Sides;
+                    int b = i * vertsPerTendril + ring * Sides + (tubeSide + 1) % Sides;
+                    // c and d are the same two sides on the next ring out.
+                    int c = a + Sides;
                     int d = b + Sides;
                     triangles[t++] = a;
                     triangles[t++] = b;
-                    triangles[t++] = c2;
+                    triangles[t++] = c;
                     triangles[t++] = b;
                     triangles[t++] = d;
-                    triangles[t++] = c2;
+                    triangles[t++] = c;
                 }
             }
         }

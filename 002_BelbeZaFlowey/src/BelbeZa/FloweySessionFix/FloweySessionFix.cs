@@ -834,9 +834,9 @@ namespace BelbeZa.FloweySessionFix
             if (!IsLive(__instance) || Bool(__instance, "isHeld") || Bool(__instance, "isPocketed")) return true;
             // This is true when _dialogueFinished reads true, either through the cached member
             // lookup or through the field handle.
-            bool dialogueStillOpen = Bool(__instance, "_dialogueFinished") ||
+            bool dialogueCompleted = Bool(__instance, "_dialogueFinished") ||
                 (dialogueFinishedField != null && dialogueFinishedField.GetValue(__instance) is bool dialogueFinished && dialogueFinished);
-            if (!dialogueStillOpen) return true;
+            if (!dialogueCompleted) return true;
             bool sinisterActive = sinisterActiveField != null && sinisterActiveField.GetValue(__instance) is bool active && active;
             if (sinisterActive) return true;
             int instanceId = ((Component)__instance).GetInstanceID();
@@ -881,10 +881,10 @@ namespace BelbeZa.FloweySessionFix
                 ulong id; reader.ReadValueSafe(out id);
                 var flower = FindNetworkFlower(id);
                 var holder = Member(flower, "playerHeldBy");
-                var sender0 = PlayerForClient(sender);
+                var senderPlayer = PlayerForClient(sender);
                 // Only the player who currently holds the flower, with it in hand and not
                 // pocketed, may toggle its music. Holder and sender are compared by reference.
-                if (!IsLive(flower) || !IsLive(holder) || holder != sender0 || !Bool(flower, "isHeld") || Bool(flower, "isPocketed")) return;
+                if (!IsLive(flower) || !IsLive(holder) || holder != senderPlayer || !Bool(flower, "isHeld") || Bool(flower, "isPocketed")) return;
                 if (setMusicMethod == null || musicOnField == null) return;
                 if (!AcceptRequest(lastServerMusicClick, sender, .14f)) return;
                 bool current = musicOnField.GetValue(flower) is bool c && c;
