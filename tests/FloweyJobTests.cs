@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// 002_BelbeZaFlowey (FLOWEY and its session fix): each job through the host, as a user would see it.
+// BelbeZaFlowey (FLOWEY and its session fix): each job through the host, as a user would see it.
 public class FloweyJobTests
 {
     const string Near = "spawn-item FLOWEY 0 0 2;";

@@ -6,10 +6,10 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
 
-// 002_BelbeZaFlowey: the rules its jobs rest on.
+// BelbeZaFlowey: the rules its jobs rest on.
 public class FloweyRuleTests
 {
-    static readonly string Assets = Path.Combine(HostRun.Root, "002_BelbeZaFlowey", "Assets");
+    static readonly string Assets = Path.Combine(HostRun.Root, "BelbeZaFlowey", "Assets");
 
     static FloweyRuleTests() => FloweyPlugin.Log = new ManualLogSource("FLOWEY");
 
