@@ -657,11 +657,11 @@ public sealed class FloweyStability73 : BaseUnityPlugin
                 state = new OmegaAnchor { pos = bloom.transform.position };
                 omegaAnchors.Add(__instance, state);
             }
-            NavMeshAgent runtime = bloom.agent;
+            NavMeshAgent chaseAgent = bloom.agent;
             // chaseMoving latches once the agent is seen moving faster than about 0.35 m/s (0.12 =
             // 0.346²). It is never cleared, so kicks stop for good after the first real movement.
-            if (runtime != null && runtime.isActiveAndEnabled && runtime.isOnNavMesh && !runtime.isStopped &&
-                runtime.velocity.sqrMagnitude > 0.12f)
+            if (chaseAgent != null && chaseAgent.isActiveAndEnabled && chaseAgent.isOnNavMesh && !chaseAgent.isStopped &&
+                chaseAgent.velocity.sqrMagnitude > 0.12f)
             {
                 state.chaseMoving = true;
             }
@@ -835,9 +835,9 @@ public sealed class FloweyStability73 : BaseUnityPlugin
         nextOmegaSync = Time.unscaledTime + 0.125f; // Eight authoritative clocks per second.
         foreach (var pair in net.SpawnManager.SpawnedObjects)
         {
-            NetworkObject flower = pair.Value;
-            if (flower == null || !flower.IsSpawned) continue;
-            CadaverBloomAI bloom = flower.GetComponentInChildren<CadaverBloomAI>(true);
+            NetworkObject spawned = pair.Value;
+            if (spawned == null || !spawned.IsSpawned) continue;
+            CadaverBloomAI bloom = spawned.GetComponentInChildren<CadaverBloomAI>(true);
             if (bloom == null || bloom.isEnemyDead) continue;
             Component variant = bloom.GetComponent(omegaType);
             if (variant == null || !(bool)morphActive.GetValue(variant)) continue;
@@ -866,7 +866,7 @@ public sealed class FloweyStability73 : BaseUnityPlugin
                     // OnOmegaSync must read them in exactly this order.
                     using (FastBufferWriter writer = new FastBufferWriter(64, Allocator.Temp))
                     {
-                        ulong visual = flower.NetworkObjectId;
+                        ulong visual = spawned.NetworkObjectId;
                         writer.WriteValueSafe(in visual);
                         writer.WriteValueSafe(in source);
                         writer.WriteValueSafe(in birth);
@@ -937,18 +937,18 @@ public sealed class FloweyStability73 : BaseUnityPlugin
             if (state.sourceFlowerId == ulong.MaxValue ||
                 !net.SpawnManager.SpawnedObjects.TryGetValue(state.sourceFlowerId, out flower) || flower == null)
                 continue;
-            Component variant = flower.GetComponent(itemType);
-            if (variant == null) continue;
+            Component item = flower.GetComponent(itemType);
+            if (item == null) continue;
             // Clamped at zero so an epoch slightly ahead of this client's ServerTime never yields
             // negative elapsed time.
             float elapsed = (float)Math.Max(0.0, net.ServerTime.Time - state.epochServerTime);
             try
             {
-                if (!(bool)flowerMorphStarted.GetValue(variant)) startFlowerMorph.Invoke(variant, null);
+                if (!(bool)flowerMorphStarted.GetValue(item)) startFlowerMorph.Invoke(item, null);
                 // The local start time is overwritten every frame so the flower's own elapsed time
                 // equals server time minus epoch. Example: server elapsed 3.0 s at local Time.time
                 // 50 gives a start time of 47.
-                flowerMorphStartTime.SetValue(variant, Time.time - elapsed);
+                flowerMorphStartTime.SetValue(item, Time.time - elapsed);
             }
             catch (Exception e)
             {
