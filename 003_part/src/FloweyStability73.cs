@@ -302,7 +302,7 @@ public sealed class FloweyStability73 : BaseUnityPlugin
                 writer.WriteValueSafe(in id); writer.WriteValueSafe(in after);
                 // Client id 0 is the server. ReliableSequenced keeps toggles in order, so the last
                 // press wins.
-                net.CustomMessagingManager.SendNamedMessage(MusicMessage, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                net.CustomMessagingManager.SendNamedMessage(MusicMessage, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
             }
         }
         catch (Exception e) { Instance.Logger.LogWarning("FLOWEY73 guest music send: " + e.Message); }
