@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-// 003_part (FloweyStability73): each job through the host, as a user would see it; guest halves run
+// FloweyStability73: each job through the host, as a user would see it; guest halves run
 // with --client and recv.
 public class FloweyStabilityJobTests
 {

@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-// 003_part (FloweyStability73): the branches that decide whether a request or a hit is accepted.
+// FloweyStability73: the branches that decide whether a request or a hit is accepted.
 public class FloweyStabilityRuleTests
 {
     static int Count(string output, string text) => output.Split('\n').Count(l => l.Contains(text));
