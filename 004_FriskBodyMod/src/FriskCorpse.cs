@@ -101,13 +101,13 @@ namespace FriskBodyMod
             _joints = new FriskJoint[count];
             for (int i = 0; i < count; i++)
             {
-                // Indices 5 and 8 take the neck path. When there is no end bone they use a fixed
+                // Indices 5 and 8 take the palm path. When there is no end bone they use a fixed
                 // downward direction whose x sign is mirrored between them.
-                bool neck = i == 5 || i == 8;
+                bool palm = i == 5 || i == 8;
                 int endBone = FriskVisual.Ends[i];
                 Vector3 direction;
                 if (endBone >= 0) direction = FriskVisual.Rest[endBone] - FriskVisual.Rest[i];
-                else if (!neck)
+                else if (!palm)
                 {
                     switch (i) { case 11: case 14: direction = Vector3.forward; break; default: direction = Vector3.up; break; }
                 }
@@ -117,7 +117,7 @@ namespace FriskBodyMod
                 // toe bone from the native rig, if it exists.
                 if (i == 11) end = FriskBones.Find(_source.bones, new string[] { "toe.L", "toes.L" });
                 if (i == 14) end = FriskBones.Find(_source.bones, new string[] { "toe.R", "toes.R" });
-                _joints[i] = new FriskJoint(_source, _native[i], end, _rig[i], direction, _basis, neck);
+                _joints[i] = new FriskJoint(_source, _native[i], end, _rig[i], direction, _basis, palm);
             }
             int layer = _source.gameObject.layer;
             SkinnedMeshRenderer[] bodies = FriskSkinning.BuildBody(asset, _root.transform, _rig, layer, _ownedMeshes);

@@ -46,9 +46,9 @@ public sealed class FriskPlugin : BepInEx.BaseUnityPlugin
         int suit = -1;
         for (int i = 0; i < start.unlockablesList.unlockables.Count; i++)
         {
-            var u = start.unlockablesList.unlockables[i];
-            string n = u == null ? "" : (u.unlockableName ?? "").Trim();
-            if (string.Equals(n, "Frisk 3D", System.StringComparison.OrdinalIgnoreCase) || string.Equals(n, "Frisk 3D suit", System.StringComparison.OrdinalIgnoreCase)) { suit = i; break; }
+            var unlockable = start.unlockablesList.unlockables[i];
+            string suitName = unlockable == null ? "" : (unlockable.unlockableName ?? "").Trim();
+            if (string.Equals(suitName, "Frisk 3D", System.StringComparison.OrdinalIgnoreCase) || string.Equals(suitName, "Frisk 3D suit", System.StringComparison.OrdinalIgnoreCase)) { suit = i; break; }
         }
         if (suit < 0 && !_reportedMissingSuit) Logger.LogWarning("Frisk 3D is missing from the More Suits rack. Check the installed moresuits PNG.");
         // Warns once per absence. The flag clears when the suit appears, so a later loss warns
@@ -57,7 +57,7 @@ public sealed class FriskPlugin : BepInEx.BaseUnityPlugin
         foreach (var p in start.allPlayerScripts)
         {
             if (p == null) continue;
-            var renderer = p.GetComponent<FriskVisual>();
+            var visual = p.GetComponent<FriskVisual>();
             // A corpse is converted once: an existing FriskCorpse blocks a second one, and a
             // corpse that fails to initialize keeps its vanilla body.
             if (suit >= 0 && p.isPlayerDead && p.currentSuitID == suit && p.deadBody != null && p.deadBody.gameObject.activeInHierarchy && p.deadBody.GetComponent<FriskCorpse>() == null && !_loadFailed)
@@ -65,9 +65,9 @@ public sealed class FriskPlugin : BepInEx.BaseUnityPlugin
                 try
                 {
                     if (_asset == null) { var dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location); _asset = FriskAsset.Load(System.IO.Path.Combine(dir, "frisk.fmesh")); }
-                    var body = p.deadBody.gameObject.AddComponent<FriskCorpse>();
+                    var corpse = p.deadBody.gameObject.AddComponent<FriskCorpse>();
                     // Height is clamped to 0.35–1.2, so a HeightRatio of 2 is used as 1.2.
-                    if (!body.Initialize(p.deadBody, _asset, Mathf.Clamp(_height.Value, .35f, 1.2f))) Destroy(body);
+                    if (!corpse.Initialize(p.deadBody, _asset, Mathf.Clamp(_height.Value, .35f, 1.2f))) Destroy(corpse);
                 }
                 catch (System.Exception exception) { Logger.LogWarning("FRISK_41 corpse visual skipped (vanilla body kept): " + exception.Message); }
             }
@@ -75,13 +75,13 @@ public sealed class FriskPlugin : BepInEx.BaseUnityPlugin
             // visual.
             if (suit < 0 || p.currentSuitID != suit || !p.isPlayerControlled || p.isPlayerDead || !p.gameObject.activeInHierarchy)
             {
-                if (renderer != null) { renderer.Release(); Destroy(renderer); }
+                if (visual != null) { visual.Release(); Destroy(visual); }
                 continue;
             }
             _anyFrisk = true;
             // After one load or setup failure, no new visuals are attempted for the rest of this
             // plugin instance.
-            if (renderer == null && !_loadFailed)
+            if (visual == null && !_loadFailed)
             {
                 if (_asset == null)
                 {
@@ -90,12 +90,12 @@ public sealed class FriskPlugin : BepInEx.BaseUnityPlugin
                 }
                 try
                 {
-                    renderer = p.gameObject.AddComponent<FriskVisual>();
-                    renderer.Initialize(p, _asset, Mathf.Clamp(_height.Value, .35f, 1.2f),
+                    visual = p.gameObject.AddComponent<FriskVisual>();
+                    visual.Initialize(p, _asset, Mathf.Clamp(_height.Value, .35f, 1.2f),
                         Mathf.Clamp(_itemScale.Value, .65f, 1.35f), Mathf.Clamp(_viewScale.Value, .65f, 1.10f),
                         Mathf.Clamp(_viewForward.Value, -.05f, .15f), Mathf.Clamp(_bodyCenterX.Value, -.30f, .30f));
                 }
-                catch (System.Exception exception) { Logger.LogError("FRISK_38 setup failed; restoring native renderers: " + exception); if (renderer != null) { renderer.Release(); Destroy(renderer); } _loadFailed = true; }
+                catch (System.Exception exception) { Logger.LogError("FRISK_38 setup failed; restoring native renderers: " + exception); if (visual != null) { visual.Release(); Destroy(visual); } _loadFailed = true; }
             }
         }
     }
@@ -110,15 +110,15 @@ public sealed class FriskPlugin : BepInEx.BaseUnityPlugin
         foreach (var p in start.allPlayerScripts)
         {
             if (p == null) continue;
-            var v = p.GetComponent<FriskVisual>();
-            if (v != null) v.EnforceNameplate();
+            var visual = p.GetComponent<FriskVisual>();
+            if (visual != null) visual.EnforceNameplate();
         }
     }
     private void OnDestroy()
     {
         // Visuals are released first. Radar rules are then cleared, and Stop unsubscribes and
         // restores whatever rules remain.
-        foreach (var v in Object.FindObjectsOfType<FriskVisual>()) { v.Release(); Destroy(v); }
+        foreach (var visual in Object.FindObjectsOfType<FriskVisual>()) { visual.Release(); Destroy(visual); }
         FriskRadar.Clear();
         FriskItemCameras.Stop();
     }

@@ -159,14 +159,14 @@ namespace FriskBodyMod
             _joints = new FriskJoint[Rest.Length];
             for (int i = 0; i < Rest.Length; i++)
             {
-                bool sphere = i == RHand || i == LHand;
+                bool palm = i == RHand || i == LHand;
                 Vector3 axis = Ends[i] >= 0 ? Rest[Ends[i]] - Rest[i]
-                    : sphere ? new Vector3(i == LHand ? .006f : -.006f, -.135f, .008f) : i == LFoot || i == RFoot ? Vector3.forward : Vector3.up;
+                    : palm ? new Vector3(i == LHand ? .006f : -.006f, -.135f, .008f) : i == LFoot || i == RFoot ? Vector3.forward : Vector3.up;
                 Transform swing = Ends[i] >= 0 ? _native[Ends[i]] : null;
                 // Feet have no Ends entry, so their swing comes from the toe bone when one exists.
                 if (i == LFoot) swing = FriskBones.Find(_source.bones, "toe.L", "toes.L");
                 if (i == RFoot) swing = FriskBones.Find(_source.bones, "toe.R", "toes.R");
-                _joints[i] = new FriskJoint(_source, _native[i], swing, _rig[i], axis, _basis, sphere);
+                _joints[i] = new FriskJoint(_source, _native[i], swing, _rig[i], axis, _basis, palm);
             }
             Material skin = Own(FriskSkinning.Solid(asset.Material, "Frisk_Skin", new Color32(249, 208, 105, 255)));
             Material blue = Own(FriskSkinning.Solid(asset.Material, "Frisk_SweaterBlue", new Color32(112, 186, 226, 255)));
@@ -240,9 +240,9 @@ namespace FriskBodyMod
         int ViewLayer() { return _player.thisPlayerModelArms != null ? _player.thisPlayerModelArms.gameObject.layer : 5; }
         FriskMap ViewMap()
         {
-            Transform c = _player.gameplayCamera != null ? _player.gameplayCamera.transform : _player.transform;
+            Transform eye = _player.gameplayCamera != null ? _player.gameplayCamera.transform : _player.transform;
             // Without view arms this is an identity map: To equals From and Scale is 1.
-            return new FriskMap { From = c.position, To = c.position + c.forward * (_view == null ? 0f : _viewForward), Turn = Quaternion.identity, Scale = _view == null ? 1f : _viewScale };
+            return new FriskMap { From = eye.position, To = eye.position + eye.forward * (_view == null ? 0f : _viewForward), Turn = Quaternion.identity, Scale = _view == null ? 1f : _viewScale };
         }
 
         void LateUpdate()
@@ -325,11 +325,11 @@ namespace FriskBodyMod
                     _rig[LHand].rotation = right.Turn * _leftGrip.SourceFrame() * Quaternion.Inverse(_leftGrip.RestFrame);
                 }
                 FriskMap item = right;
-                Vector3 centerLocal;
+                Vector3 center;
                 // These items are placed by their centre on the body, not by the hand grip.
-                if (_item != null && (jetpack || backpack || boombox || belt) && _item.TryGetWorldCenter(out centerLocal))
+                if (_item != null && (jetpack || backpack || boombox || belt) && _item.TryGetWorldCenter(out center))
                 {
-                    item.From = centerLocal;
+                    item.From = center;
                     item.Turn = _root.transform.rotation * Quaternion.Inverse(_player.transform.rotation);
                     if (belt) { item.Turn = right.Turn; item.To = (_rig[LHand].position + _rig[RHand].position) * .5f + _root.transform.forward * (.025f * _scale); }
                     else if (jetpack) item.To = _rig[Spine].position - _root.transform.forward * (.13f * _scale) - _root.transform.up * (.015f * _scale);
