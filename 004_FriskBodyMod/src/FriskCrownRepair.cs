@@ -23,7 +23,7 @@ namespace FriskBodyMod
                 if (vertices.Length != uvs.Length || vertices.Length != normals.Length) continue;
                 int triangleCount = triangles.Length / 3;
                 bool[] isCrown = new bool[triangleCount];
-                bool[] crownVertex = new bool[vertices.Length];
+                bool[] nonCrownVertex = new bool[vertices.Length];
                 int changed = 0;
                 for (int t = 0; t < triangleCount; t++)
                 {
@@ -37,7 +37,7 @@ namespace FriskBodyMod
                     // within 0.59 on x and z.
                     bool crown = average > 0.62f && lowest > 0.56f && Mathf.Abs(averageX) < 0.59f && Mathf.Abs(averageZ) < 0.59f;
                     isCrown[t] = crown; if (crown) changed++;
-                    else { crownVertex[a] = true; crownVertex[b] = true; crownVertex[c] = true; }
+                    else { nonCrownVertex[a] = true; nonCrownVertex[b] = true; nonCrownVertex[c] = true; }
                 }
                 if (changed == 0) continue;
                 List<Vector3> newVertices = new List<Vector3>(vertices), newNormals = new List<Vector3>(normals);
@@ -49,11 +49,11 @@ namespace FriskBodyMod
                     for (int corner = 0; corner < 3; corner++)
                     {
                         int triangleIndex = t * 3 + corner, oldVertex = triangles[triangleIndex];
-                        // crownVertex is set for any vertex that a non-crown triangle also uses.
+                        // nonCrownVertex is set for any vertex that a non-crown triangle also uses.
                         // Such a vertex gets one shared copy carrying HairUV, so its other
                         // triangles keep their original UV. A vertex used only by crown triangles
                         // has its UV overwritten in place.
-                        if (crownVertex[oldVertex])
+                        if (nonCrownVertex[oldVertex])
                         {
                             int newVertex;
                             if (!duplicate.TryGetValue(oldVertex, out newVertex))

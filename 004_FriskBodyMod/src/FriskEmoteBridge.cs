@@ -72,8 +72,8 @@ namespace FriskBodyMod
             if (_failed || _mappers == null || player == null) return null;
             try
             {
-                if (!(_mappers.GetValue(null) is System.Collections.IDictionary d) || !d.Contains(player)) return null;
-                return d[player];
+                if (!(_mappers.GetValue(null) is System.Collections.IDictionary mappers) || !mappers.Contains(player)) return null;
+                return mappers[player];
             }
             catch { _failed = true; return null; }
         }

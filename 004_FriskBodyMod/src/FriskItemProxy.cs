@@ -296,8 +296,8 @@ namespace FriskBodyMod
                 {
                     // This is the squared diagonal of the local bounds, not an area. For example,
                     // 0.2 × 0.3 × 0.1 gives 0.04 + 0.09 + 0.01 = 0.14.
-                    float area = part.Source.localBounds.size.sqrMagnitude;
-                    if (area > largest) { best = part; largest = area; }
+                    float squaredDiagonal = part.Source.localBounds.size.sqrMagnitude;
+                    if (squaredDiagonal > largest) { best = part; largest = squaredDiagonal; }
                 }
             }
             return best;

@@ -51,19 +51,19 @@ internal sealed class FriskNativeSkin : IDisposable
         Material blue, Material pink, int layer)
     {
         if (source == null || source.sharedMesh == null) return null;
-        Mesh user = source.sharedMesh;
+        Mesh mesh = source.sharedMesh;
         // An unreadable mesh cannot give vertex data. It is replaced by a mesh from
         // FriskReferenceArms.BuildFor, which this method destroys on every exit path.
-        bool temporary = !user.isReadable;
-        if (temporary) user = FriskReferenceArms.BuildFor(source);
-        if (user == null) return null;
-        BoneWeight[] weights = user.boneWeights;
+        bool temporary = !mesh.isReadable;
+        if (temporary) mesh = FriskReferenceArms.BuildFor(source);
+        if (mesh == null) return null;
+        BoneWeight[] weights = mesh.boneWeights;
         Transform[] bones = source.bones;
         // Weights must cover every vertex, and bind poses must pair one-to-one with bones.
         // Otherwise nothing is built.
-        if (weights.Length != user.vertexCount || user.bindposes.Length != bones.Length)
+        if (weights.Length != mesh.vertexCount || mesh.bindposes.Length != bones.Length)
         {
-            if (temporary) UnityEngine.Object.Destroy(user);
+            if (temporary) UnityEngine.Object.Destroy(mesh);
             return null;
         }
         Transform left = FriskBones.Find(bones, "hand.L", "LeftHand");
@@ -83,8 +83,8 @@ internal sealed class FriskNativeSkin : IDisposable
             score[i] = (allowed[w.boneIndex0] ? w.weight0 : 0f) + (allowed[w.boneIndex1] ? w.weight1 : 0f) +
                 (allowed[w.boneIndex2] ? w.weight2 : 0f) + (allowed[w.boneIndex3] ? w.weight3 : 0f);
         }
-        Vector3[] vertices = user.vertices;
-        int[] triangles = user.triangles;
+        Vector3[] vertices = mesh.vertices;
+        int[] triangles = mesh.triangles;
         System.Collections.Generic.List<int>[] groups =
         {
             new System.Collections.Generic.List<int>(),
@@ -93,10 +93,10 @@ internal sealed class FriskNativeSkin : IDisposable
         };
         Vector3 leftShoulder = Vector3.zero, rightShoulder = Vector3.zero, leftWrist = Vector3.zero, rightWrist = Vector3.zero;
         // These are rest positions in mesh space. Any bone not found stays at zero.
-        if (FriskBones.Bind(source, FriskBones.Find(bones, "arm.L_upper"), out Matrix4x4 tmp)) leftShoulder = tmp.MultiplyPoint3x4(Vector3.zero);
-        if (FriskBones.Bind(source, FriskBones.Find(bones, "arm.R_upper"), out tmp)) rightShoulder = tmp.MultiplyPoint3x4(Vector3.zero);
-        if (FriskBones.Bind(source, left, out tmp)) leftWrist = tmp.MultiplyPoint3x4(Vector3.zero);
-        if (FriskBones.Bind(source, right, out tmp)) rightWrist = tmp.MultiplyPoint3x4(Vector3.zero);
+        if (FriskBones.Bind(source, FriskBones.Find(bones, "arm.L_upper"), out Matrix4x4 bind)) leftShoulder = bind.MultiplyPoint3x4(Vector3.zero);
+        if (FriskBones.Bind(source, FriskBones.Find(bones, "arm.R_upper"), out bind)) rightShoulder = bind.MultiplyPoint3x4(Vector3.zero);
+        if (FriskBones.Bind(source, left, out bind)) leftWrist = bind.MultiplyPoint3x4(Vector3.zero);
+        if (FriskBones.Bind(source, right, out bind)) rightWrist = bind.MultiplyPoint3x4(Vector3.zero);
         for (int t = 0; t < triangles.Length; t += 3)
         {
             int a = triangles[t], b = triangles[t + 1], c = triangles[t + 2];
@@ -118,18 +118,18 @@ internal sealed class FriskNativeSkin : IDisposable
                 // This is the projection along shoulder to wrist: 0 at the shoulder and 1 at the
                 // wrist. For example, 0.38 lands in the first band and takes material 2, while 0.5
                 // takes material 1.
-                float t2 = axis.sqrMagnitude > 0.0000001f ? Vector3.Dot(centroid - shoulder, axis) / axis.sqrMagnitude : 0f;
-                if ((t2 > 0.32f && t2 < 0.44f) || (t2 > 0.62f && t2 < 0.74f)) material = 2;
+                float along = axis.sqrMagnitude > 0.0000001f ? Vector3.Dot(centroid - shoulder, axis) / axis.sqrMagnitude : 0f;
+                if ((along > 0.32f && along < 0.44f) || (along > 0.62f && along < 0.74f)) material = 2;
                 else material = 1;
             }
             groups[material].Add(a); groups[material].Add(b); groups[material].Add(c);
         }
         // With no skin triangles the result is null.
-        if (groups[0].Count == 0) { if (temporary) UnityEngine.Object.Destroy(user); return null; }
+        if (groups[0].Count == 0) { if (temporary) UnityEngine.Object.Destroy(mesh); return null; }
         // A copy keeps the source's shared mesh untouched while reusing its vertices, weights and
         // bind poses.
-        Mesh skinMesh = UnityEngine.Object.Instantiate<Mesh>(user);
-        if (temporary) UnityEngine.Object.Destroy(user);
+        Mesh skinMesh = UnityEngine.Object.Instantiate<Mesh>(mesh);
+        if (temporary) UnityEngine.Object.Destroy(mesh);
         skinMesh.name = handOnly == null ? "Frisk_AnimatedViewArms" : "Frisk_Animated_" + handOnly.name;
         skinMesh.subMeshCount = handOnly == null ? 3 : 1;
         for (int i = 0; i < skinMesh.subMeshCount; i++) skinMesh.SetTriangles(groups[i], i);

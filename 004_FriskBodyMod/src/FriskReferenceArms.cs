@@ -94,19 +94,19 @@ internal static class FriskReferenceArms
                 // Applying the inverted bind pose to the origin gives the bone's position in the
                 // live mesh space.
                 livePoints[i] = liveBind[mapping[i]].inverse.MultiplyPoint3x4(Vector3.zero);
-                var source0 = new Vector4(_bindPoints[i].x, _bindPoints[i].y, _bindPoints[i].z, 1);
+                var sourcePoint = new Vector4(_bindPoints[i].x, _bindPoints[i].y, _bindPoints[i].z, 1);
                 var target = livePoints[i];
                 // Accumulate least-squares normal equations for an affine map from template bind
                 // points s to live points t: normal sums s·sᵀ, and rhs sums t·sᵀ with its fourth
                 // row left zero.
                 for (var row = 0; row < 4; ++row)
                     for (var column = 0; column < 4; ++column)
-                        normal[row, column] += source0[row] * source0[column];
+                        normal[row, column] += sourcePoint[row] * sourcePoint[column];
                 for (var column = 0; column < 4; ++column)
                 {
-                    rhs[0, column] += target.x * source0[column];
-                    rhs[1, column] += target.y * source0[column];
-                    rhs[2, column] += target.z * source0[column];
+                    rhs[0, column] += target.x * sourcePoint[column];
+                    rhs[1, column] += target.y * sourcePoint[column];
+                    rhs[2, column] += target.z * sourcePoint[column];
                 }
                 mapped++;
             }

@@ -75,22 +75,22 @@ internal static class FriskBones
 
     /// <summary>
     /// Body axes in the source mesh's space. Right runs from the left to the right upper arm, and
-    /// up from the hips to the neck, made perpendicular to right. Without those bones, the actor's
+    /// up from the hips to the head, made perpendicular to right. Without those bones, the actor's
     /// directions are used instead.
     /// </summary>
     internal static Quaternion Basis(SkinnedMeshRenderer source, Transform actor)
     {
         Vector3 bodyRight = source.transform.InverseTransformDirection(actor.right);
         Vector3 bodyUp = source.transform.InverseTransformDirection(actor.up);
-        Matrix4x4 l, r, spine, hips;
-        Transform arm = Find(source.bones, "arm.L_upper", "upperarm.L");
-        Transform offset = Find(source.bones, "arm.R_upper", "upperarm.R");
-        if (Bind(source, arm, out l) && Bind(source, offset, out r))
-            bodyRight = r.MultiplyPoint3x4(Vector3.zero) - l.MultiplyPoint3x4(Vector3.zero);
-        Transform neck = Find(source.bones, "spine.004", "head");
+        Matrix4x4 leftBind, rightBind, headBind, pelvisBind;
+        Transform leftArm = Find(source.bones, "arm.L_upper", "upperarm.L");
+        Transform rightArm = Find(source.bones, "arm.R_upper", "upperarm.R");
+        if (Bind(source, leftArm, out leftBind) && Bind(source, rightArm, out rightBind))
+            bodyRight = rightBind.MultiplyPoint3x4(Vector3.zero) - leftBind.MultiplyPoint3x4(Vector3.zero);
+        Transform head = Find(source.bones, "spine.004", "head");
         Transform pelvis = Find(source.bones, "spine", "hips");
-        if (Bind(source, neck, out spine) && Bind(source, pelvis, out hips))
-            bodyUp = spine.MultiplyPoint3x4(Vector3.zero) - hips.MultiplyPoint3x4(Vector3.zero);
+        if (Bind(source, head, out headBind) && Bind(source, pelvis, out pelvisBind))
+            bodyUp = headBind.MultiplyPoint3x4(Vector3.zero) - pelvisBind.MultiplyPoint3x4(Vector3.zero);
         bodyRight.Normalize();
         bodyUp = Vector3.ProjectOnPlane(bodyUp, bodyRight).normalized;
         // Normalizing a near-zero vector yields zero, so degenerate axes fall back to identity.

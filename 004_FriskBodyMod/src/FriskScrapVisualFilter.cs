@@ -88,9 +88,9 @@ internal static class FriskScrapVisualFilter
             }
         }
 
-        Bounds local = source.bounds;
+        Bounds bounds = source.bounds;
         // These are world-space bounds. The largest extent must reach 0.2 units.
-        bool largeHelper = Mathf.Max(local.size.x, Mathf.Max(local.size.y, local.size.z)) >= 0.2f;
+        bool largeHelper = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z)) >= 0.2f;
         // Helpers matched by material name count at any size. Translucent red only counts when the
         // renderer is also large.
         if (redHelper) return true;

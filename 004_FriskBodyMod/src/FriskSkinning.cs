@@ -56,10 +56,10 @@ internal static class FriskSkinning
             product.SetTriangles(kept, 0);
             product.RecalculateBounds();
             owned.Add(product);
-            GameObject obj = new GameObject(product.name);
-            obj.layer = layer;
-            obj.transform.SetParent(root, false);
-            SkinnedMeshRenderer renderer = obj.AddComponent<SkinnedMeshRenderer>();
+            GameObject bodyObject = new GameObject(product.name);
+            bodyObject.layer = layer;
+            bodyObject.transform.SetParent(root, false);
+            SkinnedMeshRenderer renderer = bodyObject.AddComponent<SkinnedMeshRenderer>();
             // BodyWeight uses bone indices up to 15, so bones needs at least 16 non-null entries,
             // with bones[0] as the root.
             renderer.sharedMesh = product; renderer.bones = bones; renderer.rootBone = bones[0];

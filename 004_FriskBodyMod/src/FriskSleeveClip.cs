@@ -23,10 +23,10 @@ internal sealed class FriskSleeveClip
     /// </summary>
     private readonly Dictionary<ulong, int> _edges = new Dictionary<ulong, int>();
 
-    internal FriskSleeveClip(Vector3[] p, Vector3[] n, Vector2[] uv, BoneWeight[] weights, int[][] submeshes)
+    internal FriskSleeveClip(Vector3[] positions, Vector3[] normals, Vector2[] uv, BoneWeight[] weights, int[][] submeshes)
     {
-        Positions = new List<Vector3>(p);
-        Normals = new List<Vector3>(n);
+        Positions = new List<Vector3>(positions);
+        Normals = new List<Vector3>(normals);
         UV = new List<Vector2>(uv);
         Weights = new List<BoneWeight>(weights);
         Submeshes = new int[submeshes.Length][];

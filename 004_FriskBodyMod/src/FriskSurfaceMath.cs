@@ -61,29 +61,29 @@ internal static class FriskSurfaceMath
     /// </summary>
     private static BoneWeight Pack(float[] values)
     {
-        int[] bi = new int[4];
-        float[] bw = new float[4];
+        int[] indices = new int[4];
+        float[] weights = new float[4];
         for (int k = 0; k < 4; k++)
         {
             int best = 0;
             for (int i = 1; i < values.Length; i++) if (values[i] > values[best]) best = i;
-            bi[k] = best; bw[k] = values[best]; values[best] = 0f;
+            indices[k] = best; weights[k] = values[best]; values[best] = 0f;
         }
-        float sum = bw[0] + bw[1] + bw[2] + bw[3];
+        float sum = weights[0] + weights[1] + weights[2] + weights[3];
         if (sum < 0.00000001f) return Mix(1, 1, 0f);
         return new BoneWeight
         {
-            boneIndex0 = bi[0], boneIndex1 = bi[1], boneIndex2 = bi[2], boneIndex3 = bi[3],
-            weight0 = bw[0] / sum, weight1 = bw[1] / sum, weight2 = bw[2] / sum, weight3 = bw[3] / sum
+            boneIndex0 = indices[0], boneIndex1 = indices[1], boneIndex2 = indices[2], boneIndex3 = indices[3],
+            weight0 = weights[0] / sum, weight1 = weights[1] / sum, weight2 = weights[2] / sum, weight3 = weights[3] / sum
         };
     }
 
     internal static BoneWeight Blend(BoneWeight a, BoneWeight b, float t)
     {
         // Bone indices must be below 18, or Add throws IndexOutOfRangeException.
-        float[] v = new float[18];
-        Add(v, a, 1f - t); Add(v, b, t);
-        return Pack(v);
+        float[] values = new float[18];
+        Add(values, a, 1f - t); Add(values, b, t);
+        return Pack(values);
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ internal static class FriskSurfaceMath
         float sum = 0f;
         for (int i = 0; i < 4; i++)
         {
-            int b = Index(w, i); if (b >= 3 && b <= 8) sum += Weight(w, i);
+            int bone = Index(w, i); if (bone >= 3 && bone <= 8) sum += Weight(w, i);
         }
         return sum;
     }
