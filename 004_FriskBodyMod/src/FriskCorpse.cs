@@ -76,7 +76,7 @@ namespace FriskBodyMod
             for (int i = 0; i < count; i++)
                 _native[i] = FriskBones.Find(_source.bones, FriskVisual.Names[i]);
             // Index 0 is also needed by ApplyPose to place the pelvis.
-            if (_native[0] == null || _native[2] == null) return false;
+            if (_native[FriskVisual.Pelvis] == null || _native[FriskVisual.Head] == null) return false;
 
             _basis = FriskBones.Basis(_source, body.transform);
             float nativeHeight = BindHeight(_source, _basis);
@@ -103,20 +103,20 @@ namespace FriskBodyMod
             {
                 // Indices 5 and 8 take the palm path. When there is no end bone they use a fixed
                 // downward direction whose x sign is mirrored between them.
-                bool palm = i == 5 || i == 8;
+                bool palm = i == FriskVisual.LHand || i == FriskVisual.RHand;
                 int endBone = FriskVisual.Ends[i];
                 Vector3 direction;
                 if (endBone >= 0) direction = FriskVisual.Rest[endBone] - FriskVisual.Rest[i];
                 else if (!palm)
                 {
-                    switch (i) { case 11: case 14: direction = Vector3.forward; break; default: direction = Vector3.up; break; }
+                    switch (i) { case FriskVisual.LFoot: case FriskVisual.RFoot: direction = Vector3.forward; break; default: direction = Vector3.up; break; }
                 }
-                else direction = new Vector3(i == 5 ? 0.006f : -0.006f, -0.135f, 0.008f);
+                else direction = new Vector3(i == FriskVisual.LHand ? 0.006f : -0.006f, -0.135f, 0.008f);
                 Transform end = endBone >= 0 ? _native[endBone] : null;
                 // Indices 11 and 14 have no end bone in the table. They point forward and take a
                 // toe bone from the native rig, if it exists.
-                if (i == 11) end = FriskBones.Find(_source.bones, new string[] { "toe.L", "toes.L" });
-                if (i == 14) end = FriskBones.Find(_source.bones, new string[] { "toe.R", "toes.R" });
+                if (i == FriskVisual.LFoot) end = FriskBones.Find(_source.bones, new string[] { "toe.L", "toes.L" });
+                if (i == FriskVisual.RFoot) end = FriskBones.Find(_source.bones, new string[] { "toe.R", "toes.R" });
                 _joints[i] = new FriskJoint(_source, _native[i], end, _rig[i], direction, _basis, palm);
             }
             int layer = _source.gameObject.layer;
@@ -166,8 +166,8 @@ namespace FriskBodyMod
             if (_source == null || _root == null) return;
             _root.transform.rotation = _source.transform.rotation * _basis;
             foreach (int index in FriskVisual.Order) _joints[index]?.Apply(Quaternion.identity);
-            Transform pelvis = _native[0];
-            if (pelvis != null) _root.transform.position += pelvis.position - _rig[0].position;
+            Transform pelvis = _native[FriskVisual.Pelvis];
+            if (pelvis != null) _root.transform.position += pelvis.position - _rig[FriskVisual.Pelvis].position;
         }
 
         private void LateUpdate()

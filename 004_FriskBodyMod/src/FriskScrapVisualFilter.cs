@@ -65,7 +65,7 @@ internal static class FriskScrapVisualFilter
                 materialName.Contains("hologram") || materialName.Contains("transparent red"))
                 redHelper = true;
             if (!ColorOf(mat, out Color c)) continue;
-            bool transparent = c.a < 0.95f || mat.renderQueue >= 3000 ||
+            bool transparent = c.a < 0.95f || mat.renderQueue >= (int)UnityEngine.Rendering.RenderQueue.Transparent ||
                 (mat.HasProperty("_SurfaceType") && mat.GetFloat("_SurfaceType") > 0.5f);
             if (transparent && Red(c)) translucentRed = true;
             // Only unlit materials named as red boxes count as helpers;

@@ -57,8 +57,8 @@ internal sealed class FriskSleeveClip
                 for (var e = 0; e < 3; e++)
                 {
                     int a = tri[e], b = tri[(e + 1) % 3];
-                    var aIn = Positions[a].y >= -0.435f;
-                    var bIn = Positions[b].y >= -0.435f;
+                    var aIn = Positions[a].y >= FriskSurfaceMath.CuffHeight;
+                    var bIn = Positions[b].y >= FriskSurfaceMath.CuffHeight;
                     if (aIn) poly[count++] = a;
                     if (aIn != bIn) poly[count++] = Crossing(a, b);
                 }
@@ -84,14 +84,14 @@ internal sealed class FriskSleeveClip
         if (a > b) { var swap = a; a = b; b = swap; }
         // A corner already on the plane serves as the crossing, which also keeps the divisor below
         // nonzero.
-        if (Positions[a].y == -0.435f) return a;
-        if (Positions[b].y == -0.435f) return b;
+        if (Positions[a].y == FriskSurfaceMath.CuffHeight) return a;
+        if (Positions[b].y == FriskSurfaceMath.CuffHeight) return b;
         var key = ((ulong)(uint)a << 32) | (uint)b;
         if (_edges.TryGetValue(key, out var existing)) return existing;
-        var t = (-0.435f - Positions[a].y) / (Positions[b].y - Positions[a].y);
+        var t = (FriskSurfaceMath.CuffHeight - Positions[a].y) / (Positions[b].y - Positions[a].y);
         var position = Vector3.Lerp(Positions[a], Positions[b], t);
         // Pinned so lerp rounding cannot leave the vertex off the plane.
-        position.y = -0.435f;
+        position.y = FriskSurfaceMath.CuffHeight;
         var index = Positions.Count;
         Positions.Add(position);
         Normals.Add(Vector3.Lerp(Normals[a], Normals[b], t).normalized);

@@ -155,7 +155,7 @@ namespace FriskBodyMod
             // units) times scale, over native pelvis height above floor. With scale 1 and a native
             // pelvis 0.9 above floor this gives 0.48. The 0.1 floor stops division by a near-zero
             // height.
-            _hipScale = (Rest[0].y - -0.952042f) * _scale / Mathf.Max(.1f, _nativePelvisRest.y - _floor);
+            _hipScale = (Rest[Pelvis].y - FriskAsset.SourceMinY) * _scale / Mathf.Max(.1f, _nativePelvisRest.y - _floor);
             _joints = new FriskJoint[Rest.Length];
             for (int i = 0; i < Rest.Length; i++)
             {
@@ -460,7 +460,7 @@ namespace FriskBodyMod
             hipDelta.x = Mathf.Clamp(hipDelta.x, -.035f, .035f);
             // Raises the root so an asset sole at -0.952042 lands on the measured floor. Hip
             // motion is then added on top.
-            _root.transform.localPosition = new Vector3(_bodyCenterX, _floor - -.952042f * _scale, 0f)
+            _root.transform.localPosition = new Vector3(_bodyCenterX, _floor - FriskAsset.SourceMinY * _scale, 0f)
                 + hipDelta * _hipScale;
             Quaternion offset = _root.transform.rotation * Quaternion.Inverse(_source.transform.rotation * _basis);
             foreach (int i in Order) _joints[i].Apply(offset);
@@ -471,7 +471,7 @@ namespace FriskBodyMod
                 {
                     // -0.952042 is the sole height in asset space, so this is the point under each
                     // foot bone at sole level.
-                    Vector3 sole = _rig[i].TransformPoint(new Vector3(0, -.952042f - Rest[i].y, 0));
+                    Vector3 sole = _rig[i].TransformPoint(new Vector3(0, FriskAsset.SourceMinY - Rest[i].y, 0));
                     lowest = Mathf.Min(lowest, _player.transform.InverseTransformPoint(sole).y);
                 }
                 // This only lifts, never lowers, and by at most 0.25, so a foot sunk below the
