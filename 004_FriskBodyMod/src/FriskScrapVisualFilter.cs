@@ -54,8 +54,7 @@ internal static class FriskScrapVisualFilter
 
         bool translucentRed = false;
         bool redHelper = false;
-        Material[] materials = source.sharedMaterials;
-        foreach (Material mat in materials)
+        foreach (Material mat in source.sharedMaterials)
         {
             if (mat == null) continue;
             string materialName = (mat.name ?? string.Empty).ToLowerInvariant();
