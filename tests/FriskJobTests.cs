@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-// 004_FriskBodyMod: each job through the host, as a user would see it.
+// FriskBodyMod: each job through the host, as a user would see it.
 public class FriskJobTests
 {
     const string Frisk = "wait 0.3;suit Frisk_3D;wait 0.3;";

@@ -4,10 +4,10 @@ using FriskBodyMod;
 using UnityEngine;
 using Xunit;
 
-// 004_FriskBodyMod: the readers' checks and the reach/surface math the body rests on.
+// FriskBodyMod: the readers' checks and the reach/surface math the body rests on.
 public class FriskRuleTests
 {
-    static readonly string Folder = Path.Combine(HostRun.Root, "004_FriskBodyMod");
+    static readonly string Folder = Path.Combine(HostRun.Root, "FriskBodyMod");
 
     // A copy of the shipped asset files with one of them changed.
     static string Changed(string file, Func<byte[], byte[]> change)
