@@ -70,7 +70,7 @@ namespace NapstablookMonster
             if(target!=null) harmony.Patch(target,prefix:new HarmonyMethod(typeof(NapstablookDevDropdownPatch).GetMethod("Prefix",BindingFlags.NonPublic|BindingFlags.Static)));
             else Logger.LogWarning("DEV dropdown method absent; relying on LethalLib's list insertion.");
             // Install needs the Harmony instance created above.
-            NapstablookDevRuntime18.EnsureWorld(); NapstablookDevRuntime18.Install(harmony);
+            NapstablookDevRuntime.EnsureWorld(); NapstablookDevRuntime.Install(harmony);
             Logger.LogInfo($"NAPSTABLOOK 1.9.7 loaded: lit shading={LitShading.Value}, scan={ScanName}, DevMode bridge, F8 manual spawn, 15% landing roll.");
         }
         // Resolve the asset folder robustly: directly beside the DLL, else search a few levels up
@@ -140,13 +140,13 @@ namespace NapstablookMonster
     }
 
     [HarmonyPatch(typeof(StartOfRound), "LateUpdate")]
-    static class NapstablookPersistentFrame16
+    static class NapstablookPersistentFrame
     {
         [HarmonyPostfix]
-        static void Postfix() { NapstablookDevRuntime18.Tick(); }
+        static void Postfix() { NapstablookDevRuntime.Tick(); }
     }
 
-    internal static class NapstablookDevRuntime18
+    internal static class NapstablookDevRuntime
     {
         static float nextListProbe;
         static float nextWorldRetry;
@@ -204,7 +204,7 @@ namespace NapstablookMonster
             try
             {
                 var target=AccessTools.Method(type,method);
-                var cb=typeof(NapstablookDevRuntime18).GetMethod(callback,BindingFlags.Static|BindingFlags.NonPublic);
+                var cb=typeof(NapstablookDevRuntime).GetMethod(callback,BindingFlags.Static|BindingFlags.NonPublic);
                 if(target==null || cb==null) return;
                 var handler=new HarmonyMethod(cb);
                 if(prefix) h.Patch(target,prefix:handler);
@@ -296,7 +296,7 @@ namespace NapstablookMonster
             // Only the server forwards the spawn to the world runtime; clients only log.
             if(NetworkManager.Singleton!=null && NetworkManager.Singleton.IsServer)
             {
-                NapstablookDevRuntime18.EnsureWorld();
+                NapstablookDevRuntime.EnsureWorld();
                 NapstablookWorld.Active?.SpawnFromDev(transform.position);
             }
         }
