@@ -333,7 +333,7 @@ internal sealed class GlbScene
             var transparent=!isPuddle || (string)desc["alphaMode"]=="BLEND";
             var materialName = (string)desc["name"] ?? "glb_mat_" + i;
             var unlit = desc["extensions"]?["KHR_materials_unlit"] != null;
-            var ghost = materialName.Contains("Cloth");
+            var cloth = materialName.Contains("Cloth");
             var rough = pbr?["roughnessFactor"] != null ? (float)pbr["roughnessFactor"] : 1f;
             var emissive = desc["emissiveFactor"] as JArray;
             var emission = emissive == null ? Color.black : new Color((float)emissive[0],(float)emissive[1],(float)emissive[2],1f);
@@ -342,8 +342,8 @@ internal sealed class GlbScene
             Material mat = unlit
                 ? NapstaRuntimeMaterials.Make(materialName,color,null,transparent)
                 : NapstaRuntimeMaterials.MakeLit(materialName,color,null,transparent,
-                    1f-rough,isPuddle ? 0f : ghost ? configuredGlow : configuredGlow*0.5f,
-                    emission,depthOffset:isPuddle ? 0 : ghost ? -10 : 10,deferred:ghost);
+                    1f-rough,isPuddle ? 0f : cloth ? configuredGlow : configuredGlow*0.5f,
+                    emission,depthOffset:isPuddle ? 0 : cloth ? -10 : 10,deferred:cloth);
             if (mat == null) continue;
             var baseColorTexture = pbr?["baseColorTexture"]?["index"];
             if (baseColorTexture != null && textures != null && images != null)

@@ -107,11 +107,11 @@ namespace NapstablookMonster
                 // A speed of 0 with no avoidance keeps the agent stationary.
                 var agent=prefab.AddComponent<NavMeshAgent>(); agent.radius=.15f; agent.height=1.5f; agent.speed=0; agent.obstacleAvoidanceType=ObstacleAvoidanceType.NoObstacleAvoidance;
                 var anim=prefab.AddComponent<Animator>();
-                var enemyVoice=prefab.AddComponent<AudioSource>();
-                var bell=prefab.AddComponent<AudioSource>();
+                var sfx=prefab.AddComponent<AudioSource>();
+                var voice=prefab.AddComponent<AudioSource>();
                 // Together with the empty HitEnemy override, int.MaxValue HP keeps this
                 // placeholder from being killed.
-                var brain=prefab.AddComponent<NapstablookDevEnemy>(); brain.agent=agent; brain.creatureAnimator=anim; brain.creatureSFX=enemyVoice; brain.creatureVoice=bell; brain.enemyHP=int.MaxValue;
+                var brain=prefab.AddComponent<NapstablookDevEnemy>(); brain.agent=agent; brain.creatureAnimator=anim; brain.creatureSFX=sfx; brain.creatureVoice=voice; brain.enemyHP=int.MaxValue;
                 DevEnemyType=ScriptableObject.CreateInstance<EnemyType>(); DevEnemyType.name="Napstablook_DEV_Type"; DevEnemyType.enemyName="Napstablook"; DevEnemyType.enemyPrefab=prefab;
                 // The optional fields are set by name, and missing ones are ignored, so both
                 // spellings of the power level can be tried. Whichever field exists receives 0.

@@ -1151,14 +1151,14 @@ namespace NapstablookMonster
             Vector3 origin=puddle.Position+Vector3.up*0.08f;
             float radius=puddle.Size*1.1f;
             origin+=new Vector3(((float)random.NextDouble()-0.5f)*radius,0f,((float)random.NextDouble()-0.5f)*radius);
-            EvaporationMote value=new EvaporationMote
+            EvaporationMote evaporating=new EvaporationMote
             {
                 Object=mote,Material=instance,Origin=origin,
                 Born=Time.time,Duration=1.0f+(float)random.NextDouble()*0.7f,
                 Size=0.045f+(float)random.NextDouble()*0.055f
             };
             mote.transform.position=origin;
-            evaporationMotes.Add(value);
+            evaporationMotes.Add(evaporating);
         }
 
         void UpdateEvaporationMotes()
