@@ -218,10 +218,10 @@ internal sealed class GlbScene
     public void SetMoodVisual(int state, float fade)
     {
         if (_isPuddle) return;
-        var pale = state == 0;
+        var pale = state == (int)MoodState.Wander;
         // States 0 and 6 are capped at 54% of fade. With fade 1 they show at 0.54 and other states
         // at 1.
-        var baseAlpha = pale || state == 6 ? Mathf.Clamp01(0.54f * fade) : Mathf.Clamp01(fade);
+        var baseAlpha = pale || state == (int)MoodState.Spawning ? Mathf.Clamp01(0.54f * fade) : Mathf.Clamp01(fade);
         for(var rendererIndex=0;rendererIndex<Renderers.Length;rendererIndex++)
         {
             var renderer=Renderers[rendererIndex];

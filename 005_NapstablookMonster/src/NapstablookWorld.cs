@@ -124,7 +124,7 @@ namespace NapstablookMonster
                     NavMeshHit hit;
                     // The F8 point snaps to NavMesh within 6 m. If there is none, the raw point is
                     // used.
-                    if (NavMesh.SamplePosition(spawnPos, out hit, 6.0f, -1)) spawnPos = hit.position;
+                    if (NavMesh.SamplePosition(spawnPos, out hit, 6.0f, NavMesh.AllAreas)) spawnPos = hit.position;
                     SpawnFromDev(spawnPos);
                     NapstablookPlugin.ModLogger.LogInfo("F8 manual DEV spawn requested at " + spawnPos);
                 }
@@ -410,7 +410,7 @@ namespace NapstablookMonster
                 model.Root.transform.localRotation = Quaternion.Euler(0, 90, 0);
                 model.Animate("01_Wander_Loop", 0, true);
                 // Fade 0 keeps the model invisible until the spawn fade ramps it in.
-                model.SetMoodVisual(6, 0f);
+                model.SetMoodVisual((int)MoodState.Spawning, 0f);
             }
             catch(Exception exception)
             {
@@ -585,7 +585,7 @@ namespace NapstablookMonster
             if (state == MoodState.Spawning && model != null)
             {
                 model.Animate("01_Wander_Loop", 0, true);
-                model.SetMoodVisual(6, 0f);
+                model.SetMoodVisual((int)MoodState.Spawning, 0f);
             }
             if (state == MoodState.Crying)
             {
