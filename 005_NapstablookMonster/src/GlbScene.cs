@@ -279,8 +279,7 @@ internal sealed class GlbScene
             var end=next*arity;
             if(channel.Path=="translation")
             {
-                var position = new Vector3(Mathf.Lerp(channel.Values[start],channel.Values[end],weight),Mathf.Lerp(channel.Values[start+1],channel.Values[end+1],weight),-Mathf.Lerp(channel.Values[start+2],channel.Values[end+2],weight));
-                Nodes[channel.Node].localPosition=position;
+                Nodes[channel.Node].localPosition=new Vector3(Mathf.Lerp(channel.Values[start],channel.Values[end],weight),Mathf.Lerp(channel.Values[start+1],channel.Values[end+1],weight),-Mathf.Lerp(channel.Values[start+2],channel.Values[end+2],weight));
             }
             else if(channel.Path=="scale")
             {

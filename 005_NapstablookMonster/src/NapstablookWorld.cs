@@ -344,8 +344,7 @@ namespace NapstablookMonster
             {
                 try
                 {
-                    GameObject[] tagged = GameObject.FindGameObjectsWithTag("AINode");
-                    foreach (GameObject go in tagged)
+                    foreach (GameObject go in GameObject.FindGameObjectsWithTag("AINode"))
                     {
                         // The tag fallback skips nodes whose names contain "outside", so only
                         // interior nodes are kept.
@@ -541,8 +540,7 @@ namespace NapstablookMonster
         {
             try
             {
-                BoomboxItem[] boxes = FindObjectsOfType<BoomboxItem>();
-                foreach (BoomboxItem box in boxes)
+                foreach (BoomboxItem box in FindObjectsOfType<BoomboxItem>())
                 {
                     if (box == null || box.boomboxAudio == null || !box.boomboxAudio.isPlaying) continue;
                     if ((box.transform.position - ghost.transform.position).sqrMagnitude <= NapstablookPlugin.MusicRange.Value * NapstablookPlugin.MusicRange.Value)
@@ -710,8 +708,7 @@ namespace NapstablookMonster
             {
                 // Sample the actual rendered skin, not a joint proxy. This is the cloth body itself.
                 SkinnedMeshRenderer clothSkin = null;
-                SkinnedMeshRenderer[] skins = model.Root.GetComponentsInChildren<SkinnedMeshRenderer>();
-                foreach (SkinnedMeshRenderer candidate in skins)
+                foreach (SkinnedMeshRenderer candidate in model.Root.GetComponentsInChildren<SkinnedMeshRenderer>())
                 {
                     if (candidate == null || !candidate.enabled) continue;
                     Transform parent = candidate.transform;
@@ -1235,8 +1232,7 @@ namespace NapstablookMonster
                 {
                     // renderer.materials returns per-renderer copies, so fading one puddle leaves
                     // the others unchanged.
-                    Material[] rendererMaterials = renderer.materials;
-                    foreach (Material material in rendererMaterials)
+                    foreach (Material material in renderer.materials)
                     {
                         if (material != null) materialsForFade.Add(material);
                     }
@@ -1287,11 +1283,9 @@ namespace NapstablookMonster
                 {
                     float scale = puddle.Size * Mathf.Max(0.001f, 1f - fade);
                     puddle.WaterObject.transform.localScale = new Vector3(scale, 1f, scale);
-                    Renderer[] renderers = puddle.WaterObject.GetComponentsInChildren<Renderer>();
-                    foreach (Renderer renderer in renderers)
+                    foreach (Renderer renderer in puddle.WaterObject.GetComponentsInChildren<Renderer>())
                     {
-                        Material[] mats = renderer.materials;
-                        foreach (Material m in mats) NapstaRuntimeMaterials.SetOpacity(m, 1f - fade);
+                        foreach (Material m in renderer.materials) NapstaRuntimeMaterials.SetOpacity(m, 1f - fade);
                     }
                 }
                 if (fade >= 1f)
@@ -1498,8 +1492,7 @@ namespace NapstablookMonster
         {
             if (IsHost || network == null || sender != NetworkManager.ServerClientId || StartOfRound.Instance == null || StartOfRound.Instance.shipIsLeaving) return;
             r.ReadValueSafe(out int id);r.ReadValueSafe(out float x); r.ReadValueSafe(out float y); r.ReadValueSafe(out float z); r.ReadValueSafe(out float size);
-            Vector3 waterPos = new Vector3(x, y, z);
-            AddWater(waterPos, size, false, id);
+            AddWater(new Vector3(x, y, z), size, false, id);
         }
 
         void ReceiveReset(ulong sender, FastBufferReader r)
