@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// 005_NapstablookMonster: each job through the host, as a user would see it.
+// NapstablookMonster: each job through the host, as a user would see it.
 public class NapstablookJobTests
 {
     const string Net = "raldabex.napsta.";

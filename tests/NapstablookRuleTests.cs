@@ -5,7 +5,7 @@ using System.Linq;
 using NapstablookMonster;
 using Xunit;
 
-// 005_NapstablookMonster: the rules its jobs rest on.
+// NapstablookMonster: the rules its jobs rest on.
 public class NapstablookRuleTests
 {
     static string Game()
@@ -40,7 +40,7 @@ public class NapstablookRuleTests
     [Fact]
     public void Disposing_the_ghost_model_destroys_its_meshes_materials_and_texture()
     {
-        var scene = GlbScene.Open(Path.Combine(HostRun.Root, "005_NapstablookMonster", "assets", "Napstablook_Animated.glb"));
+        var scene = GlbScene.Open(Path.Combine(HostRun.Root, "NapstablookMonster", "assets", "Napstablook_Animated.glb"));
         // The cloth and the glint each have a mesh and a material; the cloth's material has the texture.
         var materials = scene.Renderers.SelectMany(r => r.sharedMaterials).ToList();
         var made = new List<UnityEngine.Object>(materials) { materials[0].GetTexture("_BaseColorMap") };
@@ -53,7 +53,7 @@ public class NapstablookRuleTests
     [Fact]
     public void Wav_reader_refuses_what_is_not_pcm16()
     {
-        string good = Path.Combine(HostRun.Root, "005_NapstablookMonster", "assets", "sounds", "happy.wav");
+        string good = Path.Combine(HostRun.Root, "NapstablookMonster", "assets", "sounds", "happy.wav");
         Assert.True(NapstaWavLoader.Load(good).samples > 0);
         byte[] bytes = File.ReadAllBytes(good);
         bytes[34] = 8;
