@@ -186,7 +186,7 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
             }
 
             addLine = AccessTools.Method(dialogueType, "AddLine");
-            var transform = new HarmonyMethod(
+            var stringsPatch = new HarmonyMethod(
                 typeof(FloweyLanguagePlugin).GetMethod(
                     "SwapStrings", BindingFlags.NonPublic | BindingFlags.Static));
             var dialoguePatch = new HarmonyMethod(
@@ -195,7 +195,7 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
             harmony.Patch(
                 AccessTools.Method(dialogueType, "SetDialogue"),
                 transpiler: dialoguePatch);
-            harmony.Patch(addLine, transpiler: transform);
+            harmony.Patch(addLine, transpiler: stringsPatch);
 
             // Any of these that cannot be found is skipped. Only the three types checked above are
             // required.
@@ -216,7 +216,7 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
             {
                 if (method != null)
                 {
-                    harmony.Patch(method, transpiler: transform);
+                    harmony.Patch(method, transpiler: stringsPatch);
                 }
             }
 
@@ -252,12 +252,12 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
 
             atlasField.SetValue(null, atlas);
 
-            FieldInfo chatField = AccessTools.Field(itemType, "DialogueLines");
-            if (chatField != null)
+            FieldInfo linesField = AccessTools.Field(itemType, "DialogueLines");
+            if (linesField != null)
             {
                 // The static array is changed in place, so code holding the same array sees
                 // English. Null and unmapped entries stay as they are.
-                string[] lines = chatField.GetValue(null) as string[];
+                string[] lines = linesField.GetValue(null) as string[];
                 if (lines != null)
                 {
                     for (int index = 0; index < lines.Length; index++)
@@ -343,13 +343,13 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
                 continue;
             }
 
-            Chunk role = null;
+            Chunk chunk = null;
             // Only instructions since the previous AddLine call are searched, so a literal from an
             // earlier line is never matched to this one. The first Chunks key found wins.
             for (int back = scanned; back < index; back++)
             {
                 string text = code[back].operand as string;
-                if (code[back].opcode == OpCodes.Ldstr && text != null && Chunks.TryGetValue(text, out role))
+                if (code[back].opcode == OpCodes.Ldstr && text != null && Chunks.TryGetValue(text, out chunk))
                 {
                     break;
                 }
@@ -358,7 +358,7 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
             // Expects the constants at fixed distances before the call: an int, three floats and
             // two ints, with the three instructions just before the call left unchecked. Any other
             // shape leaves that call's layout as it was; its text is still translated below.
-            if (role != null && index >= 10 &&
+            if (chunk != null && index >= 10 &&
                 IsLdcI4(code[index - 9]) &&
                 code[index - 8].opcode == OpCodes.Ldc_R4 &&
                 code[index - 7].opcode == OpCodes.Ldc_R4 &&
@@ -369,14 +369,14 @@ public sealed class FloweyLanguagePlugin : BaseUnityPlugin
                 // Every integer load becomes Ldc_I4 with an int operand, because the short forms
                 // take either no operand or an sbyte one.
                 code[index - 9].opcode = OpCodes.Ldc_I4;
-                code[index - 9].operand = role.Offset;
-                code[index - 8].operand = role.Y;
-                code[index - 7].operand = role.W;
-                code[index - 6].operand = role.H;
+                code[index - 9].operand = chunk.Offset;
+                code[index - 8].operand = chunk.Y;
+                code[index - 7].operand = chunk.W;
+                code[index - 6].operand = chunk.H;
                 code[index - 5].opcode = OpCodes.Ldc_I4;
-                code[index - 5].operand = role.HlStart;
+                code[index - 5].operand = chunk.HlStart;
                 code[index - 4].opcode = OpCodes.Ldc_I4;
-                code[index - 4].operand = role.HlCount;
+                code[index - 4].operand = chunk.HlCount;
                 patchedGeometry++;
             }
 
