@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// 006_part (FloweyLanguage): each job through the host, as a user would see it.
+// FloweyLanguage: each job through the host, as a user would see it.
 public class FloweyLanguageJobTests
 {
     static string Korean()

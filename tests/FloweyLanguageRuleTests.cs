@@ -5,7 +5,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
-// 006_part (FloweyLanguage): its English layout on 002's dialogue, patched in this process as the host's start does.
+// FloweyLanguage: its English layout on 002's dialogue, patched in this process as the host's start does.
 public class FloweyLanguageRuleTests
 {
     [Fact]
