@@ -159,7 +159,7 @@ namespace MuffetMod
                 // Places the item 1.7 m ahead of the player and 0.4 m up.
                 Vector3 position = player.transform.position + player.transform.forward * 1.7f + Vector3.up * 0.4f;
                 GameObject instance = Instantiate(item.spawnPrefab, position, Quaternion.identity);
-                MuffetScrapVisibility63.NormalizeInstance(instance, "debug-test-instance");
+                MuffetScrapVisibility.NormalizeInstance(instance, "debug-test-instance");
                 GrabbableObject grabbable = instance.GetComponent<GrabbableObject>();
                 NetworkObject networkObject = instance.GetComponent<NetworkObject>();
                 if (grabbable == null || networkObject == null)

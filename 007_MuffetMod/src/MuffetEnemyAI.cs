@@ -417,7 +417,7 @@ public sealed class MuffetEnemyAI : EnemyAI
         {
             // Raised 0.25 m so the item does not start inside the floor.
             instance = Instantiate(MuffetPlugin.DonutItem.spawnPrefab, position + Vector3.up * 0.25f, Quaternion.identity);
-            MuffetScrapVisibility63.NormalizeInstance(instance, "donut-instance");
+            MuffetScrapVisibility.NormalizeInstance(instance, "donut-instance");
             instance.SetActive(true);
             GrabbableObject grabbable = instance.GetComponent<GrabbableObject>();
             NetworkObject networkObject = instance.GetComponent<NetworkObject>();
@@ -1403,7 +1403,7 @@ public sealed class MuffetEnemyAI : EnemyAI
             Transform spawnParent = RoundManager.Instance == null ? null : RoundManager.Instance.spawnedScrapContainer;
             if (spawnParent == null) MuffetPlugin.Log.LogWarning("[MuffetSave62] No spawnedScrapContainer; using scene root for this spawn.");
             instance = Instantiate(MuffetPlugin.TeaItem.spawnPrefab, position, Quaternion.identity, spawnParent);
-            MuffetScrapVisibility63.NormalizeInstance(instance, "tea-trade-instance");
+            MuffetScrapVisibility.NormalizeInstance(instance, "tea-trade-instance");
             instance.SetActive(true);
             MuffetTea reward = instance.GetComponent<MuffetTea>();
             if (reward == null || reward.NetworkObject == null) throw new InvalidOperationException("Tea prefab missing MuffetTea/NetworkObject.");

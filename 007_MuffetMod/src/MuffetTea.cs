@@ -61,7 +61,7 @@ public sealed class MuffetTea : GrabbableObject
 
     public override void OnNetworkSpawn()
     {
-        MuffetScrapVisibility63.NormalizeInstance(gameObject, "tea-network-spawn");
+        MuffetScrapVisibility.NormalizeInstance(gameObject, "tea-network-spawn");
         base.OnNetworkSpawn();
         syncedScrapValue.OnValueChanged += OnValueChanged;
         // A value synced before the handler was attached raises no change event, so it is applied

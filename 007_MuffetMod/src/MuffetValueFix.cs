@@ -99,7 +99,7 @@ namespace MuffetMod
     // Before the vanilla ship save, spawned teas lying inside the ship bounds are
     // marked as ship-room items; afterwards the saved result is audited.
     [HarmonyPatch(typeof(GameNetworkManager), "SaveItemsInShip")]
-    internal static class MuffetVanillaSave62
+    internal static class MuffetVanillaSave
     {
         /// <summary>
         /// Runs on the server only, before the vanilla save reads the ship-room flags.
@@ -121,7 +121,7 @@ namespace MuffetMod
                     if (!tea.gameObject.scene.IsValid()) continue;
                     // Normalisation is applied even to held teas, because it runs before the held
                     // check.
-                    MuffetScrapVisibility63.NormalizeInstance(tea.gameObject, "before-vanilla-save");
+                    MuffetScrapVisibility.NormalizeInstance(tea.gameObject, "before-vanilla-save");
                     if (tea.isHeld || tea.isPocketed || tea.playerHeldBy != null) continue;
                     // Only teas lying inside the ship bounds get their flags changed. Others keep
                     // theirs.

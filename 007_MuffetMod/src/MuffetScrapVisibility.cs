@@ -8,7 +8,7 @@ namespace MuffetMod
 
     // Clears hideFlags on a spawned scrap instance: every child GameObject,
     // its GrabbableObject and its NetworkObject.
-    internal static class MuffetScrapVisibility63
+    internal static class MuffetScrapVisibility
     {
         /// <summary>
         /// Non-None hideFlags can hide an object or keep it out of saving and scene unloads.
