@@ -125,7 +125,7 @@ public class MuffetRuleTests
         badJson[20] = (byte)'x';
         File.WriteAllBytes(path, badJson);
         Assert.Throws<FormatException>(() => GltfRuntime.Import(path, out _));
-        Assert.Throws<FormatException>(() => J.Parse("{\"nodes\":[{\"name\":\"Head\"},]}"));
+        Assert.Throws<FormatException>(() => GltfJson.Parse("{\"nodes\":[{\"name\":\"Head\"},]}"));
     }
 
     // A GLB of a JSON chunk and a BIN chunk, each padded to 4 bytes.

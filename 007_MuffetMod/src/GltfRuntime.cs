@@ -49,7 +49,7 @@ internal static class GltfRuntime
             at += length;
         }
         if (json == null) throw new InvalidDataException("GLB has no JSON chunk: " + path);
-        if (!(J.Parse(json) is Dictionary<string, object> doc)) throw new InvalidDataException("GLB JSON is not an object: " + path);
+        if (!(GltfJson.Parse(json) is Dictionary<string, object> doc)) throw new InvalidDataException("GLB JSON is not an object: " + path);
         return new Reader(doc, bin ?? new byte[0]).Build(Path.GetFileNameWithoutExtension(path), Path.GetFullPath(path), out animator);
     }
 
@@ -71,15 +71,15 @@ internal static class GltfRuntime
         internal GameObject Build(string name, string key, out MuffetGltfAnimator animator)
         {
             var root = new GameObject(name);
-            List<object> nodeList = J.L(doc, "nodes");
+            List<object> nodeList = GltfJson.GetArray(doc, "nodes");
             nodes = new Transform[nodeList.Count];
             // Unnamed nodes get "Node" plus their index, so the animator can still rebind them by
             // name on instantiated copies.
-            for (int i = 0; i < nodes.Length; i++) nodes[i] = new GameObject(J.S(nodeList[i], "name", "Node" + i)).transform;
+            for (int i = 0; i < nodes.Length; i++) nodes[i] = new GameObject(GltfJson.GetString(nodeList[i], "name", "Node" + i)).transform;
             var parented = new bool[nodes.Length];
             for (int i = 0; i < nodes.Length; i++)
             {
-                foreach (object entry in J.L(nodeList[i], "children"))
+                foreach (object entry in GltfJson.GetArray(nodeList[i], "children"))
                 {
                     int child = entry is double number ? (int)number : -1;
                     // A node listed twice keeps its first parent, and a link that would close a
@@ -101,15 +101,15 @@ internal static class GltfRuntime
             int meshCount = 0;
             for (int i = 0; i < nodes.Length; i++)
             {
-                int mesh = J.I(nodeList[i], "mesh", -1);
+                int mesh = GltfJson.GetInt(nodeList[i], "mesh", -1);
                 if (mesh < 0) continue;
-                if (AttachMesh(nodes[i].gameObject, mesh, J.I(nodeList[i], "skin", -1), out blendRenderers[i])) meshCount++;
+                if (AttachMesh(nodes[i].gameObject, mesh, GltfJson.GetInt(nodeList[i], "skin", -1), out blendRenderers[i])) meshCount++;
             }
 
             animator = root.AddComponent<MuffetGltfAnimator>();
             animator.Initialise(doc, bin, Floats, nodes, blendRenderers, key);
             MuffetPlugin.Log.LogInfo("[MuffetGLB] Imported " + name + ": nodes=" + nodes.Length + " meshes=" + meshCount +
-                " skins=" + J.L(doc, "skins").Count + " animations=" + J.L(doc, "animations").Count);
+                " skins=" + GltfJson.GetArray(doc, "skins").Count + " animations=" + GltfJson.GetArray(doc, "animations").Count);
             return root;
         }
 
@@ -191,7 +191,7 @@ internal static class GltfRuntime
             object skin = ElementAt("skins", skinIndex);
             if (skin != null)
             {
-                List<object> joints = J.L(skin, "joints");
+                List<object> joints = GltfJson.GetArray(skin, "joints");
                 bones = new Transform[joints.Count];
                 for (int j = 0; j < bones.Length; j++)
                 {
@@ -244,7 +244,7 @@ internal static class GltfRuntime
         /// </summary>
         Matrix4x4[] BindPoses(object skin, int jointCount)
         {
-            int accessor = J.I(skin, "inverseBindMatrices", -1);
+            int accessor = GltfJson.GetInt(skin, "inverseBindMatrices", -1);
             float[] m = accessor >= 0 ? Floats(accessor) : new float[0];
             var poses = new Matrix4x4[jointCount];
             for (int j = 0; j < jointCount; j++)
@@ -278,10 +278,10 @@ internal static class GltfRuntime
             var submeshes = new List<List<int>>();
             var submeshMaterials = new List<Material>();
             bool allNormals = true, anyUv = false;
-            foreach (object primitive in J.L(meshJson, "primitives"))
+            foreach (object primitive in GltfJson.GetArray(meshJson, "primitives"))
             {
-                if (J.I(primitive, "mode", 4) != 4) continue;
-                object attributes = J.V(primitive, "attributes");
+                if (GltfJson.GetInt(primitive, "mode", 4) != 4) continue;
+                object attributes = GltfJson.Get(primitive, "attributes");
                 float[] p = Attribute(attributes, "POSITION");
                 int count = p.Length / 3;
                 if (count == 0) continue;
@@ -305,7 +305,7 @@ internal static class GltfRuntime
                     for (int v = 0; v < count; v++) weights.Add(weighted ? Weight(joints, amounts, v, bindposes.Length) : Weight(null, null, v, bindposes.Length));
                 }
 
-                List<object> targets = J.L(primitive, "targets");
+                List<object> targets = GltfJson.GetArray(primitive, "targets");
                 for (int k = 0; k < targets.Count; k++)
                 {
                     if (shapes.Count <= k)
@@ -322,7 +322,7 @@ internal static class GltfRuntime
                 foreach (List<Vector3> shape in shapes)
                     while (shape.Count < positions.Count) shape.Add(Vector3.zero);
 
-                int indexAccessor = J.I(primitive, "indices", -1);
+                int indexAccessor = GltfJson.GetInt(primitive, "indices", -1);
                 int[] indices = indexAccessor >= 0 ? Ints(indexAccessor) : null;
                 int indexCount = indices != null ? indices.Length : count;
                 var triangles = new List<int>(indexCount);
@@ -336,13 +336,13 @@ internal static class GltfRuntime
                     triangles.Add(first + a); triangles.Add(first + c); triangles.Add(first + b);
                 }
                 submeshes.Add(triangles);
-                submeshMaterials.Add(MaterialAt(J.I(primitive, "material", -1)));
+                submeshMaterials.Add(MaterialAt(GltfJson.GetInt(primitive, "material", -1)));
             }
             if (positions.Count == 0) return null;
 
             var mesh = new Mesh
             {
-                name = J.S(meshJson, "name", "Mesh" + meshIndex),
+                name = GltfJson.GetString(meshJson, "name", "Mesh" + meshIndex),
                 indexFormat = UnityEngine.Rendering.IndexFormat.UInt32
             };
             mesh.SetVertices(positions);
@@ -356,7 +356,7 @@ internal static class GltfRuntime
                 mesh.boneWeights = weights.ToArray();
                 mesh.bindposes = bindposes;
             }
-            List<object> names = J.L(J.V(meshJson, "extras"), "targetNames");
+            List<object> names = GltfJson.GetArray(GltfJson.Get(meshJson, "extras"), "targetNames");
             var used = new HashSet<string>(StringComparer.Ordinal);
             for (int k = 0; k < shapes.Count; k++)
             {
@@ -419,11 +419,11 @@ internal static class GltfRuntime
             Shader shader = Shader.Find("HDRP/Lit") ?? Shader.Find("Standard");
             if (shader != null)
             {
-                material = new Material(shader) { name = J.S(json, "name", index >= 0 ? "Material" + index : "Default") };
-                object pbr = J.V(json, "pbrMetallicRoughness");
+                material = new Material(shader) { name = GltfJson.GetString(json, "name", index >= 0 ? "Material" + index : "Default") };
+                object pbr = GltfJson.Get(json, "pbrMetallicRoughness");
                 float[] color = Numbers(pbr, "baseColorFactor", 4);
                 if (color != null) material.color = new Color(color[0], color[1], color[2], color[3]);
-                Texture2D texture = TextureAt(J.I(J.V(pbr, "baseColorTexture"), "index", -1));
+                Texture2D texture = TextureAt(GltfJson.GetInt(GltfJson.Get(pbr, "baseColorTexture"), "index", -1));
                 if (texture != null) material.mainTexture = texture;
             }
             materials[index] = material;
@@ -438,14 +438,14 @@ internal static class GltfRuntime
         {
             if (index < 0) return null;
             if (textures.TryGetValue(index, out Texture2D cached)) return cached;
-            int source = J.I(ElementAt("textures", index), "source", -1);
+            int source = GltfJson.GetInt(ElementAt("textures", index), "source", -1);
             object image = ElementAt("images", source);
-            byte[] bytes = ViewBytes(J.I(image, "bufferView", -1));
+            byte[] bytes = ViewBytes(GltfJson.GetInt(image, "bufferView", -1));
             Texture2D texture = null;
             if (bytes != null)
             {
                 texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (ImageConversion.LoadImage(texture, bytes)) texture.name = J.S(image, "name", "Texture" + source);
+                if (ImageConversion.LoadImage(texture, bytes)) texture.name = GltfJson.GetString(image, "name", "Texture" + source);
                 else
                 {
                     MuffetPlugin.Log.LogWarning("[MuffetGLB] Image " + source + " could not be decoded.");
@@ -460,9 +460,9 @@ internal static class GltfRuntime
         {
             object view = ElementAt("bufferViews", viewIndex);
             if (view == null) return null;
-            int offset = J.I(view, "byteOffset", 0);
-            int length = J.I(view, "byteLength", 0);
-            if (J.I(view, "buffer", 0) != 0 || offset < 0 || length <= 0 || offset + (long)length > bin.Length) throw new InvalidDataException("Buffer view " + viewIndex + " lies outside the GLB buffer");
+            int offset = GltfJson.GetInt(view, "byteOffset", 0);
+            int length = GltfJson.GetInt(view, "byteLength", 0);
+            if (GltfJson.GetInt(view, "buffer", 0) != 0 || offset < 0 || length <= 0 || offset + (long)length > bin.Length) throw new InvalidDataException("Buffer view " + viewIndex + " lies outside the GLB buffer");
             var bytes = new byte[length];
             Buffer.BlockCopy(bin, offset, bytes, 0, length);
             return bytes;
@@ -470,7 +470,7 @@ internal static class GltfRuntime
 
         float[] Attribute(object attributes, string name)
         {
-            int accessor = J.I(attributes, name, -1);
+            int accessor = GltfJson.GetInt(attributes, name, -1);
             return accessor >= 0 ? Floats(accessor) : new float[0];
         }
 
@@ -509,23 +509,23 @@ internal static class GltfRuntime
         double[] Raw(int index, out int type, out bool normalized)
         {
             object accessor = ElementAt("accessors", index);
-            type = J.I(accessor, "componentType", 5126);
-            normalized = J.V(accessor, "normalized") is bool flag && flag;
-            int count = J.I(accessor, "count", 0);
-            int width = Width(J.S(accessor, "type", ""));
+            type = GltfJson.GetInt(accessor, "componentType", 5126);
+            normalized = GltfJson.Get(accessor, "normalized") is bool flag && flag;
+            int count = GltfJson.GetInt(accessor, "count", 0);
+            int width = Width(GltfJson.GetString(accessor, "type", ""));
             if (accessor == null || count <= 0 || width == 0) return new double[0];
             var values = new double[count * width];
-            object view = ElementAt("bufferViews", J.I(accessor, "bufferView", -1));
+            object view = ElementAt("bufferViews", GltfJson.GetInt(accessor, "bufferView", -1));
             if (view == null) return values;
             int size = type == 5120 || type == 5121 ? 1 : type == 5122 || type == 5123 ? 2 : type == 5125 || type == 5126 ? 4 : 0;
             if (size == 0) throw new InvalidDataException("Accessor " + index + " has unknown component type " + type);
-            int viewOffset = J.I(view, "byteOffset", 0);
-            int viewLength = J.I(view, "byteLength", 0);
-            int stride = J.I(view, "byteStride", 0);
+            int viewOffset = GltfJson.GetInt(view, "byteOffset", 0);
+            int viewLength = GltfJson.GetInt(view, "byteLength", 0);
+            int stride = GltfJson.GetInt(view, "byteStride", 0);
             if (stride <= 0) stride = width * size;
-            long start = viewOffset + (long)J.I(accessor, "byteOffset", 0);
+            long start = viewOffset + (long)GltfJson.GetInt(accessor, "byteOffset", 0);
             long end = start + (long)(count - 1) * stride + width * size;
-            if (J.I(view, "buffer", 0) != 0 || start < 0 || end > viewOffset + (long)viewLength || end > bin.Length)
+            if (GltfJson.GetInt(view, "buffer", 0) != 0 || start < 0 || end > viewOffset + (long)viewLength || end > bin.Length)
                 throw new InvalidDataException("Accessor " + index + " runs past the GLB buffer");
             for (int e = 0; e < count; e++)
             {
@@ -562,7 +562,7 @@ internal static class GltfRuntime
 
         object ElementAt(string key, int index)
         {
-            List<object> list = J.L(doc, key);
+            List<object> list = GltfJson.GetArray(doc, key);
             return index >= 0 && index < list.Count ? list[index] : null;
         }
 
@@ -572,7 +572,7 @@ internal static class GltfRuntime
         /// </summary>
         static float[] Numbers(object o, string key, int length)
         {
-            List<object> list = J.L(o, key);
+            List<object> list = GltfJson.GetArray(o, key);
             if (list.Count != length) return null;
             var values = new float[length];
             for (int i = 0; i < length; i++) values[i] = list[i] is double number ? (float)number : 0f;

@@ -36,17 +36,17 @@ namespace MuffetMod {
             basePos=new Vector3[nodes.Length];baseScale=new Vector3[nodes.Length];baseRot=new Quaternion[nodes.Length];
             for(int i=0;i<nodes.Length;i++){basePos[i]=nodes[i].localPosition;baseScale[i]=nodes[i].localScale;baseRot[i]=nodes[i].localRotation;}
             var cache=new Dictionary<string,Clip>(StringComparer.OrdinalIgnoreCase);
-            foreach(var a in J.L(doc,"animations")){
-                var clip=new Clip{name=J.S(a,"name","")};
-                var samplers=J.L(a,"samplers");
-                foreach(var ch in J.L(a,"channels")){
-                    var target=J.V(ch,"target");
-                    int node=J.I(target,"node",-1);if(node<0||node>=nodes.Length)continue;
-                    string path=J.S(target,"path","");
-                    int sid=J.I(ch,"sampler",-1);if(sid<0||sid>=samplers.Count)continue;
+            foreach(var a in GltfJson.GetArray(doc,"animations")){
+                var clip=new Clip{name=GltfJson.GetString(a,"name","")};
+                var samplers=GltfJson.GetArray(a,"samplers");
+                foreach(var ch in GltfJson.GetArray(a,"channels")){
+                    var target=GltfJson.Get(ch,"target");
+                    int node=GltfJson.GetInt(target,"node",-1);if(node<0||node>=nodes.Length)continue;
+                    string path=GltfJson.GetString(target,"path","");
+                    int sid=GltfJson.GetInt(ch,"sampler",-1);if(sid<0||sid>=samplers.Count)continue;
                     var s=samplers[sid];
-                    var times=accessor(J.I(s,"input",0));
-                    var values=accessor(J.I(s,"output",0));
+                    var times=accessor(GltfJson.GetInt(s,"input",0));
+                    var values=accessor(GltfJson.GetInt(s,"output",0));
                     // Rotation uses 4 values per key and translation or scale use 3. For weights
                     // the count is values per key, for example 50 values over 10 keys gives 5
                     // morph weights.

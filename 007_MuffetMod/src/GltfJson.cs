@@ -11,7 +11,7 @@ namespace MuffetMod;
 /// take any object, so a missing key, a wrong type or a null parent gives the default instead
 /// of throwing.
 /// </summary>
-internal static class J
+internal static class GltfJson
 {
     internal static object Parse(string text)
     {
@@ -21,7 +21,7 @@ internal static class J
         return ParseValue(text, ref at);
     }
 
-    internal static object V(object o, string key)
+    internal static object Get(object o, string key)
     {
         return o is Dictionary<string, object> map && map.TryGetValue(key, out object value) ? value : null;
     }
@@ -30,19 +30,19 @@ internal static class J
     /// A missing or non-array value gives a new empty list, so callers can loop and read Count
     /// without a null check.
     /// </summary>
-    internal static List<object> L(object o, string key)
+    internal static List<object> GetArray(object o, string key)
     {
-        return V(o, key) as List<object> ?? new List<object>();
+        return Get(o, key) as List<object> ?? new List<object>();
     }
 
-    internal static int I(object o, string key, int def)
+    internal static int GetInt(object o, string key, int def)
     {
-        return V(o, key) is double number ? (int)number : def;
+        return Get(o, key) is double number ? (int)number : def;
     }
 
-    internal static string S(object o, string key, string def)
+    internal static string GetString(object o, string key, string def)
     {
-        return V(o, key) as string ?? def;
+        return Get(o, key) as string ?? def;
     }
 
     static object ParseValue(string text, ref int at)
