@@ -54,7 +54,7 @@ namespace MuffetMod
             float distance = Vector3.Distance(origin, transform.position);
             if (distance > 5.5f) return;
             var scan = GetComponentInChildren<ScanNodeProperties>(true);
-            var colliderHit = GetComponent<Collider>();
+            var rootCollider = GetComponent<Collider>();
             // Uses all layers (~0) and includes triggers, so trigger colliders such as scan nodes
             // are recorded.
             RaycastHit[] hits = Physics.RaycastAll(new Ray(origin, player.gameplayCamera.transform.forward), 5.5f, ~0, QueryTriggerInteraction.Collide);
@@ -71,13 +71,13 @@ namespace MuffetMod
                 closest += hit.collider.gameObject.name + "(L" + hit.collider.gameObject.layer + ",d=" + hit.distance.ToString("F2") + ",trigger=" + hit.collider.isTrigger + ")";
                 // rootRayHit matches only the collider on this object, while scanRayHit counts any
                 // collider under the scan node.
-                if (hit.collider == colliderHit) rootHit = true;
+                if (hit.collider == rootCollider) rootHit = true;
                 if (scan != null && hit.collider.transform.IsChildOf(scan.transform)) scanHitRay = true;
             }
             reports++;
             MuffetPlugin.Log.LogInfo("[MuffetDonut][NEAR32] cameraDist=" + distance.ToString("F2") +
                 "; root=" + gameObject.tag + "/" + gameObject.layer +
-                "; collider=" + (colliderHit != null && colliderHit.enabled) +
+                "; collider=" + (rootCollider != null && rootCollider.enabled) +
                 "; rootRayHit=" + rootHit + "; scanRayHit=" + scanHitRay +
                 "; scan=" + (scan != null ? scan.gameObject.layer + "/" + scan.enabled : "missing") +
                 "; grab=" + grabbable.grabbable + "; held=" + grabbable.isHeld +
