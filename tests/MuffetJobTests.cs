@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-// 007_MuffetMod: each job through the host, as a user would see it.
+// MuffetMod: each job through the host, as a user would see it.
 public class MuffetJobTests
 {
     const string Guid = "raldabex.Muffet";

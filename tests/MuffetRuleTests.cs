@@ -6,7 +6,7 @@ using MuffetMod;
 using UnityEngine;
 using Xunit;
 
-// 007_MuffetMod: the rules its jobs rest on.
+// MuffetMod: the rules its jobs rest on.
 public class MuffetRuleTests
 {
     static GrabbableObject Held(string name, bool scrap, int value, int credits = 0)
@@ -85,7 +85,7 @@ public class MuffetRuleTests
         Assert.DoesNotContain("Tea spawned with random value", output);
     }
 
-    static readonly string Assets = Path.Combine(HostRun.Root, "007_MuffetMod", "Assets");
+    static readonly string Assets = Path.Combine(HostRun.Root, "MuffetMod", "Assets");
 
     [Fact]
     public void Glb_icon_and_json_readers_take_the_shipped_files_and_refuse_malformed_ones()
