@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-// 008_part (UnderCompany): each job through the host, as a user would see it.
+// UnderCompany: each job through the host, as a user would see it.
 public class UnderCompanyJobTests
 {
     [Fact]
