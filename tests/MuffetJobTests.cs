@@ -129,6 +129,14 @@ public class MuffetJobTests
         output = HostRun.Run("land;spawn-enemy Muffet 35 0 35;wait 1;move 35 0 25;"
             + string.Concat(Enumerable.Repeat("key F8 ctrl;grab;wait 0.5;hold-use 2.5;wait 91;", 6)) + "move 0 0 0;frames 2;status", Hotkeys());
         Assert.Matches(@"at \(0\.00, 0\.00, 0\.00\) health \d+ alive speed 4\.60", output);
+        // A tilted or dizzy view levels out again when it wears off. About one tea in five rolls one, unseeded,
+        // so up to three runs of fifteen teas until one did.
+        string rolled = "SERVER_ACCEPT effect=(TiltedView45|TZPDizzy)";
+        output = "";
+        for (int run = 0; run < 3 && !Regex.IsMatch(output, rolled); run++)
+            output = HostRun.Run("land;" + string.Concat(Enumerable.Repeat("key F8 ctrl;grab;wait 0.5;hold-use 2.5;wait 91;", 15)) + "tree PlayerCamera", Hotkeys());
+        Assert.Matches(rolled, output);
+        Assert.Contains("[tree] PlayerCamera at (0.00, 1.60, 0.00) [Camera, CameraRollEffect(disabled)]", output);
     }
 
     [Fact]

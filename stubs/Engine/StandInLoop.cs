@@ -69,8 +69,9 @@ namespace UnityEngine
             return o;
         }
 
-        // Live behaviours, in [DefaultExecutionOrder] order (stable within an order).
-        static IEnumerable<MonoBehaviour> Live() => behaviours.ToArray().Where(b => !b.destroyed && b.isActiveAndEnabled).OrderBy(Order);
+        // Live behaviours, in [DefaultExecutionOrder] order (stable within an order); each one's state is checked
+        // as it is reached, so one disabled or destroyed earlier in the same pass is skipped.
+        static IEnumerable<MonoBehaviour> Live() => behaviours.ToArray().OrderBy(Order).Where(b => !b.destroyed && b.isActiveAndEnabled);
 
         // Each enabled camera "renders": its callbacks fire, and the renderers it would draw are noted.
         static void Render()
